@@ -1,0 +1,8 @@
+namespace ValmeTec.Chunking
+{
+    public class ChunkInfo
+    {
+        public ChunkKey Key { get; set; }
+        public byte[] Data { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace ValmeTec.Chunking
+{
+    public class ChunkProcessor
+    {
+        public string ItemId;
+        public IChunkingBlade Blade;
+	}
+}

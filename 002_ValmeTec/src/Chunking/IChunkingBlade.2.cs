@@ -1,0 +1,10 @@
+/*
+ * Returns the bytes of one numbered chunk of the media item with the given id.
+ */
+namespace ValmeTec.Chunking
+{
+    public interface IChunkingBlade
+    {
+        byte[] GetChunkData(string itemId, long chunkNumber);
+    }
+}

@@ -1,0 +1,14 @@
+namespace ValmeTec.Chunking
+{
+    public class VideoSegmentBladeFactory : IChunkingBladeFactory
+    {
+        private readonly string _transcodeQuality;
+        private readonly int _chunkDuration;
+        private readonly int _outputHeight;
+
+        public IChunkingBlade CreateNewBlade()
+        {
+            return new VideoSegmentBlade(_transcodeQuality, _chunkDuration, _outputHeight);
+        }
+	}
+}

@@ -1,0 +1,28 @@
+using Mono.Zeroconf;
+using ValmeTec.Types;
+using System.Text;
+
+namespace ValmeTec.Devices
+{
+    public class AppleTvDeviceDetector : MulticastDeviceDetectorBase
+    {
+        public AppleTvDeviceDetector()
+            : base(
+            serviceType: "_airplay._tcp",
+            PlaybackDeviceType: Types.PlaybackDeviceType.AppleTv)
+        { }
+
+        protected override void ServiceOnResolved(object o, ServiceResolvedEventArgs args)
+        {
+            var service = args.Service;
+            var id = Encoding.UTF8.GetString(service.TxtRecord["deviceid"].ValueRaw);
+
+            addDevice(new PlaybackDevice(
+                deviceIdentity: id,
+                deviceName: service.Name,
+                playbackDeviceType: _playbackDeviceType,
+                ipAddress: service.HostEntry.AddressList[0],
+                horizontalRatio: 1.00));
+        }
+    }
+}

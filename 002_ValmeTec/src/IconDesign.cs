@@ -1,0 +1,11 @@
+namespace ValmeTec
+{
+    using System.Windows.Controls;
+
+    /// <summary>
+    /// IconDesign
+    /// </summary>
+    public partial class IconDesign : UserControl
+    {
+    }
+}

@@ -1,0 +1,13 @@
+/*
+ * Marks that a connection attempt started; carries only the inherited Device.
+ */
+using ValmeTec.BaseConfiguration;
+using Portable.Licensing;
+using ValmeTec.Types;
+
+namespace ValmeTec.Logic
+{
+	public class ConnectionAttemptStartedMessage : PlaybackDeviceMessage
+	{
+	}
+}

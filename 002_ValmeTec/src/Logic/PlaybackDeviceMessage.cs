@@ -1,0 +1,30 @@
+/*
+ * Abstract base for messages about a single playback device, which the sender sets through the
+ * Device property.
+ */
+using System.Management;
+using SharpCaster;
+using SharpCaster.Models;
+using SharpCaster.Models.YouTubeRequest;
+using SharpCaster.Services;
+using ValmeTec.Types;
+
+namespace ValmeTec.Logic
+{
+	public abstract class PlaybackDeviceMessage
+	{
+		private PlaybackDevice device;
+
+		public PlaybackDevice Device
+		{
+			get
+			{
+				return device;
+			}
+			set
+			{
+				device = value;
+			}
+		}
+	}
+}
