@@ -25,6 +25,12 @@ namespace Benchmarks
 				
 	    #region Public Methods
 
+	    public BenchmarkTimer(string benchmarkName)
+	    {
+		    this.benchmarkName = benchmarkName;
+		    stopWatch = Stopwatch.StartNew();
+	    }
+
 	    public void Dispose()
 	    {
 		    // Stop the watch

@@ -19,14 +19,6 @@ namespace ValmeTec.Chunking
         Ac3, Aac,
     }
 
-    public interface IChunkingBladeFactory
-    {
-        /// <summary>
-        /// Create a new blade! class for processing incoming chunk requests. 
-        /// </summary>
-        IChunkingBlade CreateNewBlade();
-    }
-
     /// <summary>
     /// Callers pass the keys already cached. They take the returned keys front to back, so the
     /// order decides which chunks are fetched first.

@@ -29,7 +29,7 @@ namespace ValmeTec.Chunking
             ChunkKey key = new ChunkKey(itemId, chunkingStyle, chunkNumber);
             if (!_runningProcessors.ContainsKey(chunkProcessorKey))
             {
-                ChunkProcessor newChunkProcessor = new ChunkProcessor { ItemId = itemId, Blade = _chunkingStyles[chunkingStyle].CreateNewBlade() };
+                ChunkProcessor newChunkProcessor = new ChunkProcessor(itemId, _chunkingStyles[chunkingStyle].CreateNewBlade());
                 _runningProcessors.Add(chunkProcessorKey, newChunkProcessor);
             }
 
@@ -38,8 +38,8 @@ namespace ValmeTec.Chunking
             {
                 chunkData = _runningProcessors[chunkProcessorKey].Blade.GetChunkData(itemId, chunkNumber);
                 string itemName = Path.GetFileNameWithoutExtension(itemId);
-                StatisticsCollector.AddStatistic(String.Format("{0}[{1}]", AppConstants.STATISTIC_ID_CHUNK_GENERATION, itemName), chunkCreationTimer.ElapsedMilliseconds());
-                StatisticsCollector.AddStatistic(AppConstants.STATISTIC_ID_LAST_TRANSCODE_TIME, chunkCreationTimer.ElapsedMilliseconds());
+                StatisticsCollector.AddStatistic(String.Format("{0}[{1}]", AppConstants.STATISTIC_ID_CHUNK_GENERATION, itemName), chunkCreationTimer.ElapsedMilliseconds);
+                StatisticsCollector.AddStatistic(AppConstants.STATISTIC_ID_LAST_TRANSCODE_TIME, chunkCreationTimer.ElapsedMilliseconds);
 			}
             return new ChunkInfo(key, chunkData);
         }

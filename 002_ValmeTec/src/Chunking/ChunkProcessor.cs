@@ -18,7 +18,7 @@ namespace ValmeTec.Chunking
 
 		public void Dispose()
 		{
-			Blade.Stop();
+			Blade.Dispose();
 		}
 	}
 }

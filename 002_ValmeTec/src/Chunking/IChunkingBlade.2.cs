@@ -3,7 +3,7 @@
  */
 namespace ValmeTec.Chunking
 {
-    public interface IChunkingBlade
+    public interface IChunkingBlade : System.IDisposable
     {
         byte[] GetChunkData(string itemId, long chunkNumber);
     }

@@ -22,6 +22,13 @@ namespace ValmeTec.Chunking
         private readonly object _lock = new object();
         private byte[] _buffer;
 
+        public VideoSegmentBlade(string transcodeQuality, int chunkDuration, int outputHeight)
+        {
+            _transcodeQuality = transcodeQuality;
+            _chunkDuration = chunkDuration;
+            _outputHeight = outputHeight;
+        }
+
         public byte[] GetChunkData(string itemId, long chunkNumber)
         {
             lock (_lock)

@@ -94,7 +94,7 @@ namespace Ffmpeg {
 					duration = new TimeSpan (0, Convert.ToInt16 (durationArray [0]),     // Hour
 						Convert.ToInt16 (durationArray [1]), // Minute
 						Convert.ToInt16 (durationArray [2]), // Second
-						Convert.ToInt16 (durationArray [3]));  // Millisecond
+						Convert.ToInt16 (durationArray [3]) * 10);  // Hundredths of a second, in milliseconds
 				}
 
 			}

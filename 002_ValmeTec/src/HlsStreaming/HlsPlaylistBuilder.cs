@@ -55,7 +55,7 @@ namespace HlsStreaming
 			var retVal = 
 				String.Format("#EXTM3U\n") + 
 				String.Format("#EXT-X-VERSION:{0}\n", 6) + 
-				String.Format("#EXT-X-STREAM-INF:PROGRAM-ID={0},BANDWIDTH={1},,RESOLUTION={2}x{3}\n","1", "6520800", "1280", "720")+
+				String.Format("#EXT-X-STREAM-INF:PROGRAM-ID={0},BANDWIDTH={1},RESOLUTION={2}x{3}\n","1", "6520800", "1280", "720")+
 				String.Format("/{0}.m3u8\n", "720");
 
 

@@ -112,23 +112,4 @@ namespace ValmeTec.Types
 
         private DateTime? _lastAvailable;
     }
-
-    public static class PlaybackDeviceTypeExtensions
-    {
-        public static string ToUserReadableString(this PlaybackDeviceType deviceType)
-        {
-            switch (deviceType)
-            {
-                case PlaybackDeviceType.EMBEDDED:
-                    return "Embedded";
-                case PlaybackDeviceType.LAN:
-                    return "LAN";
-                case PlaybackDeviceType.CHROMECAST:
-                    return "Chromecast";
-                default:
-                    // Any other enum value falls back to a placeholder instead of throwing.
-                    return "???";
-            }
-        }
-    }
 }

@@ -8,6 +8,8 @@ namespace ValmeTec.Types
 {
     public enum PlaybackDeviceType
     {
+        Unknown,
+
         FakeAppleTv,
         FakeChromecast,
         AppleTv,
@@ -34,6 +36,8 @@ namespace ValmeTec.Types
                     return "Window";
                 case PlaybackDeviceType.FullScreenDisplay:
                     return "Full Screen";
+                case PlaybackDeviceType.Unknown:
+                    return "Unknown";
                 default:
                     throw new ArgumentOutOfRangeException("deviceType");
             }

@@ -16,6 +16,12 @@ namespace ValmeTec.Utils {
 
 		#region Lifecycle
 
+		public StatisticsWindow () {
+			InitializeComponent();
+			updateReadoutTimer = new System.Timers.Timer(1000) { AutoReset = false };
+			updateReadoutTimer.Elapsed += updateReadoutTimer_Elapsed;
+		}
+
 		// Event handlers.
 
 		[MethodImpl(MethodImplOptions.NoInlining)] // Make good on our promise for obfuscation.

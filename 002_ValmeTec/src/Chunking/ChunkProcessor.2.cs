@@ -1,8 +1,0 @@
-namespace ValmeTec.Chunking
-{
-    public class ChunkProcessor
-    {
-        public string ItemId;
-        public IChunkingBlade Blade;
-	}
-}
