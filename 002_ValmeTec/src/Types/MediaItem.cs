@@ -28,7 +28,16 @@ namespace ValmeTec.Types
         public string FileName { get { return _fileName; } }
         public string Description { get { return _description; } }
         public string FileType { get { return _fileType; } }
-        public TimeSpan Duration { get { return _duration; } }
+        public TimeSpan Duration
+        {
+            get
+            {
+                // Read from the file by ffmpeg the first time it is needed.
+                if (_duration == TimeSpan.Zero)
+                    _duration = Ffmpeg.FfmpegRunner.GetDuration(_fileUri.LocalPath);
+                return _duration;
+            }
+        }
 
         public double LatestPosition { get; set; }
 
