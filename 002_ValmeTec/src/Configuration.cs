@@ -10,7 +10,15 @@ namespace ValmeTec
         static Configuration _instance;
 
         [XmlElement("Port")]
-        public int Port;
+        public int Port = 8093;
+
+        // The address the media web server listens on; "+" is every address of this machine.
+        [XmlElement("ListenHost")]
+        public string ListenHost = "+";
+
+        // The licence activation service.
+        [XmlElement("LicenseServer")]
+        public string LicenseServer = "https://payment.vendor.example";
 
         public void Save()
         {

@@ -9,6 +9,8 @@ using ValmeTec.Utils;
 using PropertyListParsing;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using ValmeTec.Chunking;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -25,6 +27,13 @@ namespace ValmeTec.Devices
         private Guid _sessionId;
         private Guid _assetKey;
         private ReverseHttpClient _appleTvPlaybackMonitor;
+
+        public AppleTvPlaybackController(ChunkManager chunkManager, PlaybackDevice playbackDevice, MediaItem mediaItem, PlaybackState playbackState)
+            : base(chunkManager, playbackDevice, mediaItem, playbackState)
+        {
+            _sessionId = Guid.NewGuid();
+            _assetKey = Guid.NewGuid();
+        }
 
         protected override byte[] onResolutionSelectionRequested(HttpListenerContext request, MatchCollection matches)
         {
@@ -110,7 +119,7 @@ namespace ValmeTec.Devices
                 using (var wc = GetWebClient())
                 {
                     string postData = $"Content-Location: http://{_myIpAddress}:{WebServer.Instance.Port}/720.m3u8\n" +
-                                      $"Start-Position: {startPosition.ToString("N5")}\n";
+                                      $"Start-Position: {startPosition.ToString("N5", CultureInfo.InvariantCulture)}\n";
 
                     wc.UploadString("/play", "POST", postData);
 
@@ -133,7 +142,7 @@ namespace ValmeTec.Devices
         {
             using (var wc = GetWebClient())
             {
-                wc.UploadString("/scrub?position=" + playPosition.TotalSeconds, "POST", "");
+                wc.UploadString("/scrub?position=" + playPosition.TotalSeconds.ToString(CultureInfo.InvariantCulture), "POST", "");
             }
         }
 
@@ -197,8 +206,8 @@ namespace ValmeTec.Devices
 
                     if (responseDictionary.ContainsKey("position") && responseDictionary.ContainsKey("duration"))
                     {
-                        var position = float.Parse(responseDictionary["position"]);
-                        var duration = float.Parse(responseDictionary["duration"]);
+                        var position = float.Parse(responseDictionary["position"], CultureInfo.InvariantCulture);
+                        var duration = float.Parse(responseDictionary["duration"], CultureInfo.InvariantCulture);
                         updatePlaybackPosition(position, duration);
                         notifyCommunicationWorkingNicely();
                     }
@@ -215,9 +224,9 @@ namespace ValmeTec.Devices
                 throw new Exception("Keys not found");
             }
 
-            var duration = TimeSpan.FromSeconds(Convert.ToDouble(responseDictionary["duration"]));
-            var position = TimeSpan.FromSeconds(Convert.ToDouble(responseDictionary["position"]));
-            var rate = float.Parse(responseDictionary["rate"]);
+            var duration = TimeSpan.FromSeconds(Convert.ToDouble(responseDictionary["duration"], CultureInfo.InvariantCulture));
+            var position = TimeSpan.FromSeconds(Convert.ToDouble(responseDictionary["position"], CultureInfo.InvariantCulture));
+            var rate = float.Parse(responseDictionary["rate"], CultureInfo.InvariantCulture);
 
             return PlaybackStateCalculator.ResolvePlaybackState(duration, position, rate, PlaybackState, null);
         }

@@ -19,10 +19,10 @@ namespace ValmeTec.Devices
 
             addDevice(new PlaybackDevice(
                 deviceIdentity: id,
-                deviceName: service.Name,
-                playbackDeviceType: _playbackDeviceType,
+                name: service.Name,
+                deviceType: _playbackDeviceType,
                 ipAddress: service.HostEntry.AddressList[0],
-                horizontalRatio: 1.00));
+                priority: 1.00));
         }
     }
 }

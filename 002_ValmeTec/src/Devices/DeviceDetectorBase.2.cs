@@ -8,6 +8,11 @@ namespace ValmeTec.Devices
     {
         private readonly Dictionary<string, PlaybackDevice> _knownDevices;
 
+        protected DeviceDetectorBase()
+        {
+            _knownDevices = new Dictionary<string, PlaybackDevice>();
+        }
+
         public Dictionary<string, PlaybackDevice> KnownDevices
         {
             get { return _knownDevices; }

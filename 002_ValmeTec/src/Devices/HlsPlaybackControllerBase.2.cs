@@ -2,11 +2,10 @@ using System;
 using System.Net;
 using System.Threading.Tasks;
 using System.Text.RegularExpressions;
-using ValmeTec.Core;
+using ValmeTec.Chunking;
 using ValmeTec.Utils;
 using System.Timers;
 using ValmeTec.Types;
-using ValmeTec.Services;
 using ValvaLio.Server;
 
 namespace ValmeTec.Devices
@@ -34,6 +33,21 @@ namespace ValmeTec.Devices
         private readonly object _queuedDesiredStateLock = new object();
 
         #endregion Fields
+
+        protected HlsPlaybackControllerBase(ChunkManager chunkManager, PlaybackDevice playbackDevice, MediaItem mediaItem, PlaybackState playbackState)
+            : base(chunkManager, playbackDevice, mediaItem, playbackState)
+        {
+            _myIpAddress = NetworkUtils.GetMyIpAddressOnSameNetworkAs(playbackDevice.IpAddress).ToString();
+
+            _playbackStatePoller = new Timer(1000) { AutoReset = false };
+            _playbackStatePoller.Elapsed += handlePlaybackControlTimeElapsed;
+            _playbackWatchdog = new Timer(5000) { AutoReset = false };
+            _playbackWatchdog.Elapsed += handleWatchdogTimeout;
+            _playbackLowspeedWatchdog = new Timer(1000) { AutoReset = false };
+            _playbackLowspeedWatchdog.Elapsed += handleCommunicationWatchdogTimeout;
+
+            initaliseWebService();
+        }
 
 
         #region Abstract methods
@@ -199,6 +213,8 @@ namespace ValmeTec.Devices
         protected void updatePlaybackPosition(float position, float duration)
         {
             _playbackPosition = duration > 0 ? (position/duration) : 0;
+            if (duration > 0)
+                _mediaDuration = TimeSpan.FromSeconds(duration);
         }
 
         private void handlePlaybackControlTimeElapsed(object sender, ElapsedEventArgs e)
@@ -305,7 +321,7 @@ namespace ValmeTec.Devices
         {
             if (WebServer.Instance.IsRunning)
             {
-                double remainingPosition = _mediaItem.LatestPosition;
+                double remainingPosition = _playbackPosition;
 
                 StatisticsCollector.ResetStatistic("LTT");
 

@@ -1,10 +1,8 @@
 using System.Windows;
 using System.Windows.Controls;
-using ncast = NCast;
 using ValmeTec.Chunking;
 using ValmeTec.Types;
 using ValmeTec.Utils;
-using ValmeTec.Conversion;
 using System.Windows.Threading;
 
 namespace ValmeTec.Devices

@@ -1,5 +1,3 @@
-using ValmeTec.Conversion;
-using ValmeTec.Core.Viewer;
 using ValmeTec.Types;
 using ValmeTec.Utils;
 using System;
@@ -20,6 +18,15 @@ namespace ValmeTec.Devices
 		private PlaybackDevice _testingDevice3 = null;
 		private Thread thread = null;
 		private static readonly Random _random = new Random();
+
+		/// <summary>
+		/// Constructor
+		/// </summary>
+		public MockDeviceDetector(PlaybackDeviceType deviceType)
+		{
+			this._deviceType = deviceType;
+			this.LoadFakeDevices();
+		}
 
 		/// <summary>
 		/// Start

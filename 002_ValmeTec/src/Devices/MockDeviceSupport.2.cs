@@ -1,5 +1,4 @@
 using ValmeTec.Chunking;
-using ValmeTec.Core.Viewer;
 using ValmeTec.Types;
 using ValmeTec.Utils;
 
@@ -11,6 +10,14 @@ namespace ValmeTec.Devices
 	public class MockDeviceSupport : IDeviceSupport
 	{
 		private PlaybackDeviceType _deviceType = PlaybackDeviceType.Unknown;
+
+		/// <summary>
+		/// Constructor
+		/// </summary>
+		public MockDeviceSupport(PlaybackDeviceType deviceType)
+		{
+			this._deviceType = deviceType;
+		}
 
 		/// <summary>
 		/// Device type that this device support is responsible for

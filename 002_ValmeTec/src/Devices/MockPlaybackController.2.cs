@@ -1,6 +1,4 @@
 using ValmeTec.Chunking;
-using ValmeTec.Conversion;
-using ValmeTec.Core.Viewer;
 using ValmeTec.Types;
 using ValmeTec.Utils;
 using System;
@@ -17,6 +15,15 @@ namespace ValmeTec.Devices
 	{
 		private PlaybackDeviceType _deviceType;
 		private MockDevice _device = null;
+
+		/// <summary>
+		/// Constructor
+		/// </summary>
+		public MockPlaybackController(ChunkManager chunkManager, PlaybackDeviceType deviceType, PlaybackDevice playbackDevice, MediaItem mediaItem, PlaybackState playbackState)
+			: base(chunkManager, playbackDevice, mediaItem, playbackState)
+		{
+			this._deviceType = deviceType;
+		}
 
 		private MediaElement player
 		{

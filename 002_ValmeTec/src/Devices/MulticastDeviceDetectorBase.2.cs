@@ -9,9 +9,16 @@ namespace ValmeTec.Devices
         protected const string Domain = "local";
         protected const string BonjourMissingExceptionMessage = "No Zeroconf providers could be found or initialized. Necessary daemon may not be running.";
         protected string _addressProtocol;
+        protected string _serviceType;
         protected Types.PlaybackDeviceType _playbackDeviceType;
         private bool _isPaused;
         private ServiceBrowser _serviceBrowser;
+
+        public MulticastDeviceDetectorBase(string serviceType, Types.PlaybackDeviceType PlaybackDeviceType)
+        {
+            _serviceType = serviceType;
+            _playbackDeviceType = PlaybackDeviceType;
+        }
 
         public override void Start()
         {
@@ -29,7 +36,7 @@ namespace ValmeTec.Devices
                     _serviceBrowser.ServiceAdded += new ServiceBrowseEventHandler(serviceBrowserOnServiceAdded);
                     _serviceBrowser.ServiceRemoved += new ServiceBrowseEventHandler(serviceBrowserOnServiceRemoved);
                 }
-                _serviceBrowser.Browse(0, AddressProtocol.IPv4, _addressProtocol, Domain);
+                _serviceBrowser.Browse(0, AddressProtocol.IPv4, _serviceType, Domain);
             }
             catch (Exception exception)
             {
@@ -76,12 +83,15 @@ namespace ValmeTec.Devices
 
         private void serviceBrowserOnServiceRemoved(object sender, ServiceBrowseEventArgs args)
         {
+            if (_isPaused) return;
             args.Service.Resolved -= new ServiceResolvedEventHandler(ServiceOnResolved);
-            _serviceBrowser.ToArray();
+            foreach (var device in KnownDevices.Values.Where(device => device.Name == args.Service.Name).ToList())
+                removeDevice(device);
         }
 
         private void serviceBrowserOnServiceAdded(object sender, ServiceBrowseEventArgs args)
         {
+            if (_isPaused) return;
             args.Service.Resolved += new ServiceResolvedEventHandler(ServiceOnResolved);
             args.Service.Resolve();
         }

@@ -14,6 +14,9 @@ namespace ValmeTec.Devices {
     public partial class OnScreenPlaybackController : PlaybackControllerBase {
         private VlcControl player => _playbackDevice.WpfPlayer;
 
+        public OnScreenPlaybackController(ChunkManager chunkManager, PlaybackDevice playbackDevice, MediaItem mediaItem, PlaybackState playbackState)
+            : base(chunkManager, playbackDevice, mediaItem, playbackState) {}
+
         public override void Start(double playbackPosition) {
             base.Start(playbackPosition);
 

@@ -20,6 +20,15 @@ namespace ValmeTec.Devices
 
         public event Action<IPlaybackController> OnStreamingProblemChanged;
 
+        protected PlaybackControllerBase(ChunkManager chunkManager, PlaybackDevice playbackDevice, MediaItem mediaItem, PlaybackState playbackState)
+        {
+            _chunkManager = chunkManager;
+            _playbackDevice = playbackDevice;
+            _mediaItem = mediaItem;
+            _playbackState = playbackState;
+            _streamingProblems = new HashSet<VideoStreamingProblem>();
+        }
+
         public PlaybackDevice PlaybackDevice
         {
             get { return _playbackDevice; }
@@ -112,6 +121,8 @@ namespace ValmeTec.Devices
 
         protected void firePlaybackFinished()
         {
+            if (_isMediaAtEnd)
+                return;
             _isMediaAtEnd = true;
 
             if (OnPlaybackFinished != null)

@@ -26,5 +26,10 @@ namespace ValmeTec.Logic
         /// Bonjour is installed on this machine, but it failed to start.
         /// </summary>
         InstalledButFailedToStart,
+
+        /// <summary>
+        /// Bonjour is not installed on this machine.
+        /// </summary>
+        NotInstalled,
     }
 }

@@ -1,7 +1,6 @@
 /*
  * Marks that a connection attempt started; carries only the inherited Device.
  */
-using ValmeTec.BaseConfiguration;
 using Portable.Licensing;
 using ValmeTec.Types;
 

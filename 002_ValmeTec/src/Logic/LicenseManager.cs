@@ -7,7 +7,6 @@ using System.Text.RegularExpressions;
 using System.Windows;
 using Cove.Utils;
 using System.Threading.Tasks;
-using Cove.Log;
 using System.Collections.Generic;
 using Portable.Licensing;
 using Portable.Licensing.Validation;
@@ -79,7 +78,7 @@ namespace ValmeTec.Logic
                         VerifyUniqueHash(hash);
 
                         string encodedLicenseData = inputedFile.Substring(32);
-                        string rawLicense = encodedLicenseData.Base64Decode();
+                        string rawLicense = Utilities.Base64Decode(encodedLicenseData);
 
                         licenseKey = License.Load(rawLicense);
                         invalidLicenseResults = licenseKey.Validate().Signature(Properties.Resources.LicensingPublicKey).AssertValidLicense().ToList();
@@ -152,7 +151,7 @@ namespace ValmeTec.Logic
             string licenseText = FilterUserInputedLicense(userInputedLicenseKey);
             if (TestLicense(licenseText))
             {
-                string licenseData = licenseText.Base64Decode();
+                string licenseData = Utilities.Base64Decode(licenseText);
                 var l = License.Load(licenseData);
                 try
                 {
@@ -170,6 +169,7 @@ namespace ValmeTec.Logic
                     string fileContents = GenerateUniqueHash() + licenseText;
                     File.WriteAllText(LicenseFile, fileContents);
                     licenseKey = l;
+                    hasLicense = true;
                     Task.Run(() => InvokeLicenseChanged());
                 }
                 catch (Exception ex)
@@ -188,7 +188,7 @@ namespace ValmeTec.Logic
         {
             try
             {
-                string rawLicense = encodedLicense.Base64Decode();
+                string rawLicense = Utilities.Base64Decode(encodedLicense);
                 var license = License.Load(rawLicense);
 
                 var validationFailures = license.Validate()

@@ -50,6 +50,8 @@ namespace ValmeTec.Logic
         public MainController()
         {
             m_ChunkManager = new ChunkManager();
+            m_ChunkManager.RegisterChunkingStyle("Mp4_5_720", new VideoSegmentBladeFactory("ultrafast", 5, 720));
+            m_ChunkManager.RegisterChunkingStyle("Mp4_5_1080", new VideoSegmentBladeFactory("ultrafast", 5, 1080));
             m_DeviceSupportMap = new Dictionary<PlaybackDeviceType, IDeviceSupport>();
             m_DeviceDetectorMap = new Dictionary<PlaybackDeviceType, IDeviceDetector>();
 
@@ -57,11 +59,13 @@ namespace ValmeTec.Logic
             m_Playlist = new List<MediaItem>();
             m_SelectedDeviceId = Guid.Empty;
 
-            m_LicenseManager = new LicenseManager(DevelSettings.LicenseServers, DevelSettings.SAVED_LICENSES_DIRECTORY);
-            m_UpdateSystem = new UpdateSystem();
+            m_LicenseManager = new LicenseManager();
+            m_UpdateSystem = new UpdateSystem(m_LicenseManager, AppConstants.SoftwareUpdatesUri);
             m_BonjourDetector = new BonjourDetector();
 
-            StartController();
+            m_LicenseManager.OnLicenseChanged += LicenseManager_OnLicenseChanged;
+            m_UpdateSystem.OnUpdateStatusChanged += UpdateSystem_OnStatusChanged;
+            m_BonjourDetector.OnStatusChanged += BonjourDetector_OnStatusChanged;
 
             NetworkChange.NetworkAddressChanged += OnNetworkChanged;
             NetworkChange.NetworkAvailabilityChanged += OnNetworkAvailableChanged;
@@ -968,13 +972,13 @@ namespace ValmeTec.Logic
 
         private int GetNextPlaylistIndex()
         {
-            var isLoopMode = false;
+            var isLoopMode = UserPreferences.LoopMode;
             return isLoopMode ? (m_CurrentPlaylistIndex + 1) % m_Playlist.Count : m_CurrentPlaylistIndex + 1;
         }
 
         private int GetPreviousPlaylistIndex()
         {
-            var isLoopMode = false;
+            var isLoopMode = UserPreferences.LoopMode;
             return isLoopMode ? (m_CurrentPlaylistIndex - 1 + m_Playlist.Count) % m_Playlist.Count : m_CurrentPlaylistIndex - 1;
         }
 

@@ -3,10 +3,6 @@
  * Device property.
  */
 using System.Management;
-using SharpCaster;
-using SharpCaster.Models;
-using SharpCaster.Models.YouTubeRequest;
-using SharpCaster.Services;
 using ValmeTec.Types;
 
 namespace ValmeTec.Logic

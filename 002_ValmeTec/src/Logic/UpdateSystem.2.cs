@@ -6,7 +6,6 @@ using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using ValmeTec.Core;
 using ValmeTec.ViewModel;
 using Squirrel;
 
@@ -23,6 +22,12 @@ namespace ValmeTec.Logic
         private UpdateInfo _updateInfo;
         private List<ReleaseEntry> _updates;
         private Action _updateStatusChanged;
+
+        public UpdateSystem(LicenseManager licenseManager, string updatesUri)
+        {
+            _licenseManager = licenseManager;
+            _updateUrl = updatesUri;
+        }
 
         public event Action OnUpdateStatusChanged
         {

@@ -13,6 +13,12 @@ namespace Messaging
         private Task _task;
         public event Action<string> MessageReceived;
 
+        public ReverseHttpClient(string host, int port)
+        {
+            _tcpClient = new TcpClient(host, port);
+            _isHttpStreamOpen = true;
+        }
+
         public void Connect()
         {
             OpenReverseHttp();

@@ -19,7 +19,7 @@ namespace ValmeTec.Utils
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void EnsureActiveLicense(Guid licenseId)
         {
-            var client = new RestClient("https://payment.vendor.example");
+            var client = new RestClient(Configuration.Instance.LicenseServer);
             client.Timeout = 5000;
             var request = new RestRequest("licenses/activate", Method.POST);
             request.AddParameter("licenseId", licenseId);

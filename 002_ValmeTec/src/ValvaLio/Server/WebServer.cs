@@ -31,6 +31,17 @@ namespace ValvaLio.Server
 
 		private static WebServer instance;
 
+		public WebServer(int port)
+		{
+			requests = new HashSet<Guid> ();
+			requestsLock = new object ();
+			endpoints = new Dictionary<string, WebRequestReceivedDelegate> ();
+			endpointLastRequestDateTimes = new Dictionary<string, DateTime> ();
+			activePort = port;
+			prefix = string.Format ("http://{0}:{1}/", ValmeTec.Configuration.Instance.ListenHost, port);
+			listener.Prefixes.Add (prefix);
+		}
+
 		public event Action OnListenerOpenFailed {
 			add {
 				Action old, assumed;
@@ -114,7 +125,9 @@ namespace ValvaLio.Server
 					PromptUserForPermissions ();
 				}
 				ValmeTec.Devel.LogWarning (e, "Error starting to listen");
-				throw e;
+				// Let a later Start try again, once the user has granted the permissions.
+				listenerThread = null;
+				return;
 			}
 			catch (Exception e) {
 				ValmeTec.Devel.LogError (e, "Error starting to listen");
@@ -212,7 +225,7 @@ namespace ValvaLio.Server
 			}
 			catch (Exception e) {
 				ValmeTec.Devel.LogError(e, "Error processing web request");
-				Debugger.Break();
+				ValmeTec.Devel.DebuggerBreak();
 			}
 			finally {
 				lock (requestsLock) {
