@@ -1,11 +1,12 @@
 /*
  * Stand-in for the Vlc.DotNet VLC player control (a renderer, not rebuilt here). It holds the
- * members the program calls and keeps their state, and raises Playing, Paused and EndReached as a
- * player does when it is told to play, pause or stop; it decodes and shows nothing, so it never
- * reaches the end of a medium by itself. Built twice: with its WPF base for the program, and
+ * members the program calls and keeps their state, and raises Buffering, Playing and Paused as the
+ * player does when it is told to play or pause: afterwards, on another thread. It decodes and
+ * shows nothing, so it never reaches the end of a medium (EndReached) by itself. Built twice: with its WPF base for the program, and
  * without it (NO_WPF) for the tests under Mono, which has no WPF.
  */
 using System;
+using System.Threading.Tasks;
 using Vlc.DotNet.Core;
 using Vlc.DotNet.Core.Medias;
 
@@ -92,15 +93,18 @@ namespace Vlc.DotNet.Wpf
         {
             if (media == null)
                 return;
-            Buffering?.Invoke(this, new VlcEventArgs<float>(100));
             IsPlaying = true;
-            Playing?.Invoke(this, new VlcEventArgs<EventArgs>(EventArgs.Empty));
+            Task.Run(() =>
+            {
+                Buffering?.Invoke(this, new VlcEventArgs<float>(100));
+                Playing?.Invoke(this, new VlcEventArgs<EventArgs>(EventArgs.Empty));
+            });
         }
 
         public void Pause()
         {
             IsPlaying = false;
-            Paused?.Invoke(this, new VlcEventArgs<EventArgs>(EventArgs.Empty));
+            Task.Run(() => Paused?.Invoke(this, new VlcEventArgs<EventArgs>(EventArgs.Empty)));
         }
 
         public void Stop()

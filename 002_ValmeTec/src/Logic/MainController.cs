@@ -670,7 +670,7 @@ namespace ValmeTec.Logic
 
         public void StartPlayback(bool startFromBeginning)
         {
-            ValmeTec.Utils.DispatcherHelper.UIDispatcher.BeginInvoke((Action)(() => StartPlaybackInternal(startFromBeginning)));
+            ValmeTec.Utils.DispatcherHelper.UIDispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, (Action)(() => StartPlaybackInternal(startFromBeginning)));
         }
 
         private void StartPlaybackInternal(bool startFromBeginning)
@@ -934,12 +934,12 @@ namespace ValmeTec.Logic
 
         private void OnPlaybackFinished(IPlaybackController pbc, MediaItem _1)
         {
-            ValmeTec.Utils.DispatcherHelper.UIDispatcher.BeginInvoke((Action)(() =>
+            ValmeTec.Utils.DispatcherHelper.UIDispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, (Action)(() =>
             {
                 Stop();
                 Advance();
             }));
-            ValmeTec.Utils.DispatcherHelper.UIDispatcher.BeginInvoke((Action)(() => OnPlaylistChanged_Invoke()));
+            ValmeTec.Utils.DispatcherHelper.UIDispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, (Action)(() => OnPlaylistChanged_Invoke()));
         }
 
         private void Advance()
