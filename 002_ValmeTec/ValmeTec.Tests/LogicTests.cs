@@ -1,0 +1,93 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using NUnit.Framework;
+using ValmeTec.Logic;
+using ValmeTec.ViewModel;
+
+namespace ValmeTec.Tests
+{
+    [TestFixture]
+    public class LicenceTests
+    {
+        [Test]
+        public void MadeUpAndUnsignedKeysAreRefusedAndTheProgramStaysUnlicensed()
+        {
+            var controller = new MainController();
+            Assert.That(controller.IsLicensed, Is.False);
+
+            var refusal = Assert.Throws<ApplicationException>(() => controller.AttemptActivation("not-a-licence-key"));
+            StringAssert.StartsWith("The license key you entered is not valid.", refusal.Message);
+
+            string unsigned = Convert.ToBase64String(Encoding.UTF8.GetBytes(
+                "<License><Id>" + Guid.NewGuid() + "</Id><Customer><Name>A</Name><Email>a@example.com</Email></Customer>" +
+                "<Signature>" + Convert.ToBase64String(new byte[70]) + "</Signature></License>"));
+            Assert.Throws<ApplicationException>(() => controller.AttemptActivation("===== LICENSE BEGIN =====\n" + unsigned + "\n===== LICENSE END ====="));
+            Assert.That(controller.IsLicensed, Is.False);
+            Assert.That(controller.LicensedTo, Is.Empty);
+        }
+    }
+
+    [TestFixture]
+    public class UpdateTests
+    {
+        string feed;
+
+        [SetUp]
+        public void MakeFeed()
+        {
+            feed = Path.Combine(Path.GetTempPath(), "valmetec-feed-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(feed);
+        }
+
+        [TearDown]
+        public void RemoveFeed() => Directory.Delete(feed, true);
+
+        void AddRelease(string version)
+        {
+            string package = Path.Combine(feed, "ValmeTec-" + version + "-full.nupkg");
+            using (var archive = ZipFile.Open(package, ZipArchiveMode.Create))
+            using (var writer = new StreamWriter(archive.CreateEntry("lib/net48/ValmeTec.exe").Open()))
+                writer.Write("program " + version);
+            string sha1;
+            using (var hash = SHA1.Create())
+                sha1 = BitConverter.ToString(hash.ComputeHash(File.ReadAllBytes(package))).Replace("-", "");
+            File.AppendAllText(Path.Combine(feed, "RELEASES"), sha1 + " " + Path.GetFileName(package) + " " + new FileInfo(package).Length + "\n");
+        }
+
+        /// <summary>
+        /// The update system reads the program's version from the entry assembly, which the test
+        /// host under Mono lacks: the check runs in UpdateCheck.exe, a process of the program's version.
+        /// </summary>
+        string[] CheckFeed()
+        {
+            string helper = Path.Combine(TestContext.CurrentContext.TestDirectory, "../../../UpdateCheck/bin/Debug/net48/UpdateCheck.exe");
+            var check = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", "\"" + helper + "\" \"" + feed + "\"")
+                { UseShellExecute = false, RedirectStandardOutput = true });
+            string output = check.StandardOutput.ReadToEnd();
+            check.WaitForExit();
+            return output.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+        }
+
+        [Test]
+        public void ANewerReleaseInTheFeedIsFoundAndDownloaded()
+        {
+            AddRelease("0.0.1");
+            AddRelease("999.0.0");
+
+            Assert.That(CheckFeed(), Is.EqualTo(new[] { "UpdatesDownloaded", "999.0.0" }));
+            string downloaded = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ValmeTec", "packages", "ValmeTec-999.0.0-full.nupkg");
+            Assert.That(File.Exists(downloaded), Is.True);
+        }
+
+        [Test]
+        public void NoNewerReleaseMeansNoUpdates()
+        {
+            AddRelease("0.0.1");
+            Assert.That(CheckFeed(), Is.EqualTo(new[] { "NoUpdates" }));
+        }
+    }
+}
