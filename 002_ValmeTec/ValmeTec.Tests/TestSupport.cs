@@ -59,25 +59,14 @@ namespace ValmeTec.Tests
         /// </summary>
         public static void StartDetectors(MainController controller)
         {
-            var detectors = (Dictionary<PlaybackDeviceType, IDeviceDetector>)typeof(MainController)
-                .GetField("m_DeviceDetectorMap", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(controller);
-            foreach (var detector in detectors.Values)
+            foreach (var detector in Detectors(controller))
                 detector.Start();
         }
 
-        public static void StopDetectors(MainController controller)
+        public static IEnumerable<IDeviceDetector> Detectors(MainController controller)
         {
-            var detectors = (Dictionary<PlaybackDeviceType, IDeviceDetector>)typeof(MainController)
-                .GetField("m_DeviceDetectorMap", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(controller);
-            foreach (var detector in detectors.Values)
-                detector.Stop();
-        }
-
-        /// <summary>Raises an event of the player stand-in as the player itself would.</summary>
-        public static void RaiseEvent(object source, string eventName, params object[] arguments)
-        {
-            var handler = (Delegate)source.GetType().GetField(eventName, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(source);
-            handler?.DynamicInvoke(new[] { source }.Concat(arguments).ToArray());
+            return ((Dictionary<PlaybackDeviceType, IDeviceDetector>)typeof(MainController)
+                .GetField("m_DeviceDetectorMap", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(controller)).Values;
         }
 
         public static int FreePort()

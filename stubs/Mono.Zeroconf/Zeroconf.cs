@@ -79,12 +79,11 @@ namespace Mono.Zeroconf
         readonly List<ResourceRecord> records = new List<ResourceRecord>();
         bool isResolved;
 
-        public BrowseService(MulticastService mdns, DomainName instanceName, string serviceType)
+        public BrowseService(MulticastService mdns, DomainName instanceName)
         {
             this.mdns = mdns;
             this.instanceName = instanceName;
-            string name = instanceName.ToString();
-            Name = name.EndsWith("." + serviceType + ".local") ? name.Substring(0, name.Length - serviceType.Length - 7) : name;
+            Name = instanceName.Labels[0];
         }
 
         public string Name { get; }
@@ -143,14 +142,12 @@ namespace Mono.Zeroconf
         readonly Dictionary<DomainName, BrowseService> services = new Dictionary<DomainName, BrowseService>();
         MulticastService mdns;
         ServiceDiscovery discovery;
-        string serviceType;
 
         public event ServiceBrowseEventHandler ServiceAdded;
         public event ServiceBrowseEventHandler ServiceRemoved;
 
         public void Browse(uint interfaceIndex, AddressProtocol addressProtocol, string regtype, string domain)
         {
-            serviceType = regtype;
             mdns = new MulticastService();
             discovery = new ServiceDiscovery(mdns);
             discovery.ServiceInstanceDiscovered += OnDiscovered;
@@ -166,7 +163,7 @@ namespace Mono.Zeroconf
             {
                 if (services.ContainsKey(e.ServiceInstanceName))
                     return;
-                service = new BrowseService(mdns, e.ServiceInstanceName, serviceType);
+                service = new BrowseService(mdns, e.ServiceInstanceName);
                 services[e.ServiceInstanceName] = service;
             }
             ServiceAdded?.Invoke(this, new ServiceBrowseEventArgs(service));

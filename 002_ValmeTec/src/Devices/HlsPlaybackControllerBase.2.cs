@@ -37,7 +37,10 @@ namespace ValmeTec.Devices
         protected HlsPlaybackControllerBase(ChunkManager chunkManager, PlaybackDevice playbackDevice, MediaItem mediaItem, PlaybackState playbackState)
             : base(chunkManager, playbackDevice, mediaItem, playbackState)
         {
-            _myIpAddress = NetworkUtils.GetMyIpAddressOnSameNetworkAs(playbackDevice.IpAddress).ToString();
+            // A device on this machine reaches the web server over loopback.
+            _myIpAddress = IPAddress.IsLoopback(playbackDevice.IpAddress) ?
+                NetworkUtils.LocalIp :
+                NetworkUtils.GetMyIpAddressOnSameNetworkAs(playbackDevice.IpAddress).ToString();
 
             _playbackStatePoller = new Timer(1000) { AutoReset = false };
             _playbackStatePoller.Elapsed += handlePlaybackControlTimeElapsed;
@@ -136,7 +139,15 @@ namespace ValmeTec.Devices
         {
             _isStopping = true;
             updateDesiredState(PlaybackState.Finished);
-            stopPlayback();
+            try
+            {
+                stopPlayback();
+            }
+            catch (WebException webEx)
+            {
+                // A device that can't be reached has stopped playing for us anyway.
+                Devel.LogWarning(webEx, "The device could not be told to stop.");
+            }
 
             if (_playbackStatePoller != null)
             {
