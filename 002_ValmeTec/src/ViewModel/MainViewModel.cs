@@ -22,9 +22,8 @@ using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using GalaSoft.MvvmLight.Threading;
 using ValmeTec.Dragging;
+using System.Windows.Threading;
 using ValmeTec.Logic;
-using ValmeTec.Messsages;
-using ValmeTec.Models;
 using ValmeTec.Types;
 using Squirrel;
 
@@ -43,8 +42,7 @@ namespace ValmeTec.ViewModel
         /// </summary>
         private readonly MainController _mainController;
         /// <summary>
-        /// These three collections are the controller's own instances, so the controller's edits
-        /// appear in the UI without copying.
+        /// Rebuilt from the controller's devices and playlist whenever it reports a change.
         /// </summary>
         private readonly ObservableCollection<PlaybackDeviceViewModel> _playbackDevices;
         private readonly ObservableCollection<MediaItemViewModel> _playlistItems;
@@ -60,44 +58,36 @@ namespace ValmeTec.ViewModel
 
         private bool _isDevicesListShowing;
         private bool _isPlaylistShowing;
-        private bool _isLoopPlaylistEnabled;
         private bool _isBuyScreenShowing;
         private bool _isSoftwareUpdateInterfaceShowing;
         private bool _isConnectingSpinnerVisible;
         private bool _isConnectedToDevice;
-        private List<ReleaseEntry> _availableUpdates;
         private ObservableCollection<SoftwareUpdateViewModel> _pendingSoftwareUpdates;
         private bool _isSoftwareUpdateDownloading;
         private bool _isSoftwareUpdateAvailable;
         private bool _isSoftwareUpdateDownloaded;
         private bool _isSoftwareUpdateApplying;
         private bool _isSoftwareUpdateNotYetApplied;
-        /// <summary>
-        /// Holds the controller's check date as seen at construction; IsFirstRun measures elapsed
-        /// time against it.
-        /// </summary>
-        private DateTime _firstRunDate;
 
         private readonly RelayCommand _showSoftwareUpdateInterfaceCommand;
         private readonly RelayCommand _hideSoftwareUpdateInterfaceCommand;
         private readonly RelayCommand _restartAppCommand;
         private readonly RelayCommand _applySoftwareUpdateCommand;
 
-        private bool _isAudioTrackSelectionUIShowing;
-        private bool _isSubtitleTrackSelectionUIShowing;
         private HashSet<VideoStreamingProblem> _streamingProblems;
-        private readonly ObservableCollection<TrackViewModel> _availableAudioTracks;
-        private readonly ObservableCollection<TrackViewModel> _availableSubtitleTracks;
         private readonly RelayCommand<MediaItemViewModel> _startMediaItemCommand;
         private readonly RelayCommand<MediaItemViewModel> _removeMediaItemCommand;
-        private readonly RelayCommand<TrackViewModel> _selectAudioTrackCommand;
-        private readonly RelayCommand<TrackViewModel> _selectSubtitleTrackCommand;
         private readonly Timer _hideInfoMessageTimer;
         private readonly Timer _hideWarningMessageTimer;
-        private readonly Timer _checkAutoPauseTimer;
         /// <summary>
-        /// Slider position as a percentage from 0 to 100, written by position updates and read back
-        /// by NotifySeekFinished to compute the target time.
+        /// Runs while the program is unlicensed and playing; when it elapses the unlicensed screen
+        /// is shown. Extending the trial starts a new period.
+        /// </summary>
+        private readonly Timer _demoTimer;
+        private readonly Timer _positionTimer;
+        /// <summary>
+        /// Slider position as a fraction from 0 to 1, written by the window and by position updates
+        /// and read back by NotifySeekFinished to compute the target time.
         /// </summary>
         private double _seekPercentage;
         /// <summary>
@@ -118,28 +108,15 @@ namespace ValmeTec.ViewModel
         private bool _isMuted;
         private MediaItem _currentItem;
         private string _currentMediaItemDescription;
-        private string _currentThumbnailFile;
-        private bool _isCurrentThumbnailPending = true;
         private string _infoMessageText;
         private InfoWarningVisibility _infoMessageVisibility;
         private double _currentDeviceVolume;
         private bool _isLicensed;
         private string _licensedTo;
-        /// <summary>
-        /// Starts at DateTime.MinValue, so the first auto-pause check always sees a gap far longer
-        /// than five seconds.
-        /// </summary>
-        private DateTime _lastPlayAttempt;
-        private Timer _askFeedbackTimer;
-        private bool _inWaitingForUserFeedbackState;
 
         public event Action OnOpenFileUserInterfaceRequested;
 
         public event Action OnBuyLicenseUserInterfaceRequested;
-
-        public event Action OnPlaybackStarting;
-
-        public event Action OnPlaybackStopped;
 
         /// <summary>
         /// Mirrors the id last requested through SelectedDevice or SelectDevice, even when no
@@ -148,81 +125,15 @@ namespace ValmeTec.ViewModel
         private Guid _selectedDeviceId;
 
         /// <summary>
-        /// Each collection gets one empty entry so the designer has a row to draw; commands and
-        /// timers stay unset.
+        /// Empty collections for the designer; commands and timers stay unset.
         /// </summary>
         public MainViewModel()
         {
             // Creates a view-model with no controller; only useful from within WPF design view
             _playbackDevices = new ObservableCollection<PlaybackDeviceViewModel>();
-            _playbackDevices.Add(new PlaybackDeviceViewModel(PlaybackDevice.CreatePlaceholder()));
-
             _playlistItems = new ObservableCollection<MediaItemViewModel>();
-            _playlistItems.Add(new MediaItemViewModel());
-
             _pendingSoftwareUpdates = new ObservableCollection<SoftwareUpdateViewModel>();
-            _pendingSoftwareUpdates.Add(new SoftwareUpdateViewModel());
-
             _streamingProblems = new HashSet<VideoStreamingProblem>();
-
-            _availableAudioTracks = new ObservableCollection<TrackViewModel>();
-            _availableAudioTracks.Add(new TrackViewModel());
-
-            _availableSubtitleTracks = new ObservableCollection<TrackViewModel>();
-            _availableSubtitleTracks.Add(new TrackViewModel());
-        }
-
-        private void InformationalMessageReceived(UserInformationMessage message)
-        {
-            // Messenger callbacks can arrive on any thread, so the message is posted to the
-            // dispatcher instead of touching bound properties directly.
-            DispatcherHelper.CheckBeginInvokeOnUI(
-                () => ShowInfoMessage(message.Message, false));
-        }
-
-        private void ConnectionSuccessMessageReceived(ConnectionSuccessMessage message)
-        {
-            // The update is posted to the UI thread twice over; the inner call runs at once when
-            // the outer one is already on the UI thread, so the message text and both flags change
-            // together.
-            DispatcherHelper.CheckBeginInvokeOnUI(
-                () =>
-                {
-                    DispatcherHelper.CheckBeginInvokeOnUI(
-                        () =>
-                        {
-                            ShowInfoMessage("Successfully connected to " + message.PlaybackDevice.Name, false);
-
-                            IsConnectedToDevice = true;
-                            IsConnectingSpinnerVisible = false;
-                        });
-                });
-        }
-
-        private void ConnectionFailedMessageReceived(ConnectionFailedMessage message)
-        {
-            DispatcherHelper.CheckBeginInvokeOnUI(
-                () =>
-                {
-                    // A failure goes out as a warning, so it uses the warning hide timer and the
-                    // warning visibility state.
-                    ShowInfoMessage(message.Message, true);
-
-                    IsConnectedToDevice = false;
-                    IsConnectingSpinnerVisible = false;
-                });
-        }
-
-        private void ConnectionInProgressMessageReceived(ConnectionInProgressMessage message)
-        {
-            DispatcherHelper.CheckBeginInvokeOnUI(
-                () =>
-                {
-                    // Shows the spinner and clears the connected flag until a success or failure
-                    // message settles the state.
-                    IsConnectingSpinnerVisible = true;
-                    IsConnectedToDevice = false;
-                });
         }
 
         public bool IsConnectingSpinnerVisible
@@ -238,50 +149,6 @@ namespace ValmeTec.ViewModel
         }
 
         /// <summary>
-        /// Raised every second by the auto-pause timer on a thread-pool thread; the check and the
-        /// pause both run on the UI thread so that they read and change player state there.
-        /// </summary>
-        private void TimePassedNotice(object sender, ElapsedEventArgs e)
-        {
-            Action action = () =>
-            {
-                if (IsAutoPauseDesired())
-                    PauseTimed();
-            };
-
-            DispatcherHelper.CheckBeginInvokeOnUI(action);
-        }
-
-        /// <summary>
-        /// Reports true only when the selected device allows closing and at least five seconds
-        /// passed since the previous check. Every call restamps _lastPlayAttempt, so with the
-        /// one-second timer the gap is about one second; only the first check after construction,
-        /// or a check delayed by five seconds or more, passes the time test.
-        /// </summary>
-        private bool IsAutoPauseDesired()
-        {
-            var isClosingAvailable = SelectedDevice.IsClosingAvailable;
-            var isCorrectTime = DateTime.Now - _lastPlayAttempt >= TimeSpan.FromSeconds(5);
-            _lastPlayAttempt = DateTime.Now;
-
-            var isDesired = isClosingAvailable && isCorrectTime;
-            Debug.WriteLine($"Checking timed auto-pause with result @ {DateTime.Now}: {isDesired}");
-
-            return isDesired;
-        }
-
-        /// <summary>
-        /// Goes through the play/pause toggle, which sends pause when the player reports it is
-        /// playing and play otherwise.
-        /// </summary>
-        private void PauseTimed()
-        {
-            TogglePlayPaused();
-
-            Debug.WriteLine($"Automatically paused @ {DateTime.Now}");
-        }
-
-        /// <summary>
         /// Initializes a new instance of the MainViewModel class.
         /// </summary>
         public MainViewModel(MainController mainController)
@@ -289,11 +156,9 @@ namespace ValmeTec.ViewModel
             Debug.WriteLine($"{nameof(MainViewModel)}.constructor() called.");
 
             _mainController = mainController;
-            _playbackDevices = _mainController.PlaybackDevices;
-            _playlistItems = _mainController.PlaylistItems;
-            _streamingProblems = _mainController.StreamingProblems;
-            _availableAudioTracks = _mainController.AvailableAudioStreams;
-            _availableSubtitleTracks = _mainController.AvailableSubtitleStreams;
+            _playbackDevices = new ObservableCollection<PlaybackDeviceViewModel>();
+            _playlistItems = new ObservableCollection<MediaItemViewModel>();
+            _streamingProblems = new HashSet<VideoStreamingProblem>();
             _pendingSoftwareUpdates = new ObservableCollection<SoftwareUpdateViewModel>();
 
             // Opening files needs a device that supports a video source and can play; the view
@@ -302,28 +167,26 @@ namespace ValmeTec.ViewModel
                 () => OnOpenFileUserInterfaceRequested?.Invoke(),
                 CanPlayOnDevice);
 
-            // Async lambdas passed to RelayCommand run as fire-and-forget, so an exception from
-            // the player call does not come back to Execute.
             _playCommand = new RelayCommand(
-                async () => await _mainController.Player.PlayStopIfAlreadyPlayingAsync(this, EventArgs.Empty),
-                CanUserUseTransportControls);
+                () => _mainController.StartPlayback(false),
+                _mainController.CanStartPlayback);
 
             // Pause has no CanExecute predicate, so it is always enabled; this lets
             // TogglePlayPaused pause whatever the transport predicates say.
             _pauseCommand = new RelayCommand(
-                async () => await _mainController.Player.PauseIfAlreadyPlayingAsync(this, EventArgs.Empty));
+                () => _mainController.PausePlayback());
 
             _stopCommand = new RelayCommand(
-                async () => await _mainController.Player.StopPlayingAsync(this, EventArgs.Empty),
-                CanUserUseTransportControls);
+                () => _mainController.StopPlayback(),
+                _mainController.CanStopPlayback);
 
             _skipNextCommand = new RelayCommand(
-                async () => await _mainController.Player.SkipToNextMediaItemAsync(this, EventArgs.Empty),
-                CanSkipNext);
+                () => _mainController.MoveToNextMediaItem(),
+                _mainController.CanMoveToNextMediaItem);
 
             _skipBackCommand = new RelayCommand(
-                async () => await _mainController.Player.SkipToPreviousMediaItemAsync(this, EventArgs.Empty),
-                CanSkipBackward);
+                () => _mainController.MoveToPreviousMediaItem(),
+                _mainController.CanMoveToPreviousMediaItem);
 
             // Raises the request event first and then sets the flag that, together with being
             // unlicensed, controls ShouldShowUnlicensedScreen.
@@ -344,17 +207,17 @@ namespace ValmeTec.ViewModel
 
             // Restart is offered only once an update is downloaded or being applied.
             _restartAppCommand = new RelayCommand(
-                () => _mainController.RestartForIssueReport(),
+                () => _mainController.RestartApp(),
                 () => IsSoftwareUpdateDownloaded || IsSoftwareUpdateApplying);
 
             _applySoftwareUpdateCommand = new RelayCommand(
-                async () => await _mainController.SoftwareUpdateManager.ApplyUpdatesAsync(),
+                () => _mainController.ApplySoftwareUpdate(),
                 () => IsSoftwareUpdateDownloaded);
 
             // Playback is handed to StartPlayingMediaItem on the currently selected device; a null
             // parameter disables the command.
             _startMediaItemCommand = new RelayCommand<MediaItemViewModel>(
-                item => StartPlayingMediaItem(item.MediaItem, _mainController.SelectedDevice.PlaybackDevice),
+                item => StartPlayingMediaItem(item.MediaItem, _mainController.SelectedDevice),
                 m => CanPlayOnDevice() && m != null);
 
             _removeMediaItemCommand = new RelayCommand<MediaItemViewModel>(
@@ -367,48 +230,33 @@ namespace ValmeTec.ViewModel
                             () =>
                                 {
                                     var mediaItem = item.MediaItem;
-                                    var device = _mainController.SelectedDevice.PlaybackDevice;
 
-                                    _mainController.RemoveMediaItemFromPlaylist(mediaItem.Identifier);
-                                    var isCurrentlyPlaying = device.IsMediaPlaying(mediaItem);
+                                    _mainController.RemoveMediaItem(mediaItem.Guid);
+                                    var isCurrentlyPlaying = _mainController.GetMediaItemCurrentlyPlaying() == mediaItem;
 
                                     if (isCurrentlyPlaying)
-                                        device.StopPlaying();
+                                        _mainController.StopPlayback();
                                 });
                     },
                 m => true);
 
-            // CanExecute ignores its parameter and only checks that some audio track is already
-            // marked selected; the same holds for subtitles below.
-            _selectAudioTrackCommand = new RelayCommand<TrackViewModel>(
-                SelectAudioTrack,
-                t => _availableAudioTracks.Any(IsTrackSelected));
-
-            _selectSubtitleTrackCommand = new RelayCommand<TrackViewModel>(
-                SelectSubtitleTrack,
-                t => _availableSubtitleTracks.Any(IsTrackSelected));
-
-            // Registration ties each message type to one handler for the life of this instance;
-            // nothing here unregisters them.
-            MessengerInstance.Register<UserInformationMessage>(this, InformationalMessageReceived);
-            MessengerInstance.Register<ConnectionSuccessMessage>(this, ConnectionSuccessMessageReceived);
-            MessengerInstance.Register<ConnectionFailedMessage>(this, ConnectionFailedMessageReceived);
-            MessengerInstance.Register<ConnectionInProgressMessage>(this, ConnectionInProgressMessageReceived);
-            MessengerInstance.Register<PlaybackPositionUpdatedMessage>(this, PlaybackPositionUpdated);
-            MessengerInstance.Register<SkippingMessage>(this, SkippingToNextPrevious);
-            MessengerInstance.Register<PlaybackDeviceVolumeChangedMessage>(this, PlaybackDeviceVolumeChanged);
-            MessengerInstance.Register<VideoStreamingProblemStateChangedMessage>(this, OnStreamingProblemStateChanged);
+            // The controller's events arrive on any thread; what the window reads is refreshed on
+            // the UI thread.
+            _mainController.OnPlaybackDevicesChanged += (sender, args) => OnUiThread(RefreshPlaybackDevices);
+            _mainController.OnActiveDeviceChanged += (sender, args) => OnUiThread(RefreshPlaybackDevices);
+            _mainController.OnPlaylistChanged += (sender, args) => OnUiThread(RefreshPlaylist);
+            _mainController.OnPlaybackStateChanged += (sender, args) => OnUiThread(RefreshPlaybackState);
+            _mainController.OnStreamingProblemChanged += (sender, args) => OnUiThread(RefreshStreamingProblems);
+            _mainController.OnShowMessageToUser += message => OnUiThread(() => ShowInfoMessage(message, false));
+            _mainController.OnLicenseChanged += () => OnUiThread(() => ApplyLicenseState(_mainController.IsLicensed));
+            _mainController.OnUpdateStatusChanged += () => OnUiThread(RefreshSoftwareUpdates);
+            _mainController.OnBonjourStatusChanged += () => OnUiThread(() => RaisePropertyChanged(nameof(IsBonjourMissing)));
 
             _seekPercentage = 0.0;
-            // Copied once from the controller; afterwards the property setter keeps both copies in
-            // step.
-            _isLoopPlaylistEnabled = _mainController.IsLoopPlaylistEnabled;
             _isMuted = false;
             _rememberedVolume = null;
             _currentItem = null;
             _currentMediaItemDescription = null;
-            _firstRunDate = _mainController.CurrentApplicationCheckDate;
-            _lastPlayAttempt = DateTime.MinValue;
 
             // Info and warning timers are one-shot (AutoReset false) and each restarts on every
             // new message, so a message stays visible for five seconds after the latest one.
@@ -422,101 +270,27 @@ namespace ValmeTec.ViewModel
                 (sender, args) => DispatcherHelper.CheckBeginInvokeOnUI(HideAllInfoNotificationPopups);
             _hideWarningMessageTimer.AutoReset = false;
 
-            // Repeating one-second timer started right away, so auto-pause checks begin as soon as
-            // the view-model exists.
-            _checkAutoPauseTimer = new Timer(TimeSpan.FromSeconds(1).TotalMilliseconds);
-            _checkAutoPauseTimer.Elapsed += TimePassedNotice;
-            _checkAutoPauseTimer.AutoReset = true;
-            _checkAutoPauseTimer.Start();
+            // One-shot: the demo period counts playback from the moment it is started.
+            _demoTimer = new Timer(TimeSpan.FromSeconds(AppConstants.DemoDurationSeconds).TotalMilliseconds);
+            _demoTimer.Elapsed += (sender, args) => OnUiThread(DemoPeriodElapsed);
+            _demoTimer.AutoReset = false;
+
+            // Repeating one-second timer: the seek bar and play times follow the playback position.
+            _positionTimer = new Timer(TimeSpan.FromSeconds(1).TotalMilliseconds);
+            _positionTimer.Elapsed += (sender, args) => OnUiThread(RefreshPlaybackPosition);
+            _positionTimer.AutoReset = true;
+            _positionTimer.Start();
 
             // Collection changes are raised as changes of the property itself so bindings that
             // watch the property, not the collection, refresh too.
             _pendingSoftwareUpdates.CollectionChanged +=
                 (sender, args) => RaisePropertyChanged(nameof(PendingSoftwareUpdates));
 
-            // The selection-UI flags depend on the track count, so they are re-raised with every
-            // change to the collection.
-            _availableAudioTracks.CollectionChanged +=
-                (sender, args) =>
-                    {
-                        RaisePropertyChanged(nameof(AvailableAudioTracks));
-                        RaisePropertyChanged(nameof(ShouldShowAudioTrackSelectionUI));
-                    };
-
-            _availableSubtitleTracks.CollectionChanged +=
-                (sender, args) =>
-                    {
-                        RaisePropertyChanged(nameof(AvailableSubtitleTracks));
-                        RaisePropertyChanged(nameof(ShouldShowSubtitleTrackSelectionUI));
-                    };
+            _isLicensed = _mainController.IsLicensed;
+            _licensedTo = _mainController.LicensedTo;
         }
 
-        public ObservableCollection<TrackViewModel> AvailableAudioTracks => _availableAudioTracks;
-
-        public ObservableCollection<TrackViewModel> AvailableSubtitleTracks => _availableSubtitleTracks;
-
-        /// <summary>
-        /// The selector is shown only while playing and when there are at least two tracks; a count
-        /// of one leaves nothing to choose.
-        /// </summary>
-        public bool ShouldShowSubtitleTrackSelectionUI => IsPlaying && AvailableSubtitleTracks.Count > 1;
-
-        public bool ShouldShowAudioTrackSelectionUI => IsPlaying && AvailableAudioTracks.Count > 1;
-
-        private bool IsTrackSelected(TrackViewModel track) => track.TrackModel.IsSelected;
-
-        /// <summary>
-        /// The controller call is not awaited, so the command returns before the track change
-        /// finishes.
-        /// </summary>
-        private void SelectSubtitleTrack(TrackViewModel track)
-        {
-            var trackModel = track.TrackModel;
-            _mainController.Player.SelectSubtilteTrackAsync(trackModel);
-        }
-
-        public bool IsSubtitlesEnabled
-        {
-            get
-            {
-                // Cast with unchecked to an int; the getter treats this id as "no subtitle
-                // selected" and any other id as subtitles on.
-                var idOf0XFFFFFFFF = unchecked((int)0xFFFFFFFF);
-
-                var idEnabled = _mainController.SelectedDevice.PlaybackDevice.ErrorFreePlaybackContext.SubtitleInformation.SelectedTrackId;
-                return idEnabled != idOf0XFFFFFFFF;
-            }
-            set
-            {
-                var idOf0XFFFFFFFF = unchecked((int)0xFFFFFFFF);
-
-                // Turning subtitles on picks the second subtitle entry of the first playlist item,
-                // skipping the first; that list needs at least two entries or First throws
-                // InvalidOperationException. Turning them off sends the sentinel id in a new
-                // subtitle track model.
-                var newId = value ? _mainController.PlaylistItems[0].MediaItem.TrackInformation.Subtitles.Skip(1).First().Id : idOf0XFFFFFFFF;
-                _mainController.Player.SelectSubtilteTrackAsync(new TrackModel(TrackType.Subtitle, newId, null, false, false));
-            }
-        }
-
-        private void SelectAudioTrack(TrackViewModel track)
-        {
-            var trackModel = track.TrackModel;
-            _mainController.Player.SelectAudioTrackAsync(trackModel);
-        }
-
-        public bool IsFirstRun
-        {
-            get
-            {
-                // Months are taken as 30-day blocks: after 150 days the value is 5.0 and counts as
-                // first run, after 181 days it is about 6.03 and does not.
-                var monthsSinceFirstRun = (_mainController.CurrentApplicationCheckDate - _firstRunDate).TotalDays / 30;
-                var isFirstRun = monthsSinceFirstRun <= 6;
-
-                return isFirstRun;
-            }
-        }
+        public bool IsFirstRun => _mainController.IsFirstRun;
 
         public bool IsSoftwareUpdateDownloading => _isSoftwareUpdateDownloading;
 
@@ -529,9 +303,34 @@ namespace ValmeTec.ViewModel
         public bool IsSoftwareUpdateNotYetApplied => _isSoftwareUpdateNotYetApplied;
 
         /// <summary>
-        /// Shows the newest version the controller knows of, prefixed with "v".
+        /// Shows the running program's version, prefixed with "v".
         /// </summary>
-        public string VersionText => "v" + _mainController.NewestVersion.ToString();
+        public string VersionText => "v" + typeof(MainViewModel).Assembly.GetName().Version;
+
+        /// <summary>
+        /// Updates the software update flags and the list of available releases from the
+        /// controller's update status.
+        /// </summary>
+        private void RefreshSoftwareUpdates()
+        {
+            var status = _mainController.SoftwareUpdateStatus;
+            _isSoftwareUpdateDownloading = status == SoftwareUpdateStatus.UpdatesDownloading;
+            _isSoftwareUpdateAvailable = status == SoftwareUpdateStatus.UpdatesAvailable || status == SoftwareUpdateStatus.UpdatesDownloaded;
+            _isSoftwareUpdateDownloaded = status == SoftwareUpdateStatus.UpdatesDownloaded;
+            _isSoftwareUpdateApplying = status == SoftwareUpdateStatus.UpdatesApplying;
+            _isSoftwareUpdateNotYetApplied = status != SoftwareUpdateStatus.UpdatesApplied;
+
+            _pendingSoftwareUpdates.Clear();
+            foreach (var release in _mainController.AvailableSoftwareUpdates ?? new List<ReleaseEntry>())
+                _pendingSoftwareUpdates.Add(new SoftwareUpdateViewModel(release));
+
+            RaisePropertyChanged(nameof(IsSoftwareUpdateDownloading), nameof(IsSoftwareUpdateAvailable), nameof(IsSoftwareUpdateDownloaded),
+                nameof(IsSoftwareUpdateApplying), nameof(IsSoftwareUpdateNotYetApplied));
+            _restartAppCommand.RaiseCanExecuteChanged();
+            _applySoftwareUpdateCommand.RaiseCanExecuteChanged();
+        }
+
+        public bool IsBonjourMissing => _mainController.BonjourStatus == BonjourStatus.NotInstalled || _mainController.BonjourStatus == BonjourStatus.InstalledButFailedToStart;
 
         /// <summary>
         /// Info and warnings share one text and one visibility field, so a new message replaces
@@ -540,7 +339,7 @@ namespace ValmeTec.ViewModel
         private void ShowInfoMessage(string text, bool isWarning)
         {
             _infoMessageText = text;
-            _infoMessageVisibility = isWarning ? InfoWarningVisibility.Warning : InfoWarningVisibility.Info;
+            _infoMessageVisibility = isWarning ? InfoWarningVisibility.Loud : InfoWarningVisibility.Subtle;
 
             RaisePropertyChanged(nameof(InfoMessageText));
             RaisePropertyChanged(nameof(InfoMessageVisible));
@@ -554,7 +353,7 @@ namespace ValmeTec.ViewModel
 
         public string InfoMessageText => _infoMessageText;
 
-        public InfoWarningVisibility InfoMessageVisible => _infoMessageVisibility;
+        public bool InfoMessageVisible => _infoMessageVisibility != InfoWarningVisibility.Hidden;
 
         public RelayCommand PlayCommand => _playCommand;
 
@@ -564,15 +363,7 @@ namespace ValmeTec.ViewModel
 
         public RelayCommand SkipNextCommand => _skipNextCommand;
 
-        /// <summary>
-        /// A count above one is needed to skip; the playlist checks elsewhere treat a count of one
-        /// as empty.
-        /// </summary>
-        private bool CanSkipNext() => CanUserUseTransportControls() && _mainController.PlaylistItems.Count > 1;
-
         public RelayCommand SkipBackCommand => _skipBackCommand;
-
-        private bool CanSkipBackward() => CanUserUseTransportControls() && _mainController.PlaylistItems.Count > 1;
 
         public RelayCommand BuyLicenseCommand => _buyLicenseCommand;
 
@@ -583,6 +374,7 @@ namespace ValmeTec.ViewModel
         internal void ApplyLicenseState(bool isLicensed)
         {
             _isLicensed = isLicensed;
+            _licensedTo = _mainController.LicensedTo;
 
             RaisePropertyChanged(nameof(IsLicensed));
             RaisePropertyChanged(nameof(LicensedTo));
@@ -610,21 +402,16 @@ namespace ValmeTec.ViewModel
             Task.Run(
                 () =>
                     {
-                        if (device.IsUsableForPlayback)
-                            _mainController.PlayMediaItem(media.Identifier, true);
+                        if (device != null && !device.IsUnavailable)
+                            _mainController.StartPlaying(media.Guid, true);
                     });
         }
 
         public string CurrentMediaItemDescription => _currentMediaItemDescription;
 
-        public string CurrentThumbnailFile => _currentThumbnailFile;
-
-        public bool IsCurrentThumbnailPending => _isCurrentThumbnailPending;
-
         /// <summary>
-        /// Turns a drag from removeIndex to insertIndex into a controller move. Unless either end
-        /// is index 0, the target is shifted by one: moving 2 to 4 calls MoveMediaItem(2, 5), while
-        /// moving 0 to 3 calls MoveMediaItem(0, 3) and moving 3 to 0 calls MoveMediaItem(3, 0).
+        /// Turns a drag from removeIndex to insertIndex into a controller move; the playlist has no
+        /// placeholder row, so both are the controller's indexes and the end is Count - 1.
         /// </summary>
         public void HandleMoveIndex(int removeIndex, int insertIndex)
         {
@@ -635,21 +422,18 @@ namespace ValmeTec.ViewModel
                 return;
             }
 
-            var removingCurrent = removeIndex == 0;
-            var insertingFirstPosition = insertIndex == 0;
-            var indexAdjust = removingCurrent || insertingFirstPosition ? 0 : 1;
-            _mainController.MoveMediaItem(removeIndex, insertIndex + indexAdjust);
+            _mainController.ReorderPlaylist(removeIndex, insertIndex);
         }
 
         public HashSet<VideoStreamingProblem> StreamingProblems => _streamingProblems;
 
         /// <summary>
-        /// The controller owns the problem set; this handler only forwards whether the problem is
-        /// currently seen.
+        /// The controller owns the problem set; this takes a copy of it when it changes.
         /// </summary>
-        private void OnStreamingProblemStateChanged(VideoStreamingProblemStateChangedMessage obj)
+        private void RefreshStreamingProblems()
         {
-            _mainController.HandleStreamingProblemStateChange(obj.VideoStreamingProblem, obj.IsCurrentlySeen);
+            _streamingProblems = _mainController.StreamingProblems;
+            RaisePropertyChanged(nameof(StreamingProblems));
         }
 
         /// <summary>
@@ -658,7 +442,7 @@ namespace ValmeTec.ViewModel
         /// </summary>
         private void HideAllInfoNotificationPopups()
         {
-            _infoMessageVisibility = InfoWarningVisibility.Collapsed;
+            _infoMessageVisibility = InfoWarningVisibility.Hidden;
             RaisePropertyChanged(nameof(InfoMessageVisible));
         }
 
@@ -666,24 +450,24 @@ namespace ValmeTec.ViewModel
 
         public PlaybackDevice SelectedDevice
         {
-            get { return _mainController.SelectedDevice.PlaybackDevice; }
-            // Matches by DeviceId against the listed devices; with no match the controller's
+            get { return _mainController.SelectedDevice; }
+            // Matches by Guid against the listed devices; with no match the controller's
             // device stays as it was, yet the stored id and its notification still update. A null
-            // value throws on reading DeviceId.
+            // value throws on reading Guid.
             set
             {
-                var desiredDeviceId = value.DeviceId;
-                var matchingDevice = _playbackDevices.FirstOrDefault(d => d.PlaybackDevice.DeviceId == desiredDeviceId);
+                var desiredDeviceId = value.Guid;
+                var matchingDevice = _playbackDevices.FirstOrDefault(d => d.PlaybackDevice.Guid == desiredDeviceId);
 
                 if (matchingDevice != null)
-                    _mainController.SelectedDevice = matchingDevice;
+                    _mainController.SwitchActiveDevice(matchingDevice.PlaybackDevice);
 
                 _selectedDeviceId = desiredDeviceId;
                 RaisePropertyChanged(nameof(SelectedDeviceId));
             }
         }
 
-        public string SelectedDeviceName => SelectedDevice.Name;
+        public string SelectedDeviceName => SelectedDevice?.Name;
 
         /// <summary>
         /// Debug.Assert checks only in debug builds; in release an unknown id passes null to the
@@ -691,10 +475,10 @@ namespace ValmeTec.ViewModel
         /// </summary>
         public void SelectDevice(Guid deviceId)
         {
-            var device = _playbackDevices.FirstOrDefault(d => d.PlaybackDevice.DeviceId == deviceId);
+            var device = _playbackDevices.FirstOrDefault(d => d.PlaybackDevice.Guid == deviceId);
 
             Debug.Assert(device != null, "The device cannot be null here.");
-            _mainController.SelectedDevice = device;
+            _mainController.SwitchActiveDevice(device?.PlaybackDevice);
 
             _selectedDeviceId = deviceId;
             RaisePropertyChanged(nameof(SelectedDeviceId));
@@ -732,18 +516,6 @@ namespace ValmeTec.ViewModel
             set { Set(nameof(IsPlaylistShowing), ref _isPlaylistShowing, value); }
         }
 
-        public bool IsAudioTrackSelectionUIShowing
-        {
-            get { return _isAudioTrackSelectionUIShowing; }
-            set { Set(nameof(IsAudioTrackSelectionUIShowing), ref _isAudioTrackSelectionUIShowing, value); }
-        }
-
-        public bool IsSubtitleTrackSelectionUIShowing
-        {
-            get { return _isSubtitleTrackSelectionUIShowing; }
-            set { Set(nameof(IsSubtitleTrackSelectionUIShowing), ref _isSubtitleTrackSelectionUIShowing, value); }
-        }
-
         public bool IsBuyScreenShowing
         {
             get { return _isBuyScreenShowing; }
@@ -755,15 +527,15 @@ namespace ValmeTec.ViewModel
         public string LicensedTo => _licensedTo;
 
         /// <summary>
-        /// Visible while the playlist holds at most one entry, the same count IsPlaylistEmpty uses.
+        /// Visible while the playlist is empty, the same count IsPlaylistEmpty uses.
         /// </summary>
-        public bool IsWelcomeScreenVisible => PlaylistItems.Count <= 1;
+        public bool IsWelcomeScreenVisible => PlaylistItems.Count == 0;
 
         public bool IsDropFilesHintVisible => IsWelcomeScreenVisible && !IsDevicesListShowing;
 
         public bool IsWelcomeHintRequired => !IsDevicesListShowing && !IsPlaylistShowing;
 
-        public bool IsVideoPlayingOnExternalDisplay => IsPlayingOrPaused;
+        public bool IsVideoPlayingOnExternalDisplay => _mainController.IsVideoPlayingOnExternalDisplay;
 
         #endregion
 
@@ -802,8 +574,8 @@ namespace ValmeTec.ViewModel
             get { return _currentDeviceVolume; }
             set
             {
-                var normalizedValue = MathHelpers.ClampToDoubleBetween(value/100, 0.0, 1.0);
-                SelectedDevice.VolumeLevel = normalizedValue;
+                var normalizedValue = Utils.MathUtils.ClipToRange(value/100, 0.0, 1.0);
+                _mainController.CurrentDeviceVolume = normalizedValue;
 
                 Debug.WriteLine("Device volume normalized value: " + normalizedValue);
 
@@ -813,43 +585,50 @@ namespace ValmeTec.ViewModel
             }
         }
 
-        public bool CurrentDeviceSupportsVolumeSetting => SelectedDevice.IsVolumeSettingSupported;
+        public bool CurrentDeviceSupportsVolumeSetting => _mainController.CurrentDeviceSupportsVolumeSetting;
 
         /// <summary>
-        /// Only changes reported for the selected device are applied, compared by reference; a null
-        /// device level is read as 0.
+        /// Lists the controller's devices again, and the selected device's volume.
         /// </summary>
-        private void PlaybackDeviceVolumeChanged(PlaybackDeviceVolumeChangedMessage msg)
+        private void RefreshPlaybackDevices()
         {
-            if (msg.Device == SelectedDevice)
-            {
-                var volume = msg.Device.VolumeLevel.GetValueOrDefault()*100;
-                // Going through the setter writes the same level back to the device and refreshes
-                // the stored percentage.
-                this.CurrentDeviceVolume = volume;
+            _playbackDevices.Clear();
+            foreach (var device in _mainController.PlaybackDevices.OrderBy(device => device.Priority))
+                _playbackDevices.Add(new PlaybackDeviceViewModel(device));
 
-                Debug.WriteLine("Current volume level: " + volume);
-            }
+            _selectedDeviceId = _mainController.SelectedDeviceId;
+            _currentDeviceVolume = _mainController.CurrentDeviceVolume*100;
+            RaisePropertyChanged(nameof(PlaybackDevices), nameof(SelectedDevice), nameof(SelectedDeviceId), nameof(SelectedDeviceName),
+                nameof(CurrentDeviceVolume), nameof(CurrentDeviceSupportsVolumeSetting), nameof(IsVideoPlayingOnExternalDisplay));
+            RefreshCommands();
         }
 
         #endregion
 
         #region media playback control properties
 
+        private PlaybackState CurrentPlaybackState
+        {
+            get
+            {
+                var playing = _mainController.GetMediaItemCurrentlyPlaying();
+                return playing == null ? PlaybackState.Queued : _mainController.GetPlaybackStateForMediaItem(playing.Guid);
+            }
+        }
+
         /// <summary>
         /// True while playing or while the player reports paused.
         /// </summary>
-        public bool IsPlayingOrPaused => IsPlaying || _mainController.Player.IsPaused;
+        public bool IsPlayingOrPaused => IsPlaying || CurrentPlaybackState == PlaybackState.Paused;
 
-        public bool IsPlaying => _mainController.Player.IsPlaying;
+        public bool IsPlaying => CurrentPlaybackState == PlaybackState.Playing;
 
         public bool ShouldMaintainAspectRatio => true;
 
-        public bool IsPlaylistEmpty => PlaylistItems.Count <= 1;
+        public bool IsPlaylistEmpty => PlaylistItems.Count == 0;
 
         /// <summary>
-        /// The warning appears only after the six-month first-run window has passed without a
-        /// license.
+        /// The warning appears only after the first run without a license.
         /// </summary>
         public bool ShouldShowInvalidLicenseWarning => !IsLicensed && !IsFirstRun;
 
@@ -859,14 +638,31 @@ namespace ValmeTec.ViewModel
         }
 
         /// <summary>
-        /// The trial change happens in the controller; the two license-dependent flags are
-        /// re-raised so the view reads them again.
+        /// The trial change happens in the controller, and a new demo period starts; the two
+        /// license-dependent flags are re-raised so the view reads them again.
         /// </summary>
         public void ExtendTrialPeriod()
         {
-            _mainController.ExtendTrialPeriod();
+            _mainController.ResetTrial();
+            IsBuyScreenShowing = false;
+            _demoTimer.Stop();
+            _demoTimer.Start();
 
             RaisePropertyChanged(nameof(ShouldShowInvalidLicenseWarning));
+            RaisePropertyChanged(nameof(ShouldShowUnlicensedScreen));
+        }
+
+        /// <summary>
+        /// The end of the demo period: unlicensed, the unlicensed screen is shown and the
+        /// controller falls back from the device it was playing on.
+        /// </summary>
+        private void DemoPeriodElapsed()
+        {
+            if (IsLicensed)
+                return;
+
+            IsBuyScreenShowing = true;
+            _mainController.NotifyUnlicensedScreenShown();
             RaisePropertyChanged(nameof(ShouldShowUnlicensedScreen));
         }
 
@@ -880,23 +676,67 @@ namespace ValmeTec.ViewModel
 
         public bool IsLoopPlaylistEnabled
         {
-            get { return _isLoopPlaylistEnabled; }
-            // Both the local copy and the controller are updated; no change notification is
-            // raised.
-            set
-            {
-                _isLoopPlaylistEnabled = value;
-                _mainController.IsLoopPlaylistEnabled = value;
-            }
+            get { return UserPreferences.LoopMode; }
+            set { UserPreferences.LoopMode = value; }
         }
 
         /// <summary>
-        /// Reports through startedPlaying whether the controller began playback when the file was
-        /// added.
+        /// Reports through added whether the file went into the playlist.
         /// </summary>
-        public void AddFileToPlayList(string filename, out bool startedPlaying)
+        public void AddFileToPlayList(string filename, out bool added)
         {
-            _mainController.AddMediaItemToPlaylist(filename, out startedPlaying);
+            _mainController.AddToPlaylist(new Uri(filename));
+            added = true;
+        }
+
+        /// <summary>
+        /// Lists the controller's playlist again.
+        /// </summary>
+        private void RefreshPlaylist()
+        {
+            _playlistItems.Clear();
+            int index = 0;
+            foreach (var mediaItem in _mainController.Playlist)
+                _playlistItems.Add(new MediaItemViewModel(mediaItem, index++, this));
+
+            RaisePropertyChanged(nameof(PlaylistItems), nameof(IsPlaylistEmpty), nameof(IsWelcomeScreenVisible),
+                nameof(IsDropFilesHintVisible), nameof(CurrentMediaItemDescription));
+            RefreshCommands();
+        }
+
+        /// <summary>
+        /// Follows the controller's playback state; unlicensed, the first playback starts the demo
+        /// period.
+        /// </summary>
+        private void RefreshPlaybackState()
+        {
+            _currentItem = _mainController.GetMediaItemCurrentlyPlaying();
+            _currentMediaItemDescription = _currentItem == null ? null : System.IO.Path.GetFileName(_currentItem.FileUri.LocalPath);
+
+            if (!IsLicensed && IsPlaying && !_demoTimer.Enabled && !IsBuyScreenShowing)
+                _demoTimer.Start();
+
+            RaisePropertyChanged(nameof(IsPlaying), nameof(IsPlayingOrPaused), nameof(ShouldShowUserInterface),
+                nameof(IsVideoPlayingOnExternalDisplay), nameof(CurrentMediaItemDescription));
+            RefreshCommands();
+        }
+
+        private void RefreshCommands()
+        {
+            _openFilesCommand.RaiseCanExecuteChanged();
+            _playCommand.RaiseCanExecuteChanged();
+            _stopCommand.RaiseCanExecuteChanged();
+            _skipNextCommand.RaiseCanExecuteChanged();
+            _skipBackCommand.RaiseCanExecuteChanged();
+            _startMediaItemCommand.RaiseCanExecuteChanged();
+        }
+
+        /// <summary>
+        /// Queues an action on the UI thread.
+        /// </summary>
+        private static void OnUiThread(Action action)
+        {
+            DispatcherHelper.UIDispatcher.BeginInvoke(DispatcherPriority.Normal, action);
         }
 
         #endregion
@@ -904,17 +744,17 @@ namespace ValmeTec.ViewModel
         #region media playlist position and info status properties
 
         /// <summary>
-        /// Tells the controller that the remote medium has focus.
+        /// The seek bar's position as a fraction from 0 to 1; the window writes it when the user
+        /// clicks the bar, which seeks there.
         /// </summary>
-        public void NotifyShown()
-        {
-            _mainController.SetFocusMedium(PlaybackMedium.Remote);
-        }
-
         public double SeekPercentage
         {
             get { return _seekPercentage; }
-            set { Set(nameof(SeekPercentage), ref _seekPercentage, value); }
+            set
+            {
+                Set(nameof(SeekPercentage), ref _seekPercentage, value);
+                NotifySeekFinished();
+            }
         }
 
         /// <summary>
@@ -923,104 +763,39 @@ namespace ValmeTec.ViewModel
         public bool IsBusySeeking => DateTime.Now - _lastSeekOperation < TimeSpan.FromSeconds(1);
 
         /// <summary>
-        /// Skips an update when the playlist count is exactly two, when the position or duration is
-        /// missing, or when the position is within 0.1 s of the end. The ref arguments are only
-        /// read here.
+        /// Reads the position from the controller; nothing is shown until the duration is known.
         /// </summary>
-        private bool CanProcessPlaybackPosition(ref double? playPositionSeconds, ref TimeSpan? duration)
+        private void RefreshPlaybackPosition()
         {
-            var hasNoDuration = duration == null;
-            var closingPositionAccuracy = !hasNoDuration && playPositionSeconds >= duration.Value.TotalSeconds - 0.1;
-            var hasNoPosition = playPositionSeconds == null;
-            var singleMedia = _mainController.PlaylistItems.Count == 2;
-
-            return !(singleMedia || hasNoPosition || hasNoDuration || closingPositionAccuracy);
-        }
-
-        private void PlaybackPositionUpdated(PlaybackPositionUpdatedMessage obj)
-        {
-            Debug.WriteLine($"Updating position for {obj.MediaItem.Title}.");
-
-            var playPositionSeconds = obj.MediaItem.PlayPositionSeconds;
-            var duration = obj.MediaItem.Duration;
-            if (!CanProcessPlaybackPosition(ref playPositionSeconds, ref duration))
+            var position = _mainController.GetPlaybackPosition(out TimeSpan duration);
+            if (duration == TimeSpan.Zero || duration == TimeSpan.MaxValue || IsBusySeeking)
                 return;
 
-            // When the slider sits at 99.99 percent or more, the position is forced to the full
-            // duration, plus 0.5 s if the reported position was below 0.5 s, so the percentage
-            // clamps to 100 instead of jumping back.
-            var verySmallOffset = playPositionSeconds < 0.5 ? 0.5 : 0.0;
-            if (_seekPercentage >= 99.99)
-                playPositionSeconds = duration.Value.TotalSeconds + verySmallOffset;
+            _seekPercentage = Utils.MathUtils.ClipToRange(position, 0.0, 1.0);
+            _seekPosition = TimeSpan.FromSeconds(_seekPercentage*duration.TotalSeconds);
 
-            // Example: at 50 s of a 200 s item the slider gets 25; anything outside 0..100 is
-            // clamped.
-            var newPositionPercent = (playPositionSeconds.Value/duration.Value.TotalSeconds*100).Clamp(0.0, 100.0);
-            Debug.WriteLine($"Calculated position percentage: {newPositionPercent}");
-
-            // The percentage is computed off the UI thread but stored and announced on it;
-            // PlayTimeText is raised before PlayTimeRemainingText so the shared seek position is
-            // refreshed first if the view reads them in that order.
-            DispatcherHelper.CheckBeginInvokeOnUI(
-                () =>
-                    {
-                        _seekPercentage = newPositionPercent;
-
-                        RaisePropertyChanged(nameof(SeekPercentage));
-                        RaisePropertyChanged(nameof(PlayTimeText));
-                        RaisePropertyChanged(nameof(PlayTimeRemainingText));
-                    });
+            RaisePropertyChanged(nameof(SeekPercentage));
+            RaisePropertyChanged(nameof(PlayTimeText));
+            RaisePropertyChanged(nameof(PlayTimeRemainingText));
         }
 
-        public string PlayTimeText
-        {
-            get
-            {
-                // Reading this property also updates _seekPosition, and a missing position counts
-                // as zero.
-                var playPositionSeconds = _mainController.Player.CurrentPlaybackItem.PlayPositionSeconds;
-
-                _seekPosition = playPositionSeconds == null
-                                    ? TimeSpan.Zero
-                                    : TimeSpan.FromSeconds(playPositionSeconds.Value);
-
-                var playtime = _seekPosition.HumanReadableLength();
-
-                return playtime;
-            }
-        }
+        public string PlayTimeText => _seekPosition.ToString(@"h\:mm\:ss");
 
         public string PlayTimeRemainingText
         {
             get
             {
-                // Uses the seek position stored by the last PlayTimeText read rather than reading
-                // the player position again.
-                var durationRemaining = (_mainController.Player.CurrentPlaybackItem.Duration - _seekPosition).HumanReadableLength();
-                return durationRemaining;
+                var duration = _mainController.GetCurrentMediaDuration();
+                var durationRemaining = duration == TimeSpan.MaxValue ? TimeSpan.Zero : duration - _seekPosition;
+                return durationRemaining.ToString(@"h\:mm\:ss");
             }
-        }
-
-        /// <summary>
-        /// A skip changes the current item and can change whether skipping is still possible, so
-        /// both skip commands re-check CanExecute.
-        /// </summary>
-        private void SkippingToNextPrevious(SkippingMessage message)
-        {
-            RaisePropertyChanged(nameof(CurrentMediaItemDescription));
-
-            _skipNextCommand.RaiseCanExecuteChanged();
-            _skipBackCommand.RaiseCanExecuteChanged();
         }
 
         public void NotifySeekStarting()
         {
-            // The seek start is reported at three seconds before the last shown play time;
-            // IsBusySeeking turns true for one second from here.
             Debug.WriteLine("Seeking beginning");
 
             _lastSeekOperation = DateTime.Now;
-            _mainController.Player.SeekPlaybackStart((_seekPosition - TimeSpan.FromSeconds(3)).TotalSeconds);
         }
 
         public void NotifySeekFinished()
@@ -1028,10 +803,14 @@ namespace ValmeTec.ViewModel
             // set the current seek position to that of the slider.
             Debug.WriteLine("Seeking ending");
 
-            // The slider percentage is mapped onto the current item's duration; at 25 percent of a
-            // 200 s item the player is told 50 s.
-            var newPosition = _seekPercentage.PercentageToTimeSpan(_mainController.Player.CurrentPlaybackItem.Duration);
-            _mainController.Player.SeekPlaybackEnd(newPosition.TotalSeconds);
+            // The slider fraction is mapped onto the current item's duration; at 0.25 of a 200 s
+            // item the player is told 50 s.
+            _mainController.GetPlaybackPosition(out TimeSpan duration);
+            if (duration == TimeSpan.Zero || duration == TimeSpan.MaxValue)
+                return;
+
+            _lastSeekOperation = DateTime.Now;
+            _mainController.SetPlaybackPosition(TimeSpan.FromSeconds(_seekPercentage*duration.TotalSeconds));
         }
 
         #endregion
@@ -1050,51 +829,22 @@ namespace ValmeTec.ViewModel
         /// The full interface is hidden while the player is playing and shown when it is paused or
         /// stopped.
         /// </summary>
-        public bool ShouldShowUserInterface => !_mainController.Player.IsPlaying;
+        public bool ShouldShowUserInterface => !IsPlaying;
 
         #endregion
 
         #region device control commands
 
         /// <summary>
-        /// Needs a selected device that supports a video source and reports itself usable; each
-        /// check runs only if the previous one passed.
+        /// Needs a selected device that supports video and is available.
         /// </summary>
         private bool CanPlayOnDevice()
         {
             var hasCurrentDevice = SelectedDevice != null;
-            var fromVideoSource = hasCurrentDevice && SelectedDevice.IsVideoSourceSupported;
-            var useableForPlayback = fromVideoSource && SelectedDevice.IsUsableForPlayback;
+            var fromVideoSource = hasCurrentDevice && SelectedDevice.SupportsVideo;
+            var useableForPlayback = fromVideoSource && !SelectedDevice.IsUnavailable;
 
             return useableForPlayback;
-        }
-
-        #endregion
-
-        #region transport command predicates
-
-        /// <summary>
-        /// Allows transport when the playlist has items, the player can stop, pause or play, and
-        /// the device supports a video source. A busy device is still allowed when the player can
-        /// pause, so a busy device can be paused but not started.
-        /// </summary>
-        private bool CanUserUseTransportControls()
-        {
-            var hasCurrentDevice = SelectedDevice != null;
-            var fromVideoSource = hasCurrentDevice && SelectedDevice.IsVideoSourceSupported;
-
-            var hasAnyItemInPlaylist = _mainController.PlaylistItems.Count > 0;
-            var isCurrentPlaybackDeviceBusy = hasCurrentDevice && SelectedDevice.IsBusy;
-
-            var canPlayerStop = _mainController.Player.CanStop;
-            var canPlayerPlay = _mainController.Player.CanPlay;
-            var canPlayerPause = _mainController.Player.CanPause;
-
-            var canControlMedia = hasAnyItemInPlaylist && (canPlayerStop || canPlayerPause || canPlayerPlay);
-            var couldUseTransportControls = canControlMedia && fromVideoSource &&
-                                            (!isCurrentPlaybackDeviceBusy || canPlayerPause);
-
-            return couldUseTransportControls;
         }
 
         #endregion
@@ -1119,62 +869,38 @@ namespace ValmeTec.ViewModel
         #region license control commands
 
         /// <summary>
-        /// The license attempt's result is not awaited, so both notifications are raised as soon as
-        /// the call returns, not when any work it starts finishes.
+        /// Loads the licence file again; the controller reports the result through its licence
+        /// event.
         /// </summary>
         public void RequestLicenseReload()
         {
-            _mainController.YellAtUserForLicense("No license found.");
-            _mainController.TryLicenseProductAsync();
+            _mainController.ReloadLicense();
 
             RaisePropertyChanged(nameof(IsLicensed));
             RaisePropertyChanged(nameof(LicensedTo));
         }
 
         /// <summary>
-        /// As with reload, activation is not awaited, so bindings re-read the license values right
-        /// after the call returns.
+        /// A refused key is shown as a warning; the controller reports a success itself.
         /// </summary>
         public void AttemptActivation(string licenseKey)
         {
-            _mainController.ActivateProductAsync(licenseKey);
+            try
+            {
+                _mainController.AttemptActivation(licenseKey);
+            }
+            catch (ApplicationException refusal)
+            {
+                ShowInfoMessage(refusal.Message, true);
+            }
 
             RaisePropertyChanged(nameof(IsLicensed));
             RaisePropertyChanged(nameof(LicensedTo));
         }
-
-        /// <summary>
-        /// Records the controller's current check date as the daily check time before the license
-        /// values are re-raised.
-        /// </summary>
-        public void NotifyLicensedSuccessfully()
-        {
-            _mainController.SetDailyCheckAt(_mainController.CurrentApplicationCheckDate);
-
-            RaisePropertyChanged(nameof(IsLicensed));
-            RaisePropertyChanged(nameof(LicensedTo));
-        }
-
-        #endregion
-
-        #region media track commands
-
-        public bool IsTrackSelected(TrackModel trackModel) => trackModel.IsSelected;
 
         #endregion
 
         #region user feedback subsystem
-
-        /// <summary>
-        /// Marks the feedback wait state and stops the feedback timer; the null-conditional call
-        /// does nothing when no timer has been assigned.
-        /// </summary>
-        public void ShowUserFeedbackUI()
-        {
-            _inWaitingForUserFeedbackState = true;
-
-            _askFeedbackTimer?.Stop();
-        }
 
         /// <summary>
         /// Picks pause while the player reports playing and play otherwise, so the same call starts

@@ -11,11 +11,15 @@ namespace ValmeTec.ViewModel
 
     /// <summary>
     /// Represents the base of any ViewModel, implements <see cref="INotifyPropertyChanged"/>.
+    /// MVVM Light's base supplies Set and MessengerInstance; every change it raises is passed on
+    /// to the properties that depend on the changed one.
     /// </summary>
-    public abstract class ViewModelBase : DependencyObject, INotifyPropertyChanged
+    public abstract class ViewModelBase : GalaSoft.MvvmLight.ViewModelBase
     {
-        /// <inheritdoc />
-        public event PropertyChangedEventHandler PropertyChanged;
+        public override void RaisePropertyChanged(string propertyName = null)
+        {
+            RaiseWithDependentProperties(propertyName, null);
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         protected void RaisePropertyChanged(params string[] propertyNames)
@@ -32,18 +36,9 @@ namespace ValmeTec.ViewModel
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void RaisePropertyChanged(string propertyName)
-        {
-            if (this.PropertyChanged != null)
-            {
-                this.PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
-            }
-        }
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void RaiseWithDependentProperties(string propertyName, List<string> calledProperties = null)
         {
-            this.RaisePropertyChanged(propertyName);
+            base.RaisePropertyChanged(propertyName);
             if (calledProperties == null)
             {
                 calledProperties = new List<string>();
