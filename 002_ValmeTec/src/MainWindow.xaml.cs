@@ -176,22 +176,22 @@ namespace ValmeTec
 			if(result == true) {
 				var source = dlg.FileName;
 				if(File.Exists(source)) {
-					Directory.CreateDirectory(LicenseManager.LicenseFolder);
-					File.Copy(source, LicenseManager.LicenseFile, overwrite: true);
+					Directory.CreateDirectory(Logic.LicenseManager.LicenseFolder);
+					File.Copy(source, Logic.LicenseManager.LicenseFile, overwrite: true);
 					viewModel.RequestLicenseReload();
 				}
 				playlistToggleButton.IsChecked = false;
 			}
 		}
 
-		internal MainWindow() {
+		public MainWindow(MainViewModel viewModel) {
 			InitializeComponent();
 
-			viewModel = (MainViewModel) DataContext;
+			this.viewModel = viewModel;
+			DataContext = viewModel;
 			viewModel.PropertyChanged += OnPropertyChanged;
-			viewModel.setVolumeSlider(volumeSlider);
-
-			viewModel.setControllableVLC(vlcPlayer);
+			viewModel.OnOpenFileUserInterfaceRequested += ShowOpenFileUserInterface;
+			viewModel.OnBuyLicenseUserInterfaceRequested += ShowBuyLicenseeUserInterface;
   
 			Startup();
 		}
@@ -268,10 +268,6 @@ namespace ValmeTec
 		private void playlistToggleButton_Unchecked(object sender, RoutedEventArgs e) {
 			VisualStateManager.GoToElementState(LayoutRoot, this.playlistHiddenState.Name, true);
 			viewModel.IsPlaylistShowing = false;
-		}
-
-		private void Window_Activated(object sender, EventArgs e) {
-			viewModel.NotifyShown();
 		}
 
 		private void Window_PreviewMouseDown(object e, MouseButtonEventArgs i) {
@@ -411,11 +407,6 @@ namespace ValmeTec
 
 		private void positionSlider_MouseLeave(object e, MouseEventArgs i) {
 			VisualStateManager.GoToElementState(LayoutRoot, this.seekNormalState.Name, true);
-		}
-
-		private void LayoutRoot_PreviewMouseMove(object e, MouseEventArgs i) {
-			bool overControls = TitleBar.IsMouseOver || bottomArea.IsMouseOver || devicesArea.IsMouseOver || playlistArea.IsMouseOver || positionSlider.IsMouseOver;
-			viewModel.SetMouseOverControls(overControls);
 		}
 
 		private void Window_PreviewMouseMove(object e, MouseEventArgs i) {

@@ -3,7 +3,7 @@ using System.Text;
 using System.Threading.Tasks;
 using NCast.Devices.Chromecast.Entities.Request;
 using NCast.Protocols.CASTV2;
-using ValmeTec.Chunkers;
+using ValmeTec.Chunking;
 using ValmeTec.Types;
 using System.Text.RegularExpressions;
 using System.Net;
@@ -20,6 +20,14 @@ namespace ValmeTec.Devices
         private ChromecastClient _client;
 
         private ApplicationStatus _app;
+
+        public ChromeCastPlaybackController(ChunkManager chunkManager, PlaybackDevice playbackDevice, MediaItem mediaItem, PlaybackState playbackState)
+            : base(chunkManager, playbackDevice, mediaItem, playbackState)
+        {
+            _client = new ChromecastClient(playbackDevice.IpAddress.ToString());
+            _client.ReceiverDataReceived += onReceiverClientData;
+            _client.MediaDataReceived += onMediaUpdateData;
+        }
 
         protected override void waitForPlaybackToStart()
         {
@@ -88,7 +96,6 @@ namespace ValmeTec.Devices
             Devel.LogInfo(e.Message.PayloadUtf8);
         }
 
-        private double _playbackPosition;
         private void onMediaUpdateData(object sender, ChromecastSSLClientDataReceivedArgs e)
         {
 
@@ -109,10 +116,13 @@ namespace ValmeTec.Devices
                     float rate = mediaStatusItem.playbackRate;
                     var state = PlaybackStateCalculator.ResolvePlaybackState(totalTime, currentTime, rate, this.PlaybackState, mediaStatusItem.playerState);
                     updatePlaybackState(state);
+                    if (state == ValmeTec.Types.PlaybackState.Finished)
+                        firePlaybackFinished();
 
                     if (totalTime.TotalMilliseconds > 0)
                     {
                         _playbackPosition = (currentTime.TotalMilliseconds > 0) ? currentTime.TotalMilliseconds / totalTime.TotalMilliseconds : 0;
+                        _mediaDuration = totalTime;
                     }
                 break;
                 default:
@@ -163,9 +173,9 @@ namespace ValmeTec.Devices
             _client.Write(MessageFactory.Connect(_app.TransportId)).Wait();
 
             string reSampleUri = string.Format("http://{0}:{1}/720.m3u8", _myIpAddress, WebServer.Instance.Port);
-            Media resampleMedia = new Media(reSampleUri, "application/x-mpegURL");
+            NCast.Devices.Chromecast.Entities.Request.Media resampleMedia = new NCast.Devices.Chromecast.Entities.Request.Media(reSampleUri, "application/x-mpegURL");
 
-            double startPositionSeconds = MediaItem.LatestPosition * MediaItem.Duration.TotalSeconds;
+            double startPositionSeconds = startPosition * MediaItem.Duration.TotalSeconds;
             LoadRequest request = new LoadRequest(_app.SessionId, resampleMedia, true, startPositionSeconds, null);
             _client.Write(MessageFactory.Load(_app.TransportId, request.ToJson())).Wait();
 

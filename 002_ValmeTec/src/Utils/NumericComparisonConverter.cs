@@ -4,14 +4,6 @@ using System.Globalization;
 using System.Windows.Data;
 
 namespace ValmeTec.Utils {
-    public enum NumericComparisonType {
-        IsEqual,
-        IsLessThan,
-        IsLessThanOrEqual,
-        IsGreaterThan,
-        IsGreaterThanOrEqual
-    }
-
     [SuppressMessage("ReSharper", "SwitchStatementMissingSomeCases")]
     [SuppressMessage("ReSharper", "SwitchStatementHandlesSomeKnownEnumValuesWithDefault")]
     public class NumericComparisonConverter : IValueConverter {
