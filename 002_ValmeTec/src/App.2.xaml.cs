@@ -34,6 +34,9 @@ namespace ValmeTec
 		{
 			base.OnStartup (e);
 
+			DispatcherUnhandledException += DispatcherUnhandledExceptionHandler;
+			AppDomain.CurrentDomain.UnhandledException += UnhandledExceptionHandler;
+
 			ExitIfAlreadyRunning ();
 
 			Devel.LogInfo ("Starting ValmeTec on .NET Framework {0}...", Environment.Version);
@@ -50,12 +53,14 @@ namespace ValmeTec
 			);
 			if (shouldExitNow) {
 				Devel.LogInfo ("App will now exit following configuration.");
+				Shutdown ();
 				return;
 			}
 
 			Devel.LogInfo ("Starting ValmeTec version {0}", Assembly.GetEntryAssembly ().GetName ().Version);
 
 			DispatcherHelper.Initialize ();
+			GalaSoft.MvvmLight.Threading.DispatcherHelper.Initialize ();
 
 			controller = new MainController () {
 				IsFirstRun = isFirstRun
@@ -69,9 +74,6 @@ namespace ValmeTec
 			MainWindow = window;
 			controller.StartController ();
 			MainWindow.Show ();
-
-			DispatcherUnhandledException += DispatcherUnhandledExceptionHandler;
-			AppDomain.CurrentDomain.UnhandledException += UnhandledExceptionHandler;
 		}
 
 		private void ExitIfAlreadyRunning ()
@@ -161,7 +163,7 @@ namespace ValmeTec
 		{
 			base.OnExit (e);
 			StatisticsCollector.Shutdown ();
-			controller.StopController ();
+			controller?.StopController ();
 		}
 
 		[MethodImpl (MethodImplOptions.NoInlining)]

@@ -7,5 +7,9 @@ namespace ValmeTec
     /// </summary>
     public partial class IconDesign : UserControl
     {
+        public IconDesign()
+        {
+            InitializeComponent();
+        }
     }
 }

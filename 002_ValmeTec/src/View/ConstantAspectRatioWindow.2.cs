@@ -76,5 +76,12 @@ namespace ValmeTec.View {
     static ConstantAspectRatioWindow() {
       animationInterval = TimeSpan.FromMilliseconds(600);
     }
+
+    public ConstantAspectRatioWindow() {
+      // Video's usual 16:9 until the player reports the real one.
+      maintainAspectRatio = true;
+      aspectRatio = 16.0 / 9.0;
+      SizeChanged += OnSizeChanged;
+    }
   }
 }

@@ -9,6 +9,10 @@ namespace ValmeTec.View {
     public partial class MediaItemView : UserControl {
         public static DependencyProperty ViewModelProperty = DependencyProperty.Register("ViewModel", typeof(MediaItemViewModel), typeof(MediaItemView), new PropertyMetadata(OnViewModelPropertyChanged));
 
+        public MediaItemView() {
+            this.InitializeComponent();
+        }
+
         public MediaItemViewModel ViewModel {
             get { return (MediaItemViewModel)GetValue(ViewModelProperty); }
             set { SetValue(ViewModelProperty, value); }
@@ -45,18 +49,29 @@ namespace ValmeTec.View {
         }
 
         private void dragHandle_MouseMove(object sender, MouseEventArgs e) {
+            if (e.LeftButton == MouseButtonState.Pressed && viewModel != null) {
+                DragDrop.DoDragDrop(this, viewModel, DragDropEffects.Move);
+            }
         }
 
         private void userControl_DragEnter(object sender, DragEventArgs e) {
         }
 
         private void userControl_DragOver(object sender, DragEventArgs e) {
+            e.Effects = e.Data.GetDataPresent(typeof(MediaItemViewModel)) ? DragDropEffects.Move : DragDropEffects.None;
+            e.Handled = true;
         }
 
         private void userControl_DragLeave(object sender, DragEventArgs e) {
         }
 
         private void userControl_PreviewDrop(object sender, DragEventArgs e) {
+            // Dropped onto this entry: the dragged entry takes this entry's place.
+            var dragged = e.Data.GetData(typeof(MediaItemViewModel)) as MediaItemViewModel;
+            if (dragged != null && viewModel != null) {
+                viewModel.DragDropHandler.HandleMoveIndex(dragged.PlaylistIndex, viewModel.PlaylistIndex);
+                e.Handled = true;
+            }
         }
 
         private MediaItemViewModel MediaItemViewModel() {

@@ -11,6 +11,16 @@ namespace ValmeTec.View {
 
         public readonly static DependencyProperty ReflectivityProperty = DependencyProperty.Register("Reflectivity", typeof(double), typeof(ReflectionControl), new PropertyMetadata(0.3, OnReflectivityPropertyChanged, OnCoerceReflectivityProperty));
 
+        static ReflectionControl() {
+            // The reflection fades out downwards; one frozen mask is shared by every control.
+            gradientBrush = new LinearGradientBrush(Colors.Black, Colors.Transparent, new Point(0, 0), new Point(0, 1));
+            gradientBrush.Freeze();
+        }
+
+        public ReflectionControl() {
+            visualBrush = new VisualBrush();
+        }
+
         protected override Size MeasureOverride(Size constraint) {
             if (Child != null) {
                 Child.Measure(constraint);
