@@ -39,16 +39,10 @@ namespace ValmeTec.Tests
             controller.StopPlayback();
         }
 
-        void Browse(string handler, ResolvedService service)
-        {
-            typeof(MulticastDeviceDetectorBase).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(detector, new object[] { null, new ServiceBrowseEventArgs(service) });
-        }
-
         ResolvedService Advertise(string name, string deviceId)
         {
-            var service = new ResolvedService(name, deviceId);
-            Browse("serviceBrowserOnServiceAdded", service);
+            var service = new ResolvedService(name, "deviceid", deviceId);
+            ResolvedService.Browse(detector, "serviceBrowserOnServiceAdded", service);
             return service;
         }
 
@@ -146,7 +140,7 @@ namespace ValmeTec.Tests
             var kitchen = Advertise("Kitchen", "AA:BB:CC:DD:EE:03");
             WaitForDevice("AA:BB:CC:DD:EE:03");
 
-            Browse("serviceBrowserOnServiceRemoved", kitchen);
+            ResolvedService.Browse(detector, "serviceBrowserOnServiceRemoved", kitchen);
             TestSupport.WaitUntil(() => !controller.PlaybackDevices.Any(), "the departed Apple TV is dropped");
 
             controller.IsDeviceDetectionPaused = true;
@@ -157,15 +151,23 @@ namespace ValmeTec.Tests
         }
     }
 
-    /// <summary>An mDNS service as the browser resolves it.</summary>
+    /// <summary>An mDNS service as the browser resolves it, with one TXT entry.</summary>
     class ResolvedService : IResolvableService, ITxtRecord
     {
-        readonly string deviceId;
+        readonly string txtKey, txtValue;
 
-        public ResolvedService(string name, string deviceId)
+        public ResolvedService(string name, string txtKey, string txtValue)
         {
             Name = name;
-            this.deviceId = deviceId;
+            this.txtKey = txtKey;
+            this.txtValue = txtValue;
+        }
+
+        /// <summary>Hands a browser event to a detector as the mDNS browser does.</summary>
+        public static void Browse(MulticastDeviceDetectorBase detector, string handler, ResolvedService service)
+        {
+            typeof(MulticastDeviceDetectorBase).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(detector, new object[] { null, new ServiceBrowseEventArgs(service) });
         }
 
         public int ResolveCount;
@@ -176,7 +178,7 @@ namespace ValmeTec.Tests
         public short Port => 7000;
         public event ServiceResolvedEventHandler Resolved;
 
-        public TxtRecordItem this[string key] => key == "deviceid" ? new TxtRecordItem(key, System.Text.Encoding.UTF8.GetBytes(deviceId)) : null;
+        public TxtRecordItem this[string key] => key == txtKey ? new TxtRecordItem(key, System.Text.Encoding.UTF8.GetBytes(txtValue)) : null;
 
         public void Resolve()
         {

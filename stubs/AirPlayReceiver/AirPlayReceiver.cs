@@ -209,7 +209,7 @@ namespace AirPlayStandIn
                     double now = CurrentPosition();
                     ended = now >= duration;
                     info.AppendFormat(CultureInfo.InvariantCulture, "\t<key>duration</key>\n\t<real>{0}</real>\n\t<key>position</key>\n\t<real>{1}</real>\n\t<key>rate</key>\n\t<real>{2}</real>\n",
-                        duration, now, ended ? 0 : rate);
+                        duration, now, rate);
                 }
                 else
                     ended = false;

@@ -40,7 +40,10 @@ namespace ValmeTec.Devices
         {
             while (_app == null)
             {
+                if (_isStopping)
+                    return true;
                 Devel.LogInfo("Application Status has not been set yet. Waiting");
+                System.Threading.Thread.Sleep(100);
             }
 
             //Chromecast doesn't automatically broadcast it's playback state, it must be polled

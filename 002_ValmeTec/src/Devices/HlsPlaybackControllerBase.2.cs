@@ -125,7 +125,16 @@ namespace ValmeTec.Devices
         {
             base.Start(playbackPosition);
 
-            await connectToDevice();
+            try
+            {
+                await connectToDevice();
+            }
+            catch (Exception ex)
+            {
+                Devel.LogError(ex, "Could not connect to the device.");
+                firePlaybackFailed(PlaybackFailureReason.DeviceConnectionDenied);
+                return;
+            }
 
             _playbackStatePoller.Start();
             _playbackWatchdog.Start();
@@ -143,10 +152,10 @@ namespace ValmeTec.Devices
             {
                 stopPlayback();
             }
-            catch (WebException webEx)
+            catch (Exception ex)
             {
                 // A device that can't be reached has stopped playing for us anyway.
-                Devel.LogWarning(webEx, "The device could not be told to stop.");
+                Devel.LogWarning(ex, "The device could not be told to stop.");
             }
 
             if (_playbackStatePoller != null)
