@@ -47,7 +47,12 @@ namespace ValmeTec
 				onAppUpdate: OnAppUpdate,
 				onAppUninstall: OnAppUninstall,
 				onFirstRun: delegate {
-					Utilities.EnsureFirewallRuleIsPresent (Configuration.Instance.Port);
+					try {
+						Utilities.EnsureFirewallRuleIsPresent (Configuration.Instance.Port);
+					} catch (Exception ex) {
+						// Without the Windows firewall's COM objects the rule can't be checked.
+						Devel.LogError (ex, "The firewall rule could not be checked.");
+					}
 					isFirstRun = true;
 				}
 			);
