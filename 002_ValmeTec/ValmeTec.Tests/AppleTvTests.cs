@@ -46,18 +46,9 @@ namespace ValmeTec.Tests
             return service;
         }
 
-        PlaybackDevice WaitForDevice(string deviceId)
-        {
-            TestSupport.WaitUntil(() => controller.PlaybackDevices.Any(d => d.DeviceIdentity == deviceId), "the Apple TV is found");
-            return controller.PlaybackDevices.Single(d => d.DeviceIdentity == deviceId);
-        }
+        PlaybackDevice WaitForDevice(string deviceId) => TestSupport.WaitForDevice(controller, deviceId);
 
-        MediaItem[] AddFiles(int count)
-        {
-            for (int i = 0; i < count; i++)
-                controller.AddToPlaylist(new Uri(TestMedia.Make(12)));
-            return controller.Playlist.ToArray();
-        }
+        MediaItem[] AddFiles(int count) => TestSupport.AddTestMedia(controller, count);
 
         PlaybackState StateOf(MediaItem item) => controller.GetPlaybackStateForMediaItem(item.Guid);
 
@@ -77,12 +68,7 @@ namespace ValmeTec.Tests
                 controller.StartPlaying(items[0].Guid, true);
                 TestSupport.WaitUntil(() => receiver.Requests.Contains("GET /playback-info"), "the Apple TV is polled");
 
-                // Once the device is preparing, waitForAppServerRunning resets a StatisticsCollector
-                // figure and calls playFromPosition; Mono can't load StatisticsCollector (its
-                // StatisticsWindow field), so the test makes that one call itself.
-                var playback = typeof(MainController).GetField("m_PlaybackController", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(controller);
-                var played = playback.GetType().GetMethod("playFromPosition", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(playback, new object[] { 0.0 });
-                Assert.That(played, Is.True);
+                Assert.That(TestSupport.PlayFromPosition(controller, 0.0), Is.True);
                 TestSupport.WaitUntil(() => receiver.PlayedUrl != null, "the Apple TV loads the playlist");
                 Assert.That(receiver.PlayedUrl, Is.EqualTo("http://127.0.0.1:" + Configuration.Instance.Port + "/720.m3u8"));
                 StringAssert.Contains("/720/0.ts", receiver.FetchedPlaylist);

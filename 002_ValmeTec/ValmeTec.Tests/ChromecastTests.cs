@@ -36,18 +36,12 @@ namespace ValmeTec.Tests
         PlaybackDevice AddChromecast(string name, string id)
         {
             ResolvedService.Browse(detector, "serviceBrowserOnServiceAdded", new ResolvedService(name, "id", id));
-            TestSupport.WaitUntil(() => controller.PlaybackDevices.Any(d => d.DeviceIdentity == id), "the Chromecast is found");
-            var device = controller.PlaybackDevices.Single(d => d.DeviceIdentity == id);
+            var device = TestSupport.WaitForDevice(controller, id);
             controller.SwitchActiveDevice(device);
             return device;
         }
 
-        MediaItem[] AddFiles(int count)
-        {
-            for (int i = 0; i < count; i++)
-                controller.AddToPlaylist(new Uri(TestMedia.Make(12)));
-            return controller.Playlist.ToArray();
-        }
+        MediaItem[] AddFiles(int count) => TestSupport.AddTestMedia(controller, count);
 
         PlaybackState StateOf(MediaItem item) => controller.GetPlaybackStateForMediaItem(item.Guid);
 
@@ -64,10 +58,7 @@ namespace ValmeTec.Tests
                 controller.StartPlaying(items[0].Guid, true);
                 TestSupport.WaitUntil(() => receiver.Received.Contains("LAUNCH") && receiver.Received.Contains("GET_STATUS"), "the default media receiver is launched and polled");
 
-                // As on the Apple TV, waitForAppServerRunning records to StatisticsCollector, which
-                // Mono can't load: the test makes its call to playFromPosition.
-                var playback = typeof(MainController).GetField("m_PlaybackController", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(controller);
-                playback.GetType().GetMethod("playFromPosition", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(playback, new object[] { 0.25 });
+                TestSupport.PlayFromPosition(controller, 0.25);
                 TestSupport.WaitUntil(() => receiver.LoadedUrl != null, "the Chromecast loads the playlist");
                 Assert.That(receiver.LoadedUrl, Is.EqualTo("http://127.0.0.1:" + Configuration.Instance.Port + "/720.m3u8"));
                 Assert.That(receiver.LoadedAt, Is.EqualTo(3.0).Within(0.01));

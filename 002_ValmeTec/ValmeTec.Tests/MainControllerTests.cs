@@ -126,6 +126,24 @@ namespace ValmeTec.Tests
             Assert.That(controller.IsAnyMediaPlaying(), Is.False);
         }
 
+        /// <summary>
+        /// The in-window player's controller runs through the WPF dispatcher's Invoke, which Mono
+        /// does not implement; its device is found as App registers it.
+        /// </summary>
+        [Test]
+        public void TheWindowDeviceIsFoundWithThePlayerAppHandsOn()
+        {
+            var player = new Vlc.DotNet.Wpf.VlcControl();
+            OnScreenDeviceSupport.Initialize(() => player);
+            var onScreen = new MainController();
+            onScreen.RegisterDeviceSupport(new OnScreenDeviceSupport());
+            TestSupport.StartDetectors(onScreen);
+
+            TestSupport.WaitUntil(() => onScreen.SelectedDevice != null, "the window device is found");
+            Assert.That(onScreen.SelectedDevice.DeviceType, Is.EqualTo(PlaybackDeviceType.IntegratedWindow));
+            Assert.That(onScreen.SelectedDevice.WpfPlayer, Is.SameAs(player));
+        }
+
         [Test]
         public void PausedDetectionIsPassedToEveryDetector()
         {

@@ -69,6 +69,31 @@ namespace ValmeTec.Tests
                 .GetField("m_DeviceDetectorMap", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(controller)).Values;
         }
 
+        /// <summary>Adds short made-up media files to the playlist as the window does.</summary>
+        public static MediaItem[] AddTestMedia(MainController controller, int count)
+        {
+            for (int i = 0; i < count; i++)
+                controller.AddToPlaylist(new Uri(TestMedia.Make(12)));
+            return controller.Playlist.ToArray();
+        }
+
+        public static PlaybackDevice WaitForDevice(MainController controller, string identity)
+        {
+            WaitUntil(() => controller.PlaybackDevices.Any(d => d.DeviceIdentity == identity), "the device " + identity + " is found");
+            return controller.PlaybackDevices.Single(d => d.DeviceIdentity == identity);
+        }
+
+        /// <summary>
+        /// Once an HLS device is preparing, waitForAppServerRunning resets a StatisticsCollector
+        /// figure and calls playFromPosition; Mono can't load StatisticsCollector (its
+        /// StatisticsWindow field), so a test makes that one call itself.
+        /// </summary>
+        public static object PlayFromPosition(MainController controller, double position)
+        {
+            var playback = typeof(MainController).GetField("m_PlaybackController", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(controller);
+            return playback.GetType().GetMethod("playFromPosition", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(playback, new object[] { position });
+        }
+
         public static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);

@@ -122,13 +122,9 @@ namespace CastStandIn
                 using (var stream = new SslStream(client.GetStream()))
                 {
                     stream.AuthenticateAsServer(certificate);
-                    var header = new byte[4];
-                    while (ReadExactly(stream, header))
+                    CastMessage message;
+                    while ((message = CastMessage.ReadFrame(stream)) != null)
                     {
-                        var body = new byte[header[0] << 24 | header[1] << 16 | header[2] << 8 | header[3]];
-                        if (!ReadExactly(stream, body))
-                            break;
-                        var message = CastMessage.FromBytes(body);
                         var payload = JObject.Parse(message.PayloadUtf8);
                         string type = (string)payload["type"];
                         lock (received)
@@ -224,27 +220,9 @@ namespace CastStandIn
         void Send(SslStream stream, string destinationId, string nameSpace, object payload)
         {
             var message = new CastMessage { SourceId = destinationId == null ? "receiver-0" : TransportId, DestinationId = destinationId, Namespace = nameSpace, PayloadUtf8 = JsonConvert.SerializeObject(payload) };
-            byte[] body = message.ToBytes();
-            var frame = new byte[4 + body.Length];
-            frame[0] = (byte)(body.Length >> 24);
-            frame[1] = (byte)(body.Length >> 16);
-            frame[2] = (byte)(body.Length >> 8);
-            frame[3] = (byte)body.Length;
-            Buffer.BlockCopy(body, 0, frame, 4, body.Length);
+            byte[] frame = message.ToFrame();
             lock (stream)
                 stream.Write(frame, 0, frame.Length);
-        }
-
-        static bool ReadExactly(Stream stream, byte[] buffer)
-        {
-            for (int read = 0; read < buffer.Length;)
-            {
-                int count = stream.Read(buffer, read, buffer.Length - read);
-                if (count == 0)
-                    return false;
-                read += count;
-            }
-            return true;
         }
     }
 }

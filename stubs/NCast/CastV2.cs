@@ -39,6 +39,41 @@ namespace NCast.Protocols.CASTV2
             return bytes.ToArray();
         }
 
+        /// <summary>The message as a frame: its length, 4 bytes big-endian, then the message.</summary>
+        public byte[] ToFrame()
+        {
+            byte[] body = ToBytes();
+            byte[] frame = new byte[4 + body.Length];
+            frame[0] = (byte)(body.Length >> 24);
+            frame[1] = (byte)(body.Length >> 16);
+            frame[2] = (byte)(body.Length >> 8);
+            frame[3] = (byte)body.Length;
+            Buffer.BlockCopy(body, 0, frame, 4, body.Length);
+            return frame;
+        }
+
+        /// <summary>Reads the next frame; null at the end of the stream.</summary>
+        public static CastMessage ReadFrame(Stream stream)
+        {
+            var header = new byte[4];
+            if (!ReadExactly(stream, header))
+                return null;
+            var body = new byte[header[0] << 24 | header[1] << 16 | header[2] << 8 | header[3]];
+            return ReadExactly(stream, body) ? FromBytes(body) : null;
+        }
+
+        static bool ReadExactly(Stream stream, byte[] buffer)
+        {
+            for (int read = 0; read < buffer.Length;)
+            {
+                int count = stream.Read(buffer, read, buffer.Length - read);
+                if (count == 0)
+                    return false;
+                read += count;
+            }
+            return true;
+        }
+
         public static CastMessage FromBytes(byte[] data)
         {
             var message = new CastMessage();
@@ -189,13 +224,7 @@ namespace NCast
         public async Task Write(CastMessage message)
         {
             message.SourceId = message.SourceId ?? sourceId;
-            byte[] body = message.ToBytes();
-            byte[] frame = new byte[4 + body.Length];
-            frame[0] = (byte)(body.Length >> 24);
-            frame[1] = (byte)(body.Length >> 16);
-            frame[2] = (byte)(body.Length >> 8);
-            frame[3] = (byte)body.Length;
-            Buffer.BlockCopy(body, 0, frame, 4, body.Length);
+            byte[] frame = message.ToFrame();
             await writeLock.WaitAsync();
             try
             {
@@ -233,13 +262,9 @@ namespace NCast
         {
             try
             {
-                var header = new byte[4];
-                while (ReadExactly(header))
+                CastMessage message;
+                while ((message = CastMessage.ReadFrame(stream)) != null)
                 {
-                    var body = new byte[header[0] << 24 | header[1] << 16 | header[2] << 8 | header[3]];
-                    if (!ReadExactly(body))
-                        break;
-                    var message = CastMessage.FromBytes(body);
                     var args = new ChromecastSSLClientDataReceivedArgs(message);
                     if (message.Namespace == CastNamespaces.Heartbeat && message.GetJsonType() == "PING")
                         Send(MessageFactory.Heartbeat("PONG"));
@@ -251,18 +276,6 @@ namespace NCast
             }
             catch (IOException) { }
             catch (ObjectDisposedException) { }
-        }
-
-        bool ReadExactly(byte[] buffer)
-        {
-            for (int read = 0; read < buffer.Length;)
-            {
-                int count = stream.Read(buffer, read, buffer.Length - read);
-                if (count == 0)
-                    return false;
-                read += count;
-            }
-            return true;
         }
     }
 }
