@@ -141,7 +141,7 @@ namespace ValmeTec.Tests
 
             TestSupport.WaitUntil(() => onScreen.SelectedDevice != null, "the window device is found");
             Assert.That(onScreen.SelectedDevice.DeviceType, Is.EqualTo(PlaybackDeviceType.IntegratedWindow));
-            Assert.That(onScreen.SelectedDevice.WpfPlayer, Is.SameAs(player));
+            Assert.That((object)onScreen.SelectedDevice.WpfPlayer, Is.SameAs((object)player));
         }
 
         [Test]
