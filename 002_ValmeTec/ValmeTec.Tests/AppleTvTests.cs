@@ -161,7 +161,6 @@ namespace ValmeTec.Tests
         public AddressProtocol AddressProtocol => AddressProtocol.IPv4;
         public ITxtRecord TxtRecord => this;
         public IPHostEntry HostEntry => new IPHostEntry { AddressList = new[] { IPAddress.Loopback } };
-        public short Port => 7000;
         public event ServiceResolvedEventHandler Resolved;
 
         public TxtRecordItem this[string key] => key == txtKey ? new TxtRecordItem(key, System.Text.Encoding.UTF8.GetBytes(txtValue)) : null;

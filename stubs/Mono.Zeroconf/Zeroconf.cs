@@ -1,7 +1,7 @@
 /*
  * Replacement for Mono.Zeroconf (not served here), with only the members the program calls. A
  * ServiceBrowser browses one DNS-SD service type and resolves each instance it finds into its
- * name, TXT record, host addresses and port. The mDNS work is handed on to Makaretu.Dns.Multicast.
+ * name, TXT record and host addresses. The mDNS work is handed on to Makaretu.Dns.Multicast.
  */
 using System;
 using System.Collections;
@@ -35,7 +35,6 @@ namespace Mono.Zeroconf
         public TxtRecordItem(string key, byte[] valueRaw) { Key = key; ValueRaw = valueRaw; }
         public string Key { get; }
         public byte[] ValueRaw { get; }
-        public string ValueString => Encoding.UTF8.GetString(ValueRaw);
     }
 
     public interface ITxtRecord
@@ -49,7 +48,6 @@ namespace Mono.Zeroconf
         AddressProtocol AddressProtocol { get; }
         ITxtRecord TxtRecord { get; }
         IPHostEntry HostEntry { get; }
-        short Port { get; }
         event ServiceResolvedEventHandler Resolved;
         void Resolve();
     }
@@ -90,7 +88,6 @@ namespace Mono.Zeroconf
         public AddressProtocol AddressProtocol => AddressProtocol.IPv4;
         public ITxtRecord TxtRecord { get; private set; }
         public IPHostEntry HostEntry { get; private set; }
-        public short Port { get; private set; }
         public event ServiceResolvedEventHandler Resolved;
 
         public void Resolve()
@@ -124,7 +121,6 @@ namespace Mono.Zeroconf
                 }
                 isResolved = true;
                 TxtRecord = new TxtRecord(txt.Strings);
-                Port = (short)srv.Port;
                 HostEntry = new IPHostEntry { HostName = srv.Target.ToString(), AddressList = addresses };
             }
             Detach();

@@ -243,12 +243,6 @@ namespace NCast
             heartbeat = new Timer(state => Send(MessageFactory.Heartbeat("PING")), null, 0, 5000);
         }
 
-        public void Close()
-        {
-            heartbeat?.Dispose();
-            tcpClient?.Close();
-        }
-
         void Send(CastMessage message)
         {
             try

@@ -87,8 +87,6 @@ namespace NCast.Devices.Chromecast.Entities.Response
 {
     public class ApplicationStatus
     {
-        public string AppId { get; set; }
-        public string DisplayName { get; set; }
         public string SessionId { get; set; }
         public string TransportId { get; set; }
     }
@@ -105,7 +103,6 @@ namespace NCast.Devices.Chromecast.Entities.Response
 
     public class MediaInformation
     {
-        public string ContentId { get; set; }
         public double Duration { get; set; }
     }
 

@@ -19,11 +19,9 @@ namespace Portable.Licensing
     {
         internal Customer(XElement element)
         {
-            Name = (string)element?.Element("Name");
             Email = (string)element?.Element("Email");
         }
 
-        public string Name { get; }
         public string Email { get; }
     }
 
@@ -82,7 +80,6 @@ namespace Portable.Licensing.Validation
     public interface IValidationFailure
     {
         string Message { get; }
-        string HowToResolve { get; }
     }
 
     public interface IStartValidationChain
@@ -97,8 +94,7 @@ namespace Portable.Licensing.Validation
 
     class InvalidSignatureValidationFailure : IValidationFailure
     {
-        public string Message => "License signature validation error!";
-        public string HowToResolve => "The license signature and data does not match. This usually happens when a license file is corrupted or has been altered.";
+        public string Message => "The license signature and data do not match.";
     }
 
     class ValidationChain : IStartValidationChain, IValidationChain

@@ -29,7 +29,6 @@ namespace Squirrel
 
         public string SHA1 { get; private set; }
         public string Filename { get; private set; }
-        public long Filesize { get; private set; }
         public Version Version { get; private set; }
 
         public static ReleaseEntry ParseReleaseEntry(string line)
@@ -42,7 +41,6 @@ namespace Squirrel
             {
                 SHA1 = entry.Groups[1].Value.ToUpperInvariant(),
                 Filename = entry.Groups[2].Value,
-                Filesize = long.Parse(entry.Groups[3].Value),
                 Version = Version.Parse(version.Groups[1].Value),
             };
         }
@@ -69,7 +67,6 @@ namespace Squirrel
 
     public class UpdateInfo
     {
-        public Version CurrentlyInstalledVersion { get; internal set; }
         public List<ReleaseEntry> ReleasesToApply { get; internal set; }
     }
 
@@ -108,7 +105,6 @@ namespace Squirrel
             var current = RunningVersion;
             return new UpdateInfo
             {
-                CurrentlyInstalledVersion = current,
                 ReleasesToApply = releases.Split('\n')
                     .Select(ReleaseEntry.ParseReleaseEntry)
                     .Where(e => e != null && e.Filename.EndsWith("-full.nupkg", StringComparison.OrdinalIgnoreCase) && e.Version > current)

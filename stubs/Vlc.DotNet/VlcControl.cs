@@ -80,7 +80,6 @@ namespace Vlc.DotNet.Wpf
             set { media = value; Position = 0; }
         }
 
-        public bool IsPlaying { get; private set; }
         public bool IsSeekable => media != null;
         public float Position { get; set; }
         public TimeSpan Duration { get; set; }
@@ -93,7 +92,6 @@ namespace Vlc.DotNet.Wpf
         {
             if (media == null)
                 return;
-            IsPlaying = true;
             Task.Run(() =>
             {
                 Buffering?.Invoke(this, new VlcEventArgs<float>(100));
@@ -103,13 +101,11 @@ namespace Vlc.DotNet.Wpf
 
         public void Pause()
         {
-            IsPlaying = false;
             Task.Run(() => Paused?.Invoke(this, new VlcEventArgs<EventArgs>(EventArgs.Empty)));
         }
 
         public void Stop()
         {
-            IsPlaying = false;
             Position = 0;
         }
     }

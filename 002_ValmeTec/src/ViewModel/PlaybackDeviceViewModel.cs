@@ -15,7 +15,5 @@ namespace ValmeTec.ViewModel
         public PlaybackDevice PlaybackDevice { get; }
 
         public string Name => PlaybackDevice.Name;
-
-        public string DeviceTypeName => PlaybackDevice.DeviceType.ToUserReadableString();
     }
 }
