@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Reflection;
+using System.Threading;
 using CastStandIn;
 using NUnit.Framework;
 using ValmeTec.Devices;
@@ -77,6 +78,43 @@ namespace ValmeTec.Tests
                 System.Threading.Thread.Sleep(2500);
                 Assert.That(controller.CurrentPlaylistIndex, Is.EqualTo(1));
             }
+        }
+
+        [Test]
+        public void StoppedWhileConnectingDoesNothingMoreAndTheNextPlayWorks()
+        {
+            using (var receiver = new CastReceiver(IPAddress.Loopback, 8009))
+            {
+                receiver.Start();
+                AddChromecast("Study", "cast-03");
+                var items = AddFiles(1);
+
+                // Start is async void: what it throws goes to the caller's context, as the
+                // window's dispatcher would get it.
+                var context = new CatchingContext();
+                SynchronizationContext.SetSynchronizationContext(context);
+                controller.StartPlaying(items[0].Guid, true);
+                SynchronizationContext.SetSynchronizationContext(null);
+                controller.StopPlayback();
+                TestSupport.WaitUntil(() => receiver.Received.Contains("LAUNCH"), "the connection completes");
+                Thread.Sleep(2000);
+                Assert.That(context.Thrown, Is.Null);
+                Assert.That(receiver.Received, Has.No.Member("GET_STATUS"));
+                Assert.That(StateOf(items[0]), Is.Not.EqualTo(PlaybackState.Playing));
+
+                controller.StartPlaying(items[0].Guid, true);
+                TestSupport.WaitUntil(() => receiver.Received.Contains("GET_STATUS"), "the Chromecast is polled");
+                TestSupport.PlayFromPosition(controller, 0);
+                TestSupport.WaitUntil(() => StateOf(items[0]) == PlaybackState.Playing, "the Chromecast plays");
+            }
+        }
+
+        class CatchingContext : SynchronizationContext
+        {
+            public Exception Thrown;
+
+            public override void Post(SendOrPostCallback callback, object state) =>
+                ThreadPool.QueueUserWorkItem(_ => { try { callback(state); } catch (Exception e) { Thrown = e; } });
         }
 
         [Test]

@@ -28,6 +28,8 @@ namespace ValmeTec.Tests
             Assert.Throws<ApplicationException>(() => controller.AttemptActivation("===== LICENSE BEGIN =====\n" + unsigned + "\n===== LICENSE END ====="));
             Assert.That(controller.IsLicensed, Is.False);
             Assert.That(controller.LicensedTo, Is.Empty);
+            // The key the signature is checked against is found, and blank.
+            Assert.That(ValmeTec.Properties.Resources.LicensingPublicKey, Is.Empty);
         }
     }
 

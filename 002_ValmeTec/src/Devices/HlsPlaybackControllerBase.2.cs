@@ -136,6 +136,10 @@ namespace ValmeTec.Devices
                 return;
             }
 
+            // Stopped while it connected: nothing more to do.
+            if (_isStopping)
+                return;
+
             _playbackStatePoller.Start();
             _playbackWatchdog.Start();
 
