@@ -138,12 +138,14 @@ namespace Mono.Zeroconf
         readonly Dictionary<DomainName, BrowseService> services = new Dictionary<DomainName, BrowseService>();
         MulticastService mdns;
         ServiceDiscovery discovery;
+        DomainName serviceType;
 
         public event ServiceBrowseEventHandler ServiceAdded;
         public event ServiceBrowseEventHandler ServiceRemoved;
 
         public void Browse(uint interfaceIndex, AddressProtocol addressProtocol, string regtype, string domain)
         {
+            serviceType = DomainName.Join(regtype, domain);
             mdns = new MulticastService();
             discovery = new ServiceDiscovery(mdns);
             discovery.ServiceInstanceDiscovered += OnDiscovered;
@@ -157,7 +159,7 @@ namespace Mono.Zeroconf
             BrowseService service;
             lock (services)
             {
-                if (services.ContainsKey(e.ServiceInstanceName))
+                if (e.ServiceInstanceName.Parent() != serviceType || services.ContainsKey(e.ServiceInstanceName))
                     return;
                 service = new BrowseService(mdns, e.ServiceInstanceName);
                 services[e.ServiceInstanceName] = service;
