@@ -52,8 +52,9 @@ namespace ValmeTec.Tests
         {
             string package = Path.Combine(feed, "ValmeTec-" + version + "-full.nupkg");
             using (var archive = ZipFile.Open(package, ZipArchiveMode.Create))
-            using (var writer = new StreamWriter(archive.CreateEntry("lib/net48/ValmeTec.exe").Open()))
-                writer.Write("program " + version);
+                foreach (string file in new[] { "ValmeTec.exe", "Binaries/ffmpeg.exe" })
+                    using (var writer = new StreamWriter(archive.CreateEntry("lib/net48/" + file).Open()))
+                        writer.Write(file + " " + version);
             string sha1;
             using (var hash = SHA1.Create())
                 sha1 = BitConverter.ToString(hash.ComputeHash(File.ReadAllBytes(package))).Replace("-", "");
@@ -75,14 +76,15 @@ namespace ValmeTec.Tests
         }
 
         [Test]
-        public void ANewerReleaseInTheFeedIsFoundAndDownloaded()
+        public void ANewerReleaseInTheFeedIsFoundDownloadedAndApplied()
         {
             AddRelease("0.0.1");
             AddRelease("999.0.0");
 
-            Assert.That(CheckFeed(), Is.EqualTo(new[] { "UpdatesDownloaded", "999.0.0" }));
-            string downloaded = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ValmeTec", "packages", "ValmeTec-999.0.0-full.nupkg");
-            Assert.That(File.Exists(downloaded), Is.True);
+            Assert.That(CheckFeed(), Is.EqualTo(new[] { "UpdatesDownloaded", "999.0.0", "UpdatesApplied" }));
+            string root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ValmeTec");
+            Assert.That(File.Exists(Path.Combine(root, "packages", "ValmeTec-999.0.0-full.nupkg")), Is.True);
+            Assert.That(File.ReadAllText(Path.Combine(root, "app-999.0.0", "Binaries", "ffmpeg.exe")), Is.EqualTo("Binaries/ffmpeg.exe 999.0.0"));
         }
 
         [Test]

@@ -3,7 +3,8 @@
  * feed is a folder or an http(s) URL holding a RELEASES file, one "SHA1 filename size" line per
  * package, and the package files (zip archives named <app>-<version>-full.nupkg). Releases newer
  * than the running program are downloaded into <LocalAppData>\<app>\packages, checked against
- * their SHA1, and the newest is unpacked into <LocalAppData>\<app>\app-<version>.
+ * their SHA1, and the newest package's lib/<framework>/ tree is unpacked into
+ * <LocalAppData>\<app>\app-<version>. Shortcuts are made by the Windows shell (WScript.Shell).
  */
 using System;
 using System.Collections.Generic;
@@ -156,8 +157,9 @@ namespace Squirrel
                 {
                     foreach (var entry in archive.Entries.Where(e => e.FullName.StartsWith("lib/") && e.Name.Length > 0))
                     {
-                        string target = Path.Combine(appDirectory, Path.GetFileName(entry.FullName));
-                        Directory.CreateDirectory(appDirectory);
+                        // lib/<framework>/ is the program's folder; the folders below it are kept.
+                        string target = Path.Combine(appDirectory, string.Join("/", entry.FullName.Split('/').Skip(2)));
+                        Directory.CreateDirectory(Path.GetDirectoryName(target));
                         entry.ExtractToFile(target, true);
                     }
                 }
@@ -177,11 +179,29 @@ namespace Squirrel
             Process.Start(Path.Combine(newest ?? Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), exeName), arguments ?? "");
         }
 
-        // Desktop and start-menu shortcuts belong to the Windows shell, which is not part of this
-        // replacement: these leave the shell as it is.
-        public void CreateShortcutForThisExe() { }
+        /// <summary>The desktop and start-menu shortcuts, named by the application.</summary>
+        IEnumerable<string> Shortcuts => new[] { Environment.SpecialFolder.DesktopDirectory, Environment.SpecialFolder.Programs }
+            .Select(folder => Path.Combine(Environment.GetFolderPath(folder), applicationName + ".lnk"));
 
-        public void RemoveShortcutForThisExe() { }
+        /// <summary>Makes the shortcuts to the running program with Windows Script Host's shell object.</summary>
+        public void CreateShortcutForThisExe()
+        {
+            string exe = Assembly.GetEntryAssembly().Location;
+            dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
+            foreach (string path in Shortcuts)
+            {
+                dynamic shortcut = shell.CreateShortcut(path);
+                shortcut.TargetPath = exe;
+                shortcut.WorkingDirectory = Path.GetDirectoryName(exe);
+                shortcut.Save();
+            }
+        }
+
+        public void RemoveShortcutForThisExe()
+        {
+            foreach (string path in Shortcuts)
+                File.Delete(path);
+        }
 
         public void Dispose() { }
     }

@@ -4,7 +4,7 @@ using ValmeTec.Logic;
 
 /// <summary>
 /// Checks the release feed given as argument through MainController's update system and prints
-/// the status and the versions it found.
+/// the status and the versions it found; applies a downloaded update and prints the status again.
 /// </summary>
 static class UpdateCheck
 {
@@ -16,6 +16,13 @@ static class UpdateCheck
         Console.WriteLine(controller.SoftwareUpdateStatus);
         foreach (var release in controller.AvailableSoftwareUpdates ?? new System.Collections.Generic.List<Squirrel.ReleaseEntry>())
             Console.WriteLine(release.Version);
+        if (controller.SoftwareUpdateStatus == ValmeTec.ViewModel.SoftwareUpdateStatus.UpdatesDownloaded)
+        {
+            controller.ApplySoftwareUpdate();
+            for (int i = 0; i < 400 && controller.SoftwareUpdateStatus != ValmeTec.ViewModel.SoftwareUpdateStatus.UpdatesApplied; i++)
+                System.Threading.Thread.Sleep(50);
+            Console.WriteLine(controller.SoftwareUpdateStatus);
+        }
         Environment.Exit(0);
     }
 }
