@@ -102,6 +102,18 @@ namespace ValmeTec.Tests
         }
 
         [Test]
+        public void TheTitleBarsRegisterButtonShowsTheUnlicensedScreen()
+        {
+            var changed = new System.Collections.Generic.List<string>();
+            viewModel.PropertyChanged += (sender, e) => changed.Add(e.PropertyName);
+
+            // registerSoftwareButton_Click, while the unlicensed screen is not showing.
+            viewModel.ShowPurchaseInstructions();
+            Assert.That(changed, Has.Member(nameof(MainViewModel.ShouldShowUnlicensedScreen)));
+            Assert.That(viewModel.ShouldShowUnlicensedScreen, Is.True);
+        }
+
+        [Test]
         public void PlayWithAnEmptyPlaylistDoesNothing()
         {
             viewModel.SelectedDevice = AddDevice("tv", 1);

@@ -106,6 +106,11 @@ namespace ValmeTec
 				VisualStateManager.GoToElementState(LayoutRoot, viewModel.IsBuyScreenShowing ? this.buyScreenShownState.Name : this.buyScreenHiddenState.Name, true);
 			} else if(e.PropertyName == "LicensedTo") {
 				Utils.UIAction.BeginInvoke(() => LicensedToAnimFinished());
+			} else if(e.PropertyName == "IsVideoPlayingOnExternalDisplay") {
+				// Nothing plays, or a remote device does: the window's player shows nothing.
+				if(viewModel.IsVideoPlayingOnExternalDisplay || viewModel.CurrentMediaItemDescription == null) {
+					TurnOffVLCRendering();
+				}
 			}
 		}
 
@@ -197,6 +202,7 @@ namespace ValmeTec
 		}
 
 		private void Player_Playing(VlcControl sender, Vlc.DotNet.Core.VlcEventArgs<EventArgs> e) {
+			Dispatcher.BeginInvoke((Action)TurnOnVLCRendering);
 			UpdateVLCAspectRatio();
 		}
 

@@ -516,6 +516,7 @@ namespace ValmeTec.ViewModel
             set { Set(nameof(IsPlaylistShowing), ref _isPlaylistShowing, value); }
         }
 
+        [DependentProperties(new[] { nameof(ShouldShowUnlicensedScreen) })]
         public bool IsBuyScreenShowing
         {
             get { return _isBuyScreenShowing; }
