@@ -94,4 +94,27 @@ namespace ValmeTec.Tests
             Assert.That(CheckFeed(), Is.EqualTo(new[] { "NoUpdates" }));
         }
     }
+
+    [TestFixture]
+    public class DeviceDiscoveryTests
+    {
+        /// <summary>
+        /// Multicast does not run on this machine's loopback: DeviceDiscovery.exe runs in a private
+        /// network namespace with an interface of its own, and no packet leaves it.
+        /// </summary>
+        [Test]
+        public void EachDetectorFindsOnlyItsKindAndADepartingChromecastLeavesTheAppleTvOfTheSameName()
+        {
+            string helper = Path.Combine(TestContext.CurrentContext.TestDirectory, "../../../DeviceDiscovery/bin/Debug/net48/DeviceDiscovery.exe");
+            string network = "mount -t sysfs sysfs /sys && ip link set lo up && ip link add v0 type veth peer name v1 && ip link set v0 up && ip link set v1 up" +
+                " && ip addr add 10.9.0.1/24 dev v0 && ip route add 224.0.0.0/4 dev v0";
+            var run = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("unshare", "-n -m sh -c '" + network + " && mono \"" + helper + "\" 10.9.0.1'")
+                { UseShellExecute = false, RedirectStandardOutput = true });
+            string output = run.StandardOutput.ReadToEnd();
+            run.WaitForExit();
+
+            Assert.That(output.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries),
+                Is.EqualTo(new[] { "AppleTv Den", "Chromecast Den", "--", "AppleTv Den" }));
+        }
+    }
 }
