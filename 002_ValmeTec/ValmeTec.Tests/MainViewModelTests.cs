@@ -114,6 +114,17 @@ namespace ValmeTec.Tests
         }
 
         [Test]
+        public void TheImportLicenceFileButtonAsksTheWindowForAFileAndShowsTheBuyScreen()
+        {
+            int requests = 0;
+            viewModel.OnBuyLicenseUserInterfaceRequested += () => requests++;
+
+            viewModel.BuyLicenseCommand.Execute(null);
+            Assert.That(requests, Is.EqualTo(1));
+            Assert.That(viewModel.ShouldShowUnlicensedScreen, Is.True);
+        }
+
+        [Test]
         public void PlayWithAnEmptyPlaylistDoesNothing()
         {
             viewModel.SelectedDevice = AddDevice("tv", 1);

@@ -20,6 +20,8 @@ namespace ValmeTec.Utils {
 			InitializeComponent();
 			updateReadoutTimer = new System.Timers.Timer(1000) { AutoReset = false };
 			updateReadoutTimer.Elapsed += updateReadoutTimer_Elapsed;
+			pauseButton.Click += pauseButton_Click;
+			unpauseButton.Click += unpauseButton_Click;
 		}
 
 		// Event handlers.
@@ -44,6 +46,16 @@ namespace ValmeTec.Utils {
 			updateReadoutTimer.Start();
 		}
 		
+		[MethodImpl(MethodImplOptions.NoInlining)] // Make good on our promise for obfuscation.
+		void pauseButton_Click (object sender, RoutedEventArgs e) {
+			updateReadoutTimer.Stop();
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)] // Make good on our promise for obfuscation.
+		void unpauseButton_Click (object sender, RoutedEventArgs e) {
+			updateReadoutTimer.Start();
+		}
+
 		[MethodImpl(MethodImplOptions.NoInlining)] // Make good on our promise for obfuscation.
 		void copyToClipboardButton_Click (object sender, RoutedEventArgs e) {
 			Clipboard.SetText("==========================\r\nValmeTec Statistics\r\n==========================\r\n" + statsReadoutText.Text);
