@@ -91,6 +91,34 @@ namespace ValmeTec.Tests
         }
 
         [Test]
+        public void AnEventThatArrivesInPartsIsReadWhole()
+        {
+            var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var events = new Messaging.ReverseHttpClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+            string received = null;
+            events.MessageReceived += body => received = received ?? body;
+            using (var appleTv = listener.AcceptTcpClient())
+            {
+                var connecting = System.Threading.Tasks.Task.Run(() => events.Connect());
+                var stream = appleTv.GetStream();
+                var request = new System.IO.StreamReader(stream);
+                while (request.ReadLine() != "") { }
+                void Send(string text) => stream.Write(System.Text.Encoding.ASCII.GetBytes(text), 0, text.Length);
+                Send("HTTP/1.1 101 Switching Protocols\r\nUpgrade: PTTH/1.0\r\nConnection: Upgrade\r\n\r\n");
+                connecting.Wait();
+
+                Send("POST /event HTTP/1.1\r\nContent-Length: 23\r\n\r\n<plist>");
+                System.Threading.Thread.Sleep(300);
+                Send("stopped</plist>\n");
+                TestSupport.WaitUntil(() => received != null, "the event is received");
+                Assert.That(received, Is.EqualTo("<plist>stopped</plist>\n"));
+                events.Stop();
+            }
+            listener.Stop();
+        }
+
+        [Test]
         public void AnUnknownPathGetsTheWebServersNotFoundPage()
         {
             TestSupport.ConfigureWebServer();

@@ -47,6 +47,8 @@ namespace ValmeTec.Tests
                 Assert.That(blade.GetChunkData("/nonexistent/missing.mp4", 0), Is.Empty);
             }
             Assert.That(new MediaItem(new Uri("file:///nonexistent/missing.mp4")).Duration, Is.EqualTo(TimeSpan.MaxValue));
+            // A blade that never cut a chunk has no ffmpeg run to end.
+            Assert.DoesNotThrow(() => new VideoSegmentBladeFactory("ultrafast", 5, 720).CreateNewBlade().Dispose());
         }
 
         [Test]

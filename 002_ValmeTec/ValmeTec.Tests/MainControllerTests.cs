@@ -50,6 +50,7 @@ namespace ValmeTec.Tests
         [Test]
         public void PlaysPausesResumesAndAdvancesOnceWhenAnItemFinishes()
         {
+            Assert.That(controller.StreamingProblems, Is.Empty);
             AddDevice("tv", 1);
             var items = AddFiles(3);
             controller.StartPlaying(items[0].Guid, true);
@@ -102,6 +103,18 @@ namespace ValmeTec.Tests
             controller.MoveToNextMediaItem();
             Assert.That(StateOf(items[1]), Is.EqualTo(PlaybackState.Playing));
             Assert.That(controller.CurrentPlaylistIndex, Is.EqualTo(0));
+        }
+
+        [Test]
+        public void RemovingAnItemBeforeThePlayingOneKeepsTheNextItemNext()
+        {
+            AddDevice("tv", 1);
+            var items = AddFiles(3);
+            controller.StartPlaying(1);
+            controller.RemoveMediaItem(items[0].Guid);
+            Assert.That(controller.CurrentPlaylistIndex, Is.EqualTo(0));
+            controller.MoveToNextMediaItem();
+            Assert.That(StateOf(items[2]), Is.EqualTo(PlaybackState.Playing));
         }
 
         [Test]

@@ -79,7 +79,7 @@ namespace ValmeTec
 		}
 
 		void LicensedToAnimFinishing(object e, EventArgs i) {
-			licensedToAnimation.Completed -= LicensedToAnimFinishing;
+			licensedToAnimation.Changed -= LicensedToAnimFinishing;
 			licensedToAnimation.Stop(this);
 			licensedToAnimation = null;
 		}

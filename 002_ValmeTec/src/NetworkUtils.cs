@@ -15,6 +15,8 @@ namespace ValmeTec
         public const string LocalhostString = "localhost";
 
         private static Lazy<string> myIpAddress;
+        // The remote address that myIpAddress was chosen for.
+        private static IPAddress myIpAddressRemote;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void Initialise()
@@ -45,12 +47,13 @@ namespace ValmeTec
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static string GetMyIpAddress(IPAddress remoteIpAddress)
         {
-            if (myIpAddress == null)
+            if (myIpAddress == null || !Equals(myIpAddressRemote, remoteIpAddress))
             {
                 var settingsIpAddress = new Lazy<string>(() => OnGetMyIpAddress(remoteIpAddress));
 
                 // In theory, this could be accessed from multiple threads at once? so... yeah?
                 myIpAddress = settingsIpAddress;
+                myIpAddressRemote = remoteIpAddress;
             }
 
             return myIpAddress.Value;

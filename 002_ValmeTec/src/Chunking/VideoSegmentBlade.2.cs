@@ -68,6 +68,8 @@ namespace ValmeTec.Chunking
 
 		public void Dispose()
         {
+            if (_ffmpegProcess == null)
+                return;
             _ffmpegProcess.Close();
             _ffmpegProcess.Dispose();
         }

@@ -358,12 +358,17 @@ namespace ValmeTec.Devices
             {
                 Devel.LogInfo("Could not play video. Waiting on WebServer to come up.");
 
-                while (WebServer.Instance.IsWaitingUser)
+                // Waits off the state lock, so pause, resume and stop are taken meanwhile.
+                Task.Run(() =>
                 {
-                    System.Threading.Thread.Sleep(1000);
-                }
+                    while (WebServer.Instance.IsWaitingUser)
+                    {
+                        System.Threading.Thread.Sleep(1000);
+                    }
 
-                updateDesiredState(PlaybackState.Playing);
+                    if (!_isStopping)
+                        updateDesiredState(PlaybackState.Playing);
+                });
             }
         }
 

@@ -59,16 +59,23 @@ namespace ValmeTec.Devices
 				this.player.Source = this._mediaItem.FileUri;
 				this.player.Play();
 
-				if (playbackPosition > 0)
+				// The duration is known once the media has opened: seek then.
+				RoutedEventHandler seekWhenOpened = null;
+				seekWhenOpened = (sender, e) =>
 				{
-					if (this.player.NaturalDuration.HasTimeSpan)
+					this.player.MediaOpened -= seekWhenOpened;
+					if (playbackPosition > 0)
 					{
-						var naturalDuration = this.player.NaturalDuration.TimeSpan;
-						var seekTotalSeconds = naturalDuration.TotalSeconds;
+						if (this.player.NaturalDuration.HasTimeSpan)
+						{
+							var naturalDuration = this.player.NaturalDuration.TimeSpan;
+							var seekTotalSeconds = naturalDuration.TotalSeconds;
 
-						this.player.Position = TimeSpan.FromSeconds(playbackPosition * seekTotalSeconds);
+							this.player.Position = TimeSpan.FromSeconds(playbackPosition * seekTotalSeconds);
+						}
 					}
-				}
+				};
+				this.player.MediaOpened += seekWhenOpened;
 			});
 		}
 

@@ -58,6 +58,7 @@ namespace ValmeTec.Logic
             m_PlaybackDeviceSet = new Dictionary<Guid, PlaybackDevice>();
             m_Playlist = new List<MediaItem>();
             m_SelectedDeviceId = Guid.Empty;
+            m_LatestStreamingProblems = new HashSet<VideoStreamingProblem>();
 
             m_LicenseManager = new LicenseManager();
             m_UpdateSystem = new UpdateSystem(m_LicenseManager, AppConstants.SoftwareUpdatesUri);
@@ -730,6 +731,9 @@ namespace ValmeTec.Logic
                 MediaItem mediaItem = m_Playlist.FirstOrDefault(item => item.Guid == mediaItemId);
                 if (mediaItem != null)
                 {
+                    // An item before the current one moves the current one down a place.
+                    if (m_Playlist.IndexOf(mediaItem) < m_CurrentPlaylistIndex)
+                        m_CurrentPlaylistIndex--;
                     m_Playlist.Remove(mediaItem);
                     Task.Run((Action)OnPlaylistChanged_Invoke);
                 }
@@ -936,8 +940,11 @@ namespace ValmeTec.Logic
         {
             ValmeTec.Utils.DispatcherHelper.UIDispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, (Action)(() =>
             {
-                Stop();
-                Advance();
+                lock (m_LockObject)
+                {
+                    Stop();
+                    Advance();
+                }
             }));
             ValmeTec.Utils.DispatcherHelper.UIDispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, (Action)(() => OnPlaylistChanged_Invoke()));
         }

@@ -126,7 +126,7 @@ namespace ValmeTec.Logic
 
         public async void UpdateNow()
         {
-            if (_status == SoftwareUpdateStatus.UpdatesAvailable)
+            if (_status == SoftwareUpdateStatus.UpdatesAvailable || _status == SoftwareUpdateStatus.UpdatesDownloaded)
             {
                 if (_isUpdateOutsideMaintenancePeriod)
                 {

@@ -1,6 +1,7 @@
 using System;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using ValmeTec;
 
@@ -9,12 +10,16 @@ namespace Messaging
     internal class ReverseHttpClient
     {
         private TcpClient _tcpClient;
+        private readonly string _host;
+        private readonly int _port;
         private bool _isHttpStreamOpen;
         private Task _task;
         public event Action<string> MessageReceived;
 
         public ReverseHttpClient(string host, int port)
         {
+            _host = host;
+            _port = port;
             _tcpClient = new TcpClient(host, port);
             _isHttpStreamOpen = true;
         }
@@ -74,7 +79,17 @@ namespace Messaging
                 {
                     if (!_tcpClient.Connected && _isHttpStreamOpen)
                     {
-                        OpenReverseHttp();
+                        // A dropped connection is opened anew; the reader it starts takes over.
+                        try
+                        {
+                            _tcpClient = new TcpClient(_host, _port);
+                            OpenReverseHttp();
+                        }
+                        catch (Exception e)
+                        {
+                            Devel.LogWarning(e, "Could not open the reverse HTTP connection again.");
+                        }
+                        break;
                     }
                 }
                 System.Threading.Thread.Sleep(50);
@@ -111,6 +126,16 @@ namespace Messaging
 
         public static object syncLock = new object();
 
+        // The head has ended, and so has the body its Content-Length gives.
+        private static bool IsWholeMessage(string message)
+        {
+            int headEnd = message.IndexOf("\r\n\r\n", StringComparison.Ordinal);
+            if (headEnd < 0)
+                return false;
+            var length = Regex.Match(message.Substring(0, headEnd), @"Content-Length:\s*(\d+)", RegexOptions.IgnoreCase);
+            return !length.Success || Encoding.ASCII.GetByteCount(message) - headEnd - 4 >= int.Parse(length.Groups[1].Value);
+        }
+
         private string ReadFromStream()
         {
             var stream = _tcpClient.GetStream();
@@ -125,11 +150,18 @@ namespace Messaging
             {
                 System.Threading.Monitor.Enter(syncLock);
 
-                while (stream.DataAvailable)
+                // A message can arrive in several parts: read on until all of it is in.
+                while (true)
                 {
-                    var bytesReceived = stream.Read(receivedBytes, 0, receivedBytes.Length);
+                    while (stream.DataAvailable)
+                    {
+                        var bytesReceived = stream.Read(receivedBytes, 0, receivedBytes.Length);
 
-                    stringBuilder.Append(Encoding.ASCII.GetString(receivedBytes, 0, bytesReceived));
+                        stringBuilder.Append(Encoding.ASCII.GetString(receivedBytes, 0, bytesReceived));
+                    }
+                    if (IsWholeMessage(stringBuilder.ToString()))
+                        break;
+                    System.Threading.Thread.Sleep(50);
                 }
 
                 return stringBuilder.ToString();

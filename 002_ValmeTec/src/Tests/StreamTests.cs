@@ -55,6 +55,23 @@ namespace ValmeTec.Tests
         }
 
         [Test]
+        public void Test_ReadLeftoversHoldingTheSeperator()
+        {
+            var separator = "!!!EOS!!!\n";
+            var leftovers = Encoding.ASCII.GetBytes("abc!!!EOS!!!\nde");
+            byte[] metaData; byte[] sdp;
+
+            StreamReadHelper.ReadUntilSeparator(new MemoryStream(Encoding.ASCII.GetBytes("fg")), separator, 16, leftovers, out metaData, out sdp);
+            Assert.AreEqual("abc", Encoding.ASCII.GetString(metaData));
+            Assert.AreEqual("defg", Encoding.ASCII.GetString(sdp));
+
+            // At the end of the stream too.
+            StreamReadHelper.ReadUntilSeparator(new MemoryStream(), separator, 16, leftovers, out metaData, out sdp);
+            Assert.AreEqual("abc", Encoding.ASCII.GetString(metaData));
+            Assert.AreEqual("de", Encoding.ASCII.GetString(sdp));
+        }
+
+        [Test]
         public void Test_ReadStreamSeperatorInDifferentBuffers()
         {
             var expectedMetaDataStr = "glaokefKOWEfpkwefplSDFPlspakgopgodkfgpdofgkopagwkogawpfgoss";

@@ -47,7 +47,8 @@ namespace ValmeTec.Utils
             {
                 var buffer = reader.ReadBytes(bufferSize);
 
-                if (buffer.Length == 0)
+                // At the end of the stream, leftovers that hold the separator are still split at it.
+                if (buffer.Length == 0 && GetSeparatorPosition(separator, buffer, byteList.LastOrDefault()) == int.MinValue)
                 {
                     bytesBeforeSeparator = CombineBytes(byteList);
                     return true;
@@ -79,7 +80,10 @@ namespace ValmeTec.Utils
 
                 int remove = pos + separator.Length;
 
-                bytesAfterSeparator = WeakSubArray(buffer, remove, buffer.Length - remove);
+                // A separator that ends inside the previous bytes leaves the rest of them to go on.
+                bytesAfterSeparator = remove < 0
+                    ? latestBuffer.Skip(latestBuffer.Length + remove).Concat(buffer).ToArray()
+                    : WeakSubArray(buffer, remove, buffer.Length - remove);
 
                 bytesBeforeSeparator = CombineBytes(byteList);
 

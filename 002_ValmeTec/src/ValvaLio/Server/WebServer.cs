@@ -179,10 +179,12 @@ namespace ValvaLio.Server
 		//Return the last time an endpoint was hit
 		public DateTime GetLastRequestTimeUtcForEndpoint(string endpointRegex)
 		{
-			if (!endpointLastRequestDateTimes.ContainsKey (endpointRegex))
-				return DateTime.MaxValue;
+			lock (endpointLastRequestDateTimes) {
+				if (!endpointLastRequestDateTimes.ContainsKey (endpointRegex))
+					return DateTime.MaxValue;
 
-			return endpointLastRequestDateTimes [endpointRegex];
+				return endpointLastRequestDateTimes [endpointRegex];
+			}
 		}
 
 		//Process a full request
@@ -198,7 +200,8 @@ namespace ValvaLio.Server
 				//Find a matching endpoint and call it's function
 				string endpoint = findRegexThatMatchesOnString(request.Request.RawUrl, endpoints.Keys.ToList());
 				if (endpoint != null) {
-					endpointLastRequestDateTimes [endpoint] = DateTime.UtcNow;
+					lock (endpointLastRequestDateTimes)
+						endpointLastRequestDateTimes [endpoint] = DateTime.UtcNow;
 					WebRequestReceivedDelegate handler = endpoints [endpoint];
 					data = handler (request, Regex.Matches (request.Request.RawUrl, endpoint));
 				} else {
