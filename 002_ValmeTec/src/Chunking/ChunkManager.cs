@@ -52,7 +52,7 @@ namespace ValmeTec.Chunking
 			var someProcessors = _processors.Where(k => k.Key.ItemId == key.ItemId && k.Key.ChunkingStyleName == key.ChunkingStyleName);
 			foreach (var item in someProcessors)
 			{
-				byte[] chunkData = item.Value.Blade.Seek(key.ChunkNumber, key.ActiveTracks);
+				byte[] chunkData = item.Value.Blade.GetChunkData(key.ItemId, key.ChunkNumber, key.ActiveTracks);
 				if (chunkData == null) continue;
 				result = chunkData;
 				break;

@@ -129,9 +129,8 @@ namespace ValmeTec.Devices
 
         public override async Task<bool> ConnectToDevice()
         {
-            // The base connection result is awaited but ignored, so this always returns true.
-            await base.ConnectToDevice();
-            return true;
+            // The base connection's result is this one's.
+            return await base.ConnectToDevice();
         }
 
         protected override void waitForPlaybackToStart()

@@ -1,5 +1,5 @@
 /*
- * Builds a Chromecast playback device from each resolved multicast service, using the "id" TXT
+ * Builds a Chromecast playback device from each resolved multicast service, using the "md" TXT
  * record to tell audio-only models from video ones and attaching the Rx and Tx ports from
  * Belranex.Services.
  */
@@ -21,12 +21,12 @@ namespace ValmeTec.Devices
 
             // defaults (in case of invalid response packets)
             var nicName = "Chromecast.";
-            // Starts as the video model; only the id check below can change it.
+            // Starts as the video model; only the model check below can change it.
             var chromecastType = HardwareType.ChromeCast;
             var id = GetDeviceId(args.Service.TxtRecord);
 
             // parse chromecast type from device description
-            if (id.Contains("ca"))
+            if ((args.Service.TxtRecord.GetValueString("md") ?? "").Contains("Audio"))
                 chromecastType = HardwareType.ChromeCastAudio;
             
             // define ports
@@ -37,7 +37,7 @@ namespace ValmeTec.Devices
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private string GetDeviceId(ITxtRecord a)
         {
-            // The "id" value serves as both the device id and the input to the model check.
+            // The "id" value is the device id.
             return (a.GetValueString("id")).ToString();
         }
     }

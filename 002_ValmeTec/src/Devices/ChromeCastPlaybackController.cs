@@ -1,6 +1,6 @@
 /*
  * Drives playback on a cast receiver through the hooks of the base HLS controller. Connecting
- * subscribes to the device's status messages. Each status message launches the custom media player
+ * subscribes to the device's status messages. The first status message launches the custom media player
  * app, stores its controller and attaches a handler. That handler copies a pause on the receiver
  * into the local player and signals the ready event. waitForPlaybackToStart blocks on that event
  * while no controller or media exists yet. Seek, load, pause and resume all go through the stored
@@ -35,10 +35,19 @@ namespace ValmeTec.Devices
         /// </summary>
         private readonly ManualResetEvent _mediaPlayerIsReady =
             new ManualResetEvent(false);
+        private bool _isDisposed;
 
         public override void Dispose()
         {
-            _mediaPlayerIsReady.Dispose();
+            // The device's status messages no longer reach this controller, nor its ready event.
+            var client = GlobalServices.Get<IDiscoveryService>().ConnectedDevice;
+            client.ChromecastStatusReceived -= client_ChromecastStatusReceived;
+            client.ChromecastSslClientDataReceived -= client_ChromecastSslClientDataReceived;
+            lock (_mediaPlayerIsReady)
+            {
+                _isDisposed = true;
+                _mediaPlayerIsReady.Dispose();
+            }
             base.Dispose();
         }
 
@@ -62,7 +71,8 @@ namespace ValmeTec.Devices
                 Logger.Log(Level.Info, "Media controller is null. Waiting for it to initialize.");
                 // Blocks the calling thread until a media status change sets the event, or for at
                 // most five seconds.
-                _mediaPlayerIsReady.WaitOne(TimeSpan.FromSeconds(5));
+                if (!_mediaPlayerIsReady.WaitOne(TimeSpan.FromSeconds(5)))
+                    throw new TimeoutException("No media status arrived from the receiver.");
                 // Resetting makes the next wait block again instead of passing on an earlier
                 // signal.
                 _mediaPlayerIsReady.Reset();
@@ -93,11 +103,13 @@ namespace ValmeTec.Devices
         }
 
         /// <summary>
-        /// Every status message launches the player app again, replaces the stored controller and
-        /// attaches a handler to the new one.
+        /// The first status message launches the player app, stores its controller and attaches a
+        /// handler to it; later ones leave the running app alone.
         /// </summary>
         private async void client_ChromecastStatusReceived(object sender, ChromecastStatus status)
         {
+            if (_chromecastAppMediaPlayerController != null)
+                return;
             _chromecastAppMediaPlayerController = await GlobalServices.Get<IDiscoveryService>().ConnectedDevice.LaunchMediaPlayer();
             _chromecastAppMediaPlayerController.OnMediaStatusChanged +=
                 async (o) =>
@@ -113,7 +125,8 @@ namespace ValmeTec.Devices
 
                         lock (_mediaPlayerIsReady)
                         {
-                            _mediaPlayerIsReady.Set();
+                            if (!_isDisposed)
+                                _mediaPlayerIsReady.Set();
                         }
                     };
         }

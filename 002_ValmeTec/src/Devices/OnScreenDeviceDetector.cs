@@ -21,6 +21,8 @@ namespace ValmeTec.Devices {
             // Skips announcing only when a player exists and is idle; a missing player still
             // announces.
             if (getVlcPlayer() != null && !getVlcPlayer().IsPlaying) return;
+            if (defaultPlaybackDevice == null)
+                defaultPlaybackDevice = new PlaybackDevice("integrated_window", "Window", PlaybackDeviceType.IntegratedWindow, getVlcPlayer(), 0.0);
             DeviceFound(defaultPlaybackDevice);
         }
 

@@ -142,7 +142,8 @@ namespace ValmeTec.Logic
         public async void UpdateNow()
         {
             // This checks the unfiltered ReleasesToApply list from the feed, not updateReleases.
-            if (!this.updates.ReleasesToApply.Any())
+            // There is none before Start has checked the feed, or when that check failed.
+            if (this.updates == null || !this.updates.ReleasesToApply.Any())
             {
                 Logger.LogError(new InvalidOperationException("Called UpdateNow() when no updates are available."), "Software update was attempted when no software updates were available.");
                 SetStatus(SoftwareUpdateStatus.Failed);
@@ -207,10 +208,19 @@ namespace ValmeTec.Logic
 			// Uses Program.SoftwareUpdateUri instead of the constructor's updatesUri, together
 			// with a new manager that is disposed once the await completes. UpdateApp is waited on
 			// a pool thread and falls back to ReportApplyProgress when no callback is given.
-			using (var mgr = new UpdateManager(Program.SoftwareUpdateUri))
+			// A failure is logged and reported as Failed, as UpdateNow does.
+			try
 			{
-                await Task.Run( () =>
-				    mgr.UpdateApp(progress ?? new Action<int>(ReportApplyProgress)).Wait() );
+				using (var mgr = new UpdateManager(Program.SoftwareUpdateUri))
+				{
+	                await Task.Run( () =>
+					    mgr.UpdateApp(progress ?? new Action<int>(ReportApplyProgress)).Wait() );
+				}
+			}
+			catch (Exception ex)
+			{
+				Logger.LogError(ex, "Failed to apply the software update");
+				SetStatus(SoftwareUpdateStatus.Failed);
 			}
 		}
 

@@ -10,7 +10,8 @@ namespace ValmeTec.Types
 {
     public class PlaybackDevice
     {
-        private DateTime _disappearedTime;
+        // A new device is available until it is reported gone.
+        private DateTime _disappearedTime = DateTime.MaxValue;
 
         public Guid Guid { get; }
         public string DeviceIdentity { get; }

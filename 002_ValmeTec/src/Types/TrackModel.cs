@@ -62,14 +62,14 @@ namespace ValmeTec.Types
         {
             // Array.IndexOf uses exact, case-sensitive string equality, so codec "SRT" matches
             // while "srt" or "SubRip" does not. A null CodecName gives -1 and so false.
-            return TrackType == TrackType.SUBTITLE && Array.IndexOf(BurnInSubtitleFormats, CodecName) >= 0;
+            return TrackType == TrackType.Text && Array.IndexOf(BurnInSubtitleFormats, CodecName) >= 0;
         }
 
         public bool isPlainTextSubtitleTrack()
         {
             // The same rule runs against the other list, so "ASS" or "SSA" returns true and "SRT"
             // returns false.
-            return TrackType == TrackType.SUBTITLE && Array.IndexOf(PlainTextSubtitleFormats, CodecName) >= 0;
+            return TrackType == TrackType.Text && Array.IndexOf(PlainTextSubtitleFormats, CodecName) >= 0;
         }
 
         public static string[] BurnInSubtitleFormats

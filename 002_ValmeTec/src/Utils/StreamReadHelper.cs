@@ -60,6 +60,9 @@ namespace ValmeTec.Utils
                         if (separatorBufferIndex == separatorBuffer.Length)
                         {
                            found = true;
+                           // The rest of the leftovers follows the separator.
+                           if (previousStream.Position < previousLeftovers.Length)
+                              bytesAfterSeparator = previousLeftovers.SubArray((int) previousStream.Position, previousLeftovers.Length - (int) previousStream.Position);
                            break;
                         }
                      }
@@ -68,6 +71,7 @@ namespace ValmeTec.Utils
                         // When a partial match fails, the held-back separator bytes were ordinary
                         // data, so they are queued before the current byte: for separator "ab" and
                         // input "ac", both 'a' and 'c' are queued.
+                        // A current byte that begins the separator starts a new match instead.
                         if (separatorBufferIndex > 0)
                         {
                            foreach (byte prevByte in separatorBuffer.SubArray(0, separatorBufferIndex))
@@ -75,7 +79,10 @@ namespace ValmeTec.Utils
                            separatorBufferIndex = 0;
                         }
 
-                        previousBytes.Enqueue((byte) currentByte);
+                        if (currentByte == separatorBuffer[0])
+                           separatorBufferIndex = 1;
+                        else
+                           previousBytes.Enqueue((byte) currentByte);
                      }
                   }
                }
@@ -123,7 +130,10 @@ namespace ValmeTec.Utils
                      separatorBufferIndex = 0;
                   }
 
-                  previousBytes.Enqueue(buffer[i]);
+                  if (buffer[i] == separatorBuffer[0])
+                     separatorBufferIndex = 1;
+                  else
+                     previousBytes.Enqueue(buffer[i]);
                }
             }
          }

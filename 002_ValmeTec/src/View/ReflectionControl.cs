@@ -79,7 +79,7 @@ namespace ValmeTec.View
     /// </summary>
     private static object OnCoerceReflectivity(object sender, object value)
     {
-      return null;
+      return value;
     }
 
     #endregion

@@ -58,9 +58,12 @@ namespace ValmeTec.ViewModel
                     // Within one attribute's list, a name given twice is notified once.
                     if(!calledProperties.Contains(dp))
                     {
-                        RaisePropertyChanged(dp);
+                        // The visited names go on down the walk, so two properties that list
+                        // each other are each notified once.
+                        if (PropertyChanged != null)
+                            PropertyChanged(this, new PropertyChangedEventArgs(dp));
                         calledProperties.Add(dp);
-                        QueuePropertyChanged(dp);
+                        QueuePropertyChanged(dp, calledProperties);
                     }
                 }
             }
