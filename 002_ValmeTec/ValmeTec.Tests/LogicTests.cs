@@ -81,7 +81,8 @@ namespace ValmeTec.Tests
             AddRelease("0.0.1");
             AddRelease("999.0.0");
 
-            Assert.That(CheckFeed(), Is.EqualTo(new[] { "UpdatesDownloaded", "999.0.0", "UpdatesApplied" }));
+            Assert.That(CheckFeed(), Is.EqualTo(new[] { "UpdatesDownloaded", "999.0.0",
+                "The latest version was released outside your subscription period. Please update your subscription to get the latest version.", "UpdatesApplied" }));
             string root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ValmeTec");
             Assert.That(File.Exists(Path.Combine(root, "packages", "ValmeTec-999.0.0-full.nupkg")), Is.True);
             Assert.That(File.ReadAllText(Path.Combine(root, "app-999.0.0", "Binaries", "ffmpeg.exe")), Is.EqualTo("Binaries/ffmpeg.exe 999.0.0"));

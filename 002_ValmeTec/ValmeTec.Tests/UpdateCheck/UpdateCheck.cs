@@ -18,11 +18,28 @@ static class UpdateCheck
             Console.WriteLine(release.Version);
         if (controller.SoftwareUpdateStatus == ValmeTec.ViewModel.SoftwareUpdateStatus.UpdatesDownloaded)
         {
+            // UpdateNow is async void: what it throws goes to the caller's context. Unlicensed,
+            // the update lies outside the maintenance period.
+            var context = new CatchingContext();
+            System.Threading.SynchronizationContext.SetSynchronizationContext(context);
+            controller.UpdateSystem.UpdateNow();
+            System.Threading.SynchronizationContext.SetSynchronizationContext(null);
+            Console.WriteLine(context.Thrown?.Message);
             controller.ApplySoftwareUpdate();
             for (int i = 0; i < 400 && controller.SoftwareUpdateStatus != ValmeTec.ViewModel.SoftwareUpdateStatus.UpdatesApplied; i++)
                 System.Threading.Thread.Sleep(50);
             Console.WriteLine(controller.SoftwareUpdateStatus);
         }
         Environment.Exit(0);
+    }
+
+    class CatchingContext : System.Threading.SynchronizationContext
+    {
+        public Exception Thrown;
+
+        public override void Post(System.Threading.SendOrPostCallback callback, object state)
+        {
+            try { callback(state); } catch (Exception e) { Thrown = e; }
+        }
     }
 }
