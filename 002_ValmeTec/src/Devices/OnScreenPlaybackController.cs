@@ -62,6 +62,9 @@ namespace ValmeTec.Devices {
             if (player.State == Vlc.DotNet.Core.Interops.Signatures.MediaStates.Stopped){
                 player.Play();
             }
+
+            // Resumes where the item was left, as a share of its length like PlaybackPosition.
+            player.Position = (float)playbackPosition;
             
         }
 
@@ -195,7 +198,8 @@ namespace ValmeTec.Devices {
                 return;
             }
 
-            player.Position = (float)playPosition.TotalSeconds;
+            // Position is a share of the media's length.
+            player.Position = (float)(playPosition.TotalSeconds / MediaDuration.TotalSeconds);
         }
 
         /// <summary>
@@ -212,6 +216,7 @@ namespace ValmeTec.Devices {
         /// </summary>
         /// <param name="nextFile"></param>
         public override void ProceedToNextFile(MediaItem nextFile) {
+            if (player == null) { return; }
             player.Play();
         }
         #endregion
