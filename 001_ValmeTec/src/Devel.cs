@@ -59,16 +59,16 @@ namespace ValmeTec {
 					if (isFileLoggingEnabled) {
 						// DateTime.Now is read inside the task, so the timestamp is when the line
 						// is written, not when it was logged.
-						var text2 = string.Format("{0}  {1}\r\n", DateTime.Now, text);
+						var logLine = string.Format("{0}  {1}\r\n", DateTime.Now, text);
 						try {
-							File.AppendAllText(logFile, text2);
+							File.AppendAllText(logFile, logLine);
 						} catch (Exception) {
 							// Fallback to putting log in %TMP% directory.
 							try {
 								// For this path GetFileName gives "ValmeTec.log", so the fallback
 								// writes to that name in the temporary folder.
 								var fileName = Path.GetFileName(logFile) ?? "ValmeTecLog.txt";
-								File.AppendAllText(Path.Combine(Path.GetTempPath(), fileName), text2);
+								File.AppendAllText(Path.Combine(Path.GetTempPath(), fileName), logLine);
 							} catch (Exception) {
 							}
 						}
