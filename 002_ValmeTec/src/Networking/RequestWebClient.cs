@@ -12,9 +12,9 @@ namespace ValmeTec.Networking
         // Methods
         protected override WebRequest GetWebRequest(Uri address)
         {
-            WebRequest request1 = base.GetWebRequest(address);
-            request1.Timeout = 30000;
-            return request1;
+            WebRequest request = base.GetWebRequest(address);
+            request.Timeout = 30000;
+            return request;
         }
     }
 }

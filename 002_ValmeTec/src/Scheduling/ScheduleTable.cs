@@ -14,13 +14,13 @@ namespace ValmeTec.Scheduling
         protected List<ScheduleEntry> Entries;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public List<ScheduleEntry> GetEntriesInRange(TimeSpan _startTime, TimeSpan _endTime)
+        public List<ScheduleEntry> GetEntriesInRange(TimeSpan startTime, TimeSpan endTime)
         {
             // The overlap test is inclusive at both ends: an entry from 5s to 10s is returned for
             // a window from 10s to 20s. Each match is copied into a new entry, so callers can
             // change its offsets or priority without touching the table, though Payload still
             // refers to the same object.
-            return this.Entries.Where(x => x.EndOffset >= _startTime && _endTime >= x.StartOffset).Select(x => new ScheduleEntry()
+            return this.Entries.Where(x => x.EndOffset >= startTime && endTime >= x.StartOffset).Select(x => new ScheduleEntry()
             {
                 Payload = x.Payload,
                 Priority = x.Priority,
