@@ -49,10 +49,10 @@ namespace ValmeTec
         {
             if (myIpAddress == null || !Equals(myIpAddressRemote, remoteIpAddress))
             {
-                var settingsIpAddress = new Lazy<string>(() => OnGetMyIpAddress(remoteIpAddress));
+                var lazyIpAddress = new Lazy<string>(() => OnGetMyIpAddress(remoteIpAddress));
 
                 // In theory, this could be accessed from multiple threads at once? so... yeah?
-                myIpAddress = settingsIpAddress;
+                myIpAddress = lazyIpAddress;
                 myIpAddressRemote = remoteIpAddress;
             }
 

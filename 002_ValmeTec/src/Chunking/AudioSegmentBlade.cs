@@ -31,9 +31,9 @@ namespace ValmeTec.Chunking
                 durationSeconds = (double)this.segmentDuration;
             else
             {
-                long heheThingy = seekLocation % 30;
+                long secondsPastBoundary = seekLocation % 30;
 
-                durationSeconds = (double)(this.segmentDuration - heheThingy);
+                durationSeconds = (double)(this.segmentDuration - secondsPastBoundary);
             }
 
             // The input start comes from segment numbering, not from seekLocation:

@@ -49,8 +49,8 @@ namespace ValmeTec.Chunking
 			byte[] result = null;
 			// Processors are matched on item and style only; the track selection goes to the blade
 			// and is not used to pick a processor.
-			var someProcessors = _processors.Where(k => k.Key.ItemId == key.ItemId && k.Key.ChunkingStyleName == key.ChunkingStyleName);
-			foreach (var item in someProcessors)
+			var matchingProcessors = _processors.Where(k => k.Key.ItemId == key.ItemId && k.Key.ChunkingStyleName == key.ChunkingStyleName);
+			foreach (var item in matchingProcessors)
 			{
 				byte[] chunkData = item.Value.Blade.GetChunkData(key.ItemId, key.ChunkNumber, key.ActiveTracks);
 				if (chunkData == null) continue;
@@ -70,8 +70,8 @@ namespace ValmeTec.Chunking
 		{
 			// ToList copies the keys first, because removing entries while enumerating the
 			// dictionary's live key collection would throw.
-			var someProcessors = _processors.Keys.Where(k => k.ItemId == mediaItem.Id).ToList();
-			foreach (var key in someProcessors)
+			var matchingProcessors = _processors.Keys.Where(k => k.ItemId == mediaItem.Id).ToList();
+			foreach (var key in matchingProcessors)
 			{
 				_processors[key].Dispose();
 				_processors.Remove(key);

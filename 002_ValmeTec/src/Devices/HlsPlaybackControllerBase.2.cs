@@ -347,7 +347,7 @@ namespace ValmeTec.Devices
             {
                 double remainingPosition = _playbackPosition;
 
-                StatisticsCollector.ResetStatistic("LTT");
+                StatisticsCollector.ResetStatistic(AppConstants.STATISTIC_ID_LAST_TRANSCODE_TIME);
 
                 if (playFromPosition(remainingPosition))
                 {
@@ -420,18 +420,18 @@ namespace ValmeTec.Devices
 
         private bool isTranscodingFastEnough()
         {
-            StatisticsResult lteTimeStatistics = StatisticsCollector.GetStatisticsResult("LTT", 5);
-            if (lteTimeStatistics.Count < 3)
+            StatisticsResult lastTranscodeTimeStatistics = StatisticsCollector.GetStatisticsResult(AppConstants.STATISTIC_ID_LAST_TRANSCODE_TIME, 5);
+            if (lastTranscodeTimeStatistics.Count < 3)
             {
                 return true;
             }
 
-            if (lteTimeStatistics.Average > 5000)
+            if (lastTranscodeTimeStatistics.Average > 5000)
             {
                 return false;
             }
 
-            if (lteTimeStatistics.Maximum > 10000)
+            if (lastTranscodeTimeStatistics.Maximum > 10000)
             {
                 return false;
             }

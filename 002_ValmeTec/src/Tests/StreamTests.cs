@@ -43,12 +43,12 @@ namespace ValmeTec.Tests
         public void Test_ReadPastEndOfSteam()
         {
             var s = Encoding.ASCII.GetBytes("a");
-            var s2 = new MemoryStream(s);
+            var inputStream = new MemoryStream(s);
             byte[] resultMetaData;
             byte[] resultSdp;
             // The separator "!" never appears, so the single byte goes to the first array and the
             // second stays null.
-            StreamReadHelper.ReadUntilSeparator(s2, "!", 16, null, out resultMetaData, out resultSdp);
+            StreamReadHelper.ReadUntilSeparator(inputStream, "!", 16, null, out resultMetaData, out resultSdp);
 
             Assert.AreEqual("a", Encoding.UTF8.GetString(resultMetaData));
             Assert.AreEqual(null, resultSdp);
