@@ -23,44 +23,32 @@ namespace ValmeTec.Devices
 
         protected void addDevice(PlaybackDevice device)
         {
-            while (true)
+            if (_knownDevices.ContainsKey(device.DeviceIdentity))
             {
-                if (_knownDevices.ContainsKey(device.DeviceIdentity))
-                {
-                    if (!_knownDevices[device.DeviceIdentity].IsUnavailable)
-                        break;
-                    _knownDevices[device.DeviceIdentity].NotifyAppeared();
-                    fireDeviceDetected(_knownDevices[device.DeviceIdentity]);
-                    break;
-                }
-                _knownDevices.Add(device.DeviceIdentity, device);
-                fireDeviceDetected(device);
-                break;
+                if (!_knownDevices[device.DeviceIdentity].IsUnavailable)
+                    return;
+                _knownDevices[device.DeviceIdentity].NotifyAppeared();
+                fireDeviceDetected(_knownDevices[device.DeviceIdentity]);
+                return;
             }
+            _knownDevices.Add(device.DeviceIdentity, device);
+            fireDeviceDetected(device);
         }
 
         protected void removeDevice(string deviceIdentity)
         {
-            while (true)
-            {
-                if (!_knownDevices.ContainsKey(deviceIdentity))
-                    break;
-                _knownDevices[deviceIdentity].NotifyDisappeared();
-                fireDeviceDisappeared(_knownDevices[deviceIdentity]);
-                break;
-            }
+            if (!_knownDevices.ContainsKey(deviceIdentity))
+                return;
+            _knownDevices[deviceIdentity].NotifyDisappeared();
+            fireDeviceDisappeared(_knownDevices[deviceIdentity]);
         }
 
         protected void removeDevice(PlaybackDevice device)
         {
-            while (true)
-            {
-                if (!_knownDevices.ContainsKey(device.DeviceIdentity))
-                    break;
-                _knownDevices[device.DeviceIdentity].NotifyDisappeared();
-                fireDeviceDisappeared(device);
-                break;
-            }
+            if (!_knownDevices.ContainsKey(device.DeviceIdentity))
+                return;
+            _knownDevices[device.DeviceIdentity].NotifyDisappeared();
+            fireDeviceDisappeared(device);
         }
 
         protected void fireDeviceDetected(PlaybackDevice device)

@@ -67,17 +67,12 @@ namespace ValmeTec.Devices
 
         private void disposeBrowser()
         {
-            while (true)
+            if (_serviceBrowser != null)
             {
-                if (_serviceBrowser != null)
-                {
-                    _serviceBrowser.ServiceAdded -= new ServiceBrowseEventHandler(serviceBrowserOnServiceAdded);
-                    _serviceBrowser.ServiceRemoved -= new ServiceBrowseEventHandler(serviceBrowserOnServiceRemoved);
-                    _serviceBrowser.Dispose();
-                    _serviceBrowser = null;
-                    break;
-                }
-                break;
+                _serviceBrowser.ServiceAdded -= new ServiceBrowseEventHandler(serviceBrowserOnServiceAdded);
+                _serviceBrowser.ServiceRemoved -= new ServiceBrowseEventHandler(serviceBrowserOnServiceRemoved);
+                _serviceBrowser.Dispose();
+                _serviceBrowser = null;
             }
         }
 

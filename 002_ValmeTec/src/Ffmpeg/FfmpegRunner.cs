@@ -112,9 +112,7 @@ namespace Ffmpeg {
 			string filePath;
 
 			// Filename collision is possible but very rare
-			do {
-				filePath = System.IO.Path.GetTempFileName() + ".jpg";
-			} while (false);
+			filePath = System.IO.Path.GetTempFileName() + ".jpg";
 
 			string arguments = string.Format ("-i \"{0}\" -ss 0:20 -vframes 1 \"{1}\"", videoPath, filePath);
 

@@ -133,12 +133,7 @@ namespace ValmeTec.Logic
         {
             lock (m_LockObject)
             {
-                var result = desiredDevice;
-                do
-                {
-                    result = GetPlaybackDeviceOrFallbackDeviceInternal(result);
-                } while (false);
-                return result;
+                return GetPlaybackDeviceOrFallbackDeviceInternal(desiredDevice);
             }
         }
 
@@ -563,11 +558,8 @@ namespace ValmeTec.Logic
         {
             lock (m_LockObject)
             {
-                while (m_PlaybackController != null)
-                {
+                if (m_PlaybackController != null)
                     m_PlaybackController.SeekToPosition(newPosition);
-                    break;
-                }
             }
         }
 
@@ -597,13 +589,10 @@ namespace ValmeTec.Logic
         {
             lock (m_LockObject)
             {
-                while (true)
-                {
-                    if (m_SelectedDeviceId == Guid.Empty)
-                        return false;
+                if (m_SelectedDeviceId == Guid.Empty)
+                    return false;
 
-                    return m_Playlist.Count > 1 ? (UserPreferences.LoopMode || m_CurrentPlaylistIndex < m_Playlist.Count - 1) : false;
-                }
+                return m_Playlist.Count > 1 ? (UserPreferences.LoopMode || m_CurrentPlaylistIndex < m_Playlist.Count - 1) : false;
             }
         }
 
@@ -694,11 +683,7 @@ namespace ValmeTec.Logic
         {
             lock (m_LockObject)
             {
-                while (true)
-                {
-                    Stop();
-                    break;
-                }
+                Stop();
             }
         }
 
@@ -706,11 +691,8 @@ namespace ValmeTec.Logic
         {
             lock (m_LockObject)
             {
-                while (m_PlaybackController != null)
-                {
+                if (m_PlaybackController != null)
                     m_PlaybackController.Pause();
-                    break;
-                }
             }
         }
 
@@ -963,18 +945,16 @@ namespace ValmeTec.Logic
 
         private void MoveToMediaItemAtIndex(int currentPlaylistIndex)
         {
-            while (currentPlaylistIndex >= 0)
-            {
-                if (currentPlaylistIndex >= m_Playlist.Count)
-                    break;
+            if (currentPlaylistIndex < 0)
+                return;
+            if (currentPlaylistIndex >= m_Playlist.Count)
+                return;
 
-                MediaItem mediaItem = m_Playlist[currentPlaylistIndex];
+            MediaItem mediaItem = m_Playlist[currentPlaylistIndex];
 
-                ProceedToPerformPlaybackWith(mediaItem, true);
+            ProceedToPerformPlaybackWith(mediaItem, true);
 
-                m_CurrentPlaylistIndex = currentPlaylistIndex;
-                break;
-            }
+            m_CurrentPlaylistIndex = currentPlaylistIndex;
         }
 
         private int GetNextPlaylistIndex()
@@ -1043,10 +1023,7 @@ namespace ValmeTec.Logic
         {
             lock (m_LockObject)
             {
-                for (; ; )
-                {
-                    return GetPlaybackDeviceWithNextHighestPriorityInner(priority);
-                }
+                return GetPlaybackDeviceWithNextHighestPriorityInner(priority);
             }
         }
 
@@ -1063,14 +1040,8 @@ namespace ValmeTec.Logic
             lock (m_LockObject)
             {
                 MediaItem mediaItem;
-                for (; ; )
-                {
-                    mediaItem = InternalGetMediaItem(mediaItemId);
-                    do
-                    {
-                        return m_Playlist.IndexOf(mediaItem);
-                    } while (mediaItem != null);
-                }
+                mediaItem = InternalGetMediaItem(mediaItemId);
+                return m_Playlist.IndexOf(mediaItem);
             }
         }
     }

@@ -117,7 +117,7 @@ namespace ValmeTec.Logic
 
         public void Stop()
         {
-            while (_updateManager != null)
+            if (_updateManager != null)
             {
                 _updateManager.Dispose();
                 _updateManager = null;

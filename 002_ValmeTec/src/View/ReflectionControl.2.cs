@@ -39,18 +39,15 @@ namespace ValmeTec.View {
         }
 
         protected override void OnRender(DrawingContext drawingContext) {
-            while (true) {
-                base.OnRender(drawingContext);
-                drawingContext.PushOpacityMask(gradientBrush);
-                drawingContext.PushOpacity(Reflectivity);
-                visualBrush.Visual = Child;
-                drawingContext.PushTransform(new TranslateTransform(0, -ActualHeight));
-                drawingContext.PushTransform(new ScaleTransform(1, -1, 0, ActualHeight * 1.5));
-                drawingContext.DrawRectangle(visualBrush, null, new Rect(0, 2, ActualWidth, ActualHeight));
-                drawingContext.Pop();
-                drawingContext.Pop();
-                break;
-            }
+            base.OnRender(drawingContext);
+            drawingContext.PushOpacityMask(gradientBrush);
+            drawingContext.PushOpacity(Reflectivity);
+            visualBrush.Visual = Child;
+            drawingContext.PushTransform(new TranslateTransform(0, -ActualHeight));
+            drawingContext.PushTransform(new ScaleTransform(1, -1, 0, ActualHeight * 1.5));
+            drawingContext.DrawRectangle(visualBrush, null, new Rect(0, 2, ActualWidth, ActualHeight));
+            drawingContext.Pop();
+            drawingContext.Pop();
             drawingContext.Pop();
             drawingContext.Pop();
         }
