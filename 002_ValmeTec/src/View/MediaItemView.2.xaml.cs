@@ -84,12 +84,10 @@ namespace ValmeTec.View {
         }
 
         private void userControl_MouseUp(object sender, MouseButtonEventArgs e) {
-            while (MediaItemViewModel() != null) {
-                if (clickPlaylistIndex != MediaItemViewModel().PlaylistIndex) { break; }
-                if ((DateTime.UtcNow - lastClickTimestamp) >= TimeSpan.FromMilliseconds(System.Windows.Forms.SystemInformation.DoubleClickTime)) { break; }
-                viewModel.StartMediaItemCommand.Execute(viewModel);
-                break;
-            }
+            if (MediaItemViewModel() == null) { return; }
+            if (clickPlaylistIndex != MediaItemViewModel().PlaylistIndex) { return; }
+            if ((DateTime.UtcNow - lastClickTimestamp) >= TimeSpan.FromMilliseconds(System.Windows.Forms.SystemInformation.DoubleClickTime)) { return; }
+            viewModel.StartMediaItemCommand.Execute(viewModel);
         }
     }
 }

@@ -83,8 +83,7 @@ namespace ValvaLio.Server
 
 		public void Stop()
 		{
-			while (isRunning == true)
-				isRunning = false;
+			isRunning = false;
 
 			// Wait a bit
 			bool shouldWait;
@@ -167,7 +166,7 @@ namespace ValvaLio.Server
 		public void RegisterEndpoint(string endpointRegex, WebRequestReceivedDelegate handler)
 		{
 			//Break right away if the endpoint already exists
-			while (endpoints.ContainsKey(endpointRegex)) {
+			if (endpoints.ContainsKey(endpointRegex)) {
 				ValmeTec.Devel.LogInfo ("Endpoint already registered: " + endpointRegex);
 				return;
 			}
