@@ -68,10 +68,10 @@ namespace ValmeTec.Devices
             request.Response.ContentType = "application/x-mpegurl";
             request.Response.AddHeader("Access-Control-Allow-Origin", "*");
 
-            int res = Convert.ToInt16(matches[0].Groups[1].Value);
-            long start = Convert.ToInt64(matches[0].Groups[2].Value);
+            int verticalResolution = Convert.ToInt16(matches[0].Groups[1].Value);
+            long segmentIndex = Convert.ToInt64(matches[0].Groups[2].Value);
 
-            return _chunkManager.GetChunk(_mediaItem.FileUri.LocalPath, "Mp4_5_" + res, start).Data;
+            return _chunkManager.GetChunk(_mediaItem.FileUri.LocalPath, "Mp4_5_" + verticalResolution, segmentIndex).Data;
         }
 
         protected override byte[] onVideoPlaylistRequested(HttpListenerContext request, MatchCollection matches)
@@ -79,9 +79,9 @@ namespace ValmeTec.Devices
             request.Response.ContentType = "application/x-mpegurl";
             request.Response.AddHeader("Access-Control-Allow-Origin", "*");
 
-            int res = Convert.ToInt16(matches[0].Groups[1].Value);
-            var dur = _mediaItem.Duration;
-            var m3u8 = HlsPlaylistBuilder.BuildPlaylist(dur.TotalSeconds, 5, res);
+            int verticalResolution = Convert.ToInt16(matches[0].Groups[1].Value);
+            var mediaDuration = _mediaItem.Duration;
+            var m3u8 = HlsPlaylistBuilder.BuildPlaylist(mediaDuration.TotalSeconds, 5, verticalResolution);
 
             return Encoding.UTF8.GetBytes(m3u8);
         }
@@ -175,11 +175,11 @@ namespace ValmeTec.Devices
         {
             _client.Write(MessageFactory.Connect(_app.TransportId)).Wait();
 
-            string reSampleUri = string.Format("http://{0}:{1}/720.m3u8", _myIpAddress, WebServer.Instance.Port);
-            NCast.Devices.Chromecast.Entities.Request.Media resampleMedia = new NCast.Devices.Chromecast.Entities.Request.Media(reSampleUri, "application/x-mpegURL");
+            string playlistUri = string.Format("http://{0}:{1}/720.m3u8", _myIpAddress, WebServer.Instance.Port);
+            NCast.Devices.Chromecast.Entities.Request.Media playlistMedia = new NCast.Devices.Chromecast.Entities.Request.Media(playlistUri, "application/x-mpegURL");
 
             double startPositionSeconds = startPosition * MediaItem.Duration.TotalSeconds;
-            LoadRequest request = new LoadRequest(_app.SessionId, resampleMedia, true, startPositionSeconds, null);
+            LoadRequest request = new LoadRequest(_app.SessionId, playlistMedia, true, startPositionSeconds, null);
             _client.Write(MessageFactory.Load(_app.TransportId, request.ToJson())).Wait();
 
             return true;

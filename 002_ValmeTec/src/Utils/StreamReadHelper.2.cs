@@ -130,12 +130,12 @@ namespace ValmeTec.Utils
         {
             byte[] s = new byte[byteList.Sum(x => x.Length)];
 
-            int l = 0;
+            int position = 0;
 
             foreach (var item in byteList)
             {
-                item.CopyTo(s, l);
-                l += item.Length;
+                item.CopyTo(s, position);
+                position += item.Length;
             }
 
             return s;
