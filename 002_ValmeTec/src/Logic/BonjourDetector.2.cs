@@ -5,7 +5,6 @@
  * actually changes. Listeners may therefore be called on the background thread.
  */
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Management;
@@ -23,20 +22,20 @@ namespace ValmeTec.Logic
       // This is set before Task.Run, so any change to Searching is reported on the caller's thread
       // before the lookup begins.
       this.SetStatus(BonjourStatus.Searching);
-      Task.Run((Action)(() =>
+      Task.Run(() =>
       {
-        Debug.WriteLine((object) "Testing results now:");
+        Debug.WriteLine("Testing results now:");
         // Only the service name is lowercased, so any casing of "bonjour service" matches.
         // FirstOrDefault gives null when no service matches.
-        ServiceController serviceController = ((IEnumerable<ServiceController>) ServiceController.GetServices()).FirstOrDefault<ServiceController>((Func<ServiceController, bool>) (e => e.ServiceName.ToLower() == "bonjour service"));
+        ServiceController serviceController = ServiceController.GetServices().FirstOrDefault(e => e.ServiceName.ToLower() == "bonjour service");
         if (serviceController == null)
         {
-          Debug.WriteLine((object) "Not Installed");
+          Debug.WriteLine("Not Installed");
           this.SetStatus(BonjourStatus.NotInstalled);
         }
         else if (serviceController.Status == ServiceControllerStatus.Running)
         {
-          Debug.WriteLine((object) "Installed and Running");
+          Debug.WriteLine("Installed and Running");
           this.SetStatus(BonjourStatus.InstalledAndRunning);
         }
         else
@@ -44,7 +43,7 @@ namespace ValmeTec.Logic
           try
           {
             MessageBox.Show("ValmeTec has detected that the Bonjour Service (required for finding your Apple TV or Chromecast on the network) is installed but not running. Don't worry, we can start it for you! Please click OK, then answer YES if prompted for permission to make changes.");
-            Process process = VistaSecurity.RunProcess("net", string.Format("START \"{0}\"", (object) serviceController.ServiceName));
+            Process process = VistaSecurity.RunProcess("net", string.Format("START \"{0}\"", serviceController.ServiceName));
             // The wait is at most 30 seconds, and the timeout result is ignored. Execution then
             // continues to the status check either way.
             process.WaitForExit(30000);
@@ -60,14 +59,14 @@ namespace ValmeTec.Logic
           // start.
           if (serviceController.Status != ServiceControllerStatus.Running)
           {
-            Debug.WriteLine((object) "Installed but failed to start");
+            Debug.WriteLine("Installed but failed to start");
             this.SetStatus(BonjourStatus.InstalledButFailedToStart);
             return;
           }
-          Debug.WriteLine((object) "Installation was successful! Mostly...");
+          Debug.WriteLine("Installation was successful! Mostly...");
           this.SetStatus(BonjourStatus.InstalledAndRunning);
         }
-      }));
+      });
     }
     public BonjourStatus Status
     {
