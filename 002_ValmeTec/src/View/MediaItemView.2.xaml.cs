@@ -19,8 +19,8 @@ namespace ValmeTec.View {
         }
 
         private static void OnViewModelPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e) {
-            var viewModel = d as MediaItemView;
-            viewModel.OnViewModelChanged(e.NewValue as MediaItemViewModel);
+            var view = d as MediaItemView;
+            view.OnViewModelChanged(e.NewValue as MediaItemViewModel);
         }
 
         private MediaItemViewModel viewModel;
