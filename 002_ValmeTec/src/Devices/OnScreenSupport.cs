@@ -36,20 +36,20 @@ namespace ValmeTec.Devices {
                                     });
         }
 
-        private void onPlayerPlaying(VlcControl i,
+        private void onPlayerPlaying(VlcControl sender,
                                      VlcEventArgs<EventArgs> e) {
             lock (player) UIAction.Do(() => updatePlaybackState(PlaybackState.Playing));
         }
 
-        private void onPlayerBuffering(VlcControl e,
+        private void onPlayerBuffering(VlcControl sender,
                                        VlcEventArgs<float> vlcEventArgs) {}
 
-        private void onPlayerPaused(VlcControl i,
+        private void onPlayerPaused(VlcControl sender,
                                     VlcEventArgs<EventArgs> e) {
             lock (player) UIAction.Do(() => updatePlaybackState(PlaybackState.Paused));
         }
 
-        private void onPlayerEndReached(VlcControl e,
+        private void onPlayerEndReached(VlcControl sender,
                                         VlcEventArgs<EventArgs> vlcEventArgs) {
             lock (player)
                 UIAction.Do(() => {
